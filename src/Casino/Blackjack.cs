@@ -26,6 +26,8 @@ namespace WeedGame.Casino
     /// </summary>
     public struct BjSeat
     {
+        public const byte Empty = BjState.Empty, Betting = BjState.Seated, Bet = BjState.Betting, Playing = BjState.Playing, Standing = BjState.Stood, Bust = BjState.Bust, Natural = BjState.Natural;
+        public const byte Win = BjResult.Win, Lose = BjResult.Lose, Push = BjResult.Push, Blackjack = BjResult.Blackjack;
         public uint netId;
         public string name;
         public int bet;

@@ -48,6 +48,7 @@ namespace WeedGame.Casino
         private byte hole = 255;
 
         public const byte Waiting = 0, BettingPhase = 1, Dealing = 2, Turns = 3, DealerTurn = 4, Payout = 5;
+        public const byte Betting = Waiting, Starting = BettingPhase, Play = Turns, Busted = BjState.Bust;
         private Cards.Shoe shoe;
         /// <summary>
         /// Server-only timer for the dealing pause and for the delay between dealer cards.

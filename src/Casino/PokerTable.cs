@@ -839,7 +839,7 @@ namespace WeedGame.Casino
                     }
                 }
                 // With no CasinoBoat instance, rigs always stay visible.
-                if (botRigs[i] != null) botRigs[i].SetVisible(CasinoBoat.Instance == null || CasinoSchedule.State != CasinoBoat.Closed);
+                if (botRigs[i] != null) botRigs[i].SetVisible(CasinoBoat.Instance == null || CasinoSchedule.State != BoatState.Away);
             }
 
             var sb = new StringBuilder();

@@ -103,7 +103,7 @@ namespace WeedGame.Casino
             if (sender?.identity == null || !CasinoSchedule.IsOpen || !ServerReach.Near(sender, transform.position)) return;
             // A seat whose holder no longer has a player object can be taken over.
             if (player != 0 && player != sender.identity.netId && CasinoBank.PlayerByNetId(player) != null) return;
-            Networkplayer = sender.identity.netId;
+            player = sender.identity.netId;
             lastActivity = NetworkTime.time;
         }
 
@@ -111,7 +111,7 @@ namespace WeedGame.Casino
         void CmdLeave(NetworkConnectionToClient sender = null)
         {
             // Only the seated player can vacate the seat.
-            if (sender?.identity != null && player == sender.identity.netId) Networkplayer = 0;
+            if (sender?.identity != null && player == sender.identity.netId) player = 0;
         }
 
         [Command(requiresAuthority = false)]
@@ -148,14 +148,14 @@ namespace WeedGame.Casino
 
             // Each reel symbol takes four bits, so ids must stay within 0..15. For a=3, b=7, c=1
             // the packed value is 3 + 112 + 256 = 371, and Reel(1) = (371 >> 4) & 15 = 7.
-            Networkreels = a | (b << 4) | (c << 8);
-            NetworklastWin = win;
-            NetworklastBet = bet;
-            NetworklastJackpot = jackpot;
+            reels = a | (b << 4) | (c << 8);
+            lastWin = win;
+            lastBet = bet;
+            lastJackpot = jackpot;
             spinAtServer = NetworkTime.time;
             lastActivity = NetworkTime.time;
             // The counter bump is what fires OnSpin on clients.
-            NetworkspinId = spinId + 1;
+            spinId = spinId + 1;
 
             if (win > 0)
             {
@@ -190,7 +190,7 @@ namespace WeedGame.Casino
                 // This compares squared distance, so 36 means the player is dropped beyond 6 m or
                 // at closing time.
                 if (pl == null || !CasinoSchedule.IsOpen || (pl.transform.position - transform.position).sqrMagnitude > 36f)
-                    Networkplayer = 0;
+                    player = 0;
             }
         }
 

@@ -159,7 +159,7 @@ namespace WeedGame.Dev
             yield return Shot("01_world");
 
             // Give the player money and some cosmetics, to exercise the whole loop.
-            eco.ServerAddMoney(2000, viaStore: true);
+            eco.ServerAddMoney(2000, countsAsEarned: true);
             yield return new WaitForSeconds(0.5f);
             inv.RequestBuyCosmetic("outfit_hawaiian", false);
             inv.RequestBuyCosmetic("hat_crown", false);

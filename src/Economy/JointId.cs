@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using UnityEngine;
-using WeedGame.Core;
 
 namespace WeedGame.Economy
 {

@@ -1,7 +1,6 @@
 using Mirror;
 using UnityEngine;
 using WeedGame.Cash;
-using WeedGame.Core;
 using WeedGame.Player;
 
 namespace WeedGame.Economy

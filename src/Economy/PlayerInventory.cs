@@ -184,17 +184,17 @@ namespace WeedGame.Economy
             cosmetics.Clear();
             // Same rule as gear: only known, paid-for items, each listed once.
             foreach (string wore in data.cosmetics) if (CosmeticDatabase.Exists(wore) && !CosmeticDatabase.IsFree(wore) && !cosmetics.Contains(wore)) cosmetics.Add(wore);
-            NetworkequippedGrinder = data.equippedGrinder;
-            NetworkequippedPapers = data.equippedPapers;
-            NetworkequippedMat = data.equippedMat;
-            NetworkequippedPiece = data.equippedPiece;
-            NetworkequippedTray = data.equippedTray;
-            NetworkequippedLighter = data.equippedLighter;
-            NetworkwornOutfit = data.wornOutfit;
-            NetworkwornHair = data.wornHair;
-            NetworkwornHat = data.wornHat;
-            NetworkwornGlasses = data.wornGlasses;
-            NetworkwornNeck = data.wornNeck;
+            equippedGrinder = data.equippedGrinder;
+            equippedPapers = data.equippedPapers;
+            equippedMat = data.equippedMat;
+            equippedPiece = data.equippedPiece;
+            equippedTray = data.equippedTray;
+            equippedLighter = data.equippedLighter;
+            wornOutfit = data.wornOutfit;
+            wornHair = data.wornHair;
+            wornHat = data.wornHat;
+            wornGlasses = data.wornGlasses;
+            wornNeck = data.wornNeck;
         }
 
         [Server]
@@ -268,7 +268,7 @@ namespace WeedGame.Economy
                         stats.ServerAdd(StatKey.PerfectRolls);
                     if (style.Value == RollStyle.Party)
                         stats.ServerAdd(StatKey.PartyCones);
-                    if (style.Value == RollStyle.Pinner && grade >= RollGrade.Neat)
+                    if (style.Value == RollStyle.Pinner && grade >= RollGrade.Tight)
                         stats.ServerAdd(StatKey.TightPinners);
                     // The raw score is compared, but the stored value is clamped to 0..100.
                     if (score > stats.Get(StatKey.BestRoll))
@@ -540,11 +540,11 @@ namespace WeedGame.Economy
             // Same slot mapping as WornIn. Outfit and any unlisted slot go to the outfit.
             switch (item.slot)
             {
-                case CosmeticSlot.Hair: NetworkwornHair = item.id; break;
-                case CosmeticSlot.Hat: NetworkwornHat = item.id; break;
-                case CosmeticSlot.Glasses: NetworkwornGlasses = item.id; break;
-                case CosmeticSlot.Neck: NetworkwornNeck = item.id; break;
-                default: NetworkwornOutfit = item.id; break;
+                case CosmeticSlot.Hair: wornHair = item.id; break;
+                case CosmeticSlot.Hat: wornHat = item.id; break;
+                case CosmeticSlot.Glasses: wornGlasses = item.id; break;
+                case CosmeticSlot.Neck: wornNeck = item.id; break;
+                default: wornOutfit = item.id; break;
             }
         }
 
@@ -592,12 +592,12 @@ namespace WeedGame.Economy
             // Any slot not listed here, the mat among them, is written to the mat.
             switch (item.slot)
             {
-                case GearSlot.Grinder: NetworkequippedGrinder = item.id; break;
-                case GearSlot.Papers: NetworkequippedPapers = item.id; break;
-                case GearSlot.Piece: NetworkequippedPiece = item.id; break;
-                case GearSlot.Tray: NetworkequippedTray = item.id; break;
-                case GearSlot.Lighter: NetworkequippedLighter = item.id; break;
-                default: NetworkequippedMat = item.id; break;
+                case GearSlot.Grinder: equippedGrinder = item.id; break;
+                case GearSlot.Papers: equippedPapers = item.id; break;
+                case GearSlot.Piece: equippedPiece = item.id; break;
+                case GearSlot.Tray: equippedTray = item.id; break;
+                case GearSlot.Lighter: equippedLighter = item.id; break;
+                default: equippedMat = item.id; break;
             }
         }
 
@@ -639,11 +639,11 @@ namespace WeedGame.Economy
             {
                 // Without this, the worn ids could point at items the player no longer owns after
                 // the clear above.
-                NetworkwornOutfit = "outfit_default";
-                NetworkwornHair = "hair_default";
-                NetworkwornHat = "hat_default";
-                NetworkwornGlasses = "glasses_default";
-                NetworkwornNeck = "neck_default";
+                wornOutfit = "outfit_default";
+                wornHair = "hair_default";
+                wornHat = "hat_default";
+                wornGlasses = "glasses_default";
+                wornNeck = "neck_default";
             }
 
             // Unlocking leaves the equipped kit untouched.
@@ -655,12 +655,12 @@ namespace WeedGame.Economy
             {
                 // Put back so that nothing equipped refers to gear cleared above. These must match
                 // the field initialisers.
-                NetworkequippedGrinder = "grinder_tin";
-                NetworkequippedPapers = "papers_classic";
-                NetworkequippedMat = "mat_none";
-                NetworkequippedPiece = "piece_none";
-                NetworkequippedTray = "tray_none";
-                NetworkequippedLighter = "lighter_bic";
+                equippedGrinder = "grinder_tin";
+                equippedPapers = "papers_classic";
+                equippedMat = "mat_none";
+                equippedPiece = "piece_none";
+                equippedTray = "tray_none";
+                equippedLighter = "lighter_bic";
             }
             // One save after both lists and every slot are settled.
             Persist();

@@ -473,7 +473,7 @@ namespace WeedGame.UI
 
                 var model = new GameObject("SeedPreview");
                 var visual = World.PlantVisual.Create(model.transform);
-                visual.Set(sel.strainId, 0.95f, dead: false);
+                visual.Set(sel.strainId, 0.95f, thirsty: false);
                 model.transform.localScale = Vector3.one * 1.6f;
                 PreviewStage.Instance.ShowModel(model);
                 return;

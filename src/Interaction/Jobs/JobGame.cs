@@ -229,7 +229,7 @@ namespace WeedGame.Interaction.Jobs
         }
         static readonly System.Collections.Generic.Dictionary<Color, Material> glows = new();
 
-        public static Transform Node(Transform parent, string name, Vector3 pos, Vector3 euler = default)
+        public static Transform Node(Transform parent, string name, Vector3 pos = default, Vector3 euler = default)
         {
             var go = new GameObject(name); go.transform.SetParent(parent, false);
             go.transform.localPosition = pos; go.transform.localRotation = Quaternion.Euler(euler);
@@ -242,7 +242,7 @@ namespace WeedGame.Interaction.Jobs
             => PartBuilder.Prim(PrimitiveType.Cylinder, parent, name, m, pos, new Vector3(radius * 2, height * .5f, radius * 2), euler);
         public static Transform Ball(Transform parent, string name, Material m, Vector3 pos, Vector3 size, Vector3 euler = default)
             => PartBuilder.Prim(PrimitiveType.Sphere, parent, name, m, pos, size, euler);
-        public static Transform MeshAt(Transform parent, string name, Mesh mesh, Material m, Vector3 pos, Vector3 euler = default, Vector3? scale = null)
+        public static Transform MeshAt(Transform parent, string name, Mesh mesh, Material m, Vector3 pos = default, Vector3 euler = default, Vector3? scale = null)
             => PartBuilder.Mesh(parent, name, mesh, m, pos, euler, scale);
 
         /// <summary>A lathed mesh (stone, ball, leaf...) from a small radius/height profile.</summary>

@@ -135,7 +135,7 @@ namespace WeedGame.Interaction.Tray
             };
 
             // Local first, so the player's hands are on the prop before anyone is told.
-            visuals = RollingVisuals.Create(top, yaw, info, free: true);
+            visuals = RollingVisuals.Create(top, yaw, info, withGuides: true);
 
             // Both locks and the view override are keyed by this tray and are released in
             // EndSession.
@@ -514,7 +514,7 @@ namespace WeedGame.Interaction.Tray
             if (IsMe(roller)) return; // already drawn locally, with its own timing
             // A fresh start from the same roller replaces any prop still shown for them.
             if (watching.TryGetValue(roller, out var old) && old != null) old.Cancel();
-            watching[roller] = RollingVisuals.Create(top, yaw, info, free: false);
+            watching[roller] = RollingVisuals.Create(top, yaw, info, withGuides: false);
         }
 
         [Command(requiresAuthority = false, channel = Channels.Unreliable)]
