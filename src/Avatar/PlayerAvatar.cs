@@ -74,10 +74,17 @@ namespace WeedGame.Avatar
             CmdSetup(GameSettings.PlayerName, GameSettings.Preset);
         }
 
+        /// <summary>Named "Player n" until the owner's client sends its settings.</summary>
+        public override void OnStartServer()
+        {
+            base.OnStartServer();
+            playerName = "Player " + netId;
+        }
+
         [Command]
         void CmdSetup(string name, int preset)
         {
-            playerName = string.IsNullOrWhiteSpace(name) ? "Player " + netId : name.Trim();
+            if (!string.IsNullOrWhiteSpace(name)) playerName = name.Trim();
             presetIndex = preset;
         }
 

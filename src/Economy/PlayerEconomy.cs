@@ -77,6 +77,10 @@ namespace WeedGame.Economy
             lifetimeEarned = loadedEarned;
         }
 
+        /// <summary>The phone's text to the dealer: he picks a meet point and brings the strain if it is unlocked.</summary>
+        [Command]
+        public void CmdTextDealer(string strain, NetworkConnectionToClient sender = null) => Dealer.DealerNpc.ServerRequestMeet(sender, strain);
+
         [Server]
         private void AnnounceUnlocks(int before, int after)
         {

@@ -233,6 +233,21 @@ namespace WeedGame.Effects
             }
 
             if (kb.bKey.wasPressedThisFrame) TryBong();
+            if (kb.rKey.wasPressedThisFrame) CmdOwnTray();
+        }
+
+        /// <summary>Your own rolling tray: the prefab [R] sets down, and (server) the one that is out.</summary>
+        [SerializeField] GameObject trayPrefab;
+        GameObject ownTray;
+
+        /// <summary>[R]: one tray per player, set down in front of you; [R] again puts it away.</summary>
+        [Command]
+        void CmdOwnTray()
+        {
+            if (ownTray != null) { NetworkServer.Destroy(ownTray); ownTray = null; return; }
+            if (trayPrefab == null) return;
+            ownTray = Instantiate(trayPrefab, transform.position + transform.forward * 1.2f, Quaternion.Euler(0f, transform.eulerAngles.y, 0f));
+            NetworkServer.Spawn(ownTray, connectionToClient);
         }
 
         /// <summary>

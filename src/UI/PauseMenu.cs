@@ -168,7 +168,7 @@ namespace WeedGame.UI
                 // interface, whose address LocalEndPoint then reports.
                 using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
-                    s.Connect("8.8.8.8", 65530);
+                    s.Connect(Environment.GetEnvironmentVariable("WEEDGAME_LAN_PROBE") ?? "8.8.8.8", 65530);
                     return ((IPEndPoint)s.LocalEndPoint).Address.ToString();
                 }
             }

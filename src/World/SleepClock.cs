@@ -52,7 +52,9 @@ namespace WeedGame.World
         /// <summary>Moves the clock forward to time of day t (0 = 06:00, 0.25 = noon).</summary>
         public void ServerSetTimeOfDay(float t)
         {
-            offset += Mathf.Repeat(t - DayNightCycle.CurrentT, 1f) * (double)DayNightCycle.DayLength;
+            // In doubles, a hair past t, so the day lands on t and not just short of it.
+            double ahead = (t - DayNightCycle.TotalDays % 1.0 + 2.0) % 1.0 + 1e-6;
+            offset += ahead * DayNightCycle.DayLength;
         }
 
         public void ServerSetWeather(int kind) => weather = Mathf.Clamp(kind, -1, 2);

@@ -45,6 +45,7 @@ namespace UnityEngine.InputSystem
         public KeyControl jKey => this[Key.J];
         public KeyControl mKey => this[Key.M];
         public KeyControl nKey => this[Key.N];
+        public KeyControl pKey => this[Key.P];
         public KeyControl qKey => this[Key.Q];
         public KeyControl rKey => this[Key.R];
         public KeyControl sKey => this[Key.S];
@@ -56,6 +57,7 @@ namespace UnityEngine.InputSystem
         public KeyControl digit1Key => this[Key.Digit1];
         public KeyControl digit2Key => this[Key.Digit2];
         public KeyControl digit3Key => this[Key.Digit3];
+        public KeyControl tabKey => this[Key.Tab];
         public KeyControl spaceKey => this[Key.Space];
         public KeyControl enterKey => this[Key.Enter];
         public KeyControl numpadEnterKey => this[Key.NumpadEnter];

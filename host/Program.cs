@@ -1,0 +1,22 @@
+using System;
+using UnityEngine;
+using WeedGame.Networking;
+
+namespace WeedGame.Host
+{
+    /// <summary>The engine's part of a start (a stand-in): boot the game's assembly, lay out the scene, run frames until Application.Quit.</summary>
+    public static class Program
+    {
+        public static int Main()
+        {
+            // The pause menu's LAN-address probe stays on this machine.
+            Environment.SetEnvironmentVariable("WEEDGAME_LAN_PROBE", "127.0.0.1");
+            Debug.Log("Boot: " + Application.persistentDataPath);
+            EngineHost.Boot(typeof(MainMenuController).Assembly, SceneLayout.Build);
+            EngineHost.Frame();
+            Debug.Log(MainMenuController.Instance != null ? "Main menu is up" : "No main menu");
+            EngineHost.RunUntilQuit();
+            return EngineHost.ExitCode;
+        }
+    }
+}
