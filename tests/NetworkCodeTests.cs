@@ -56,7 +56,7 @@ namespace WeedGame.Tests
 
         [Fact]
         public void BjSeat_round_trips() =>
-            Check(new BjSeat { netId = 300, name = "Ana", bet = 25, cards = new byte[] { 12, 25, 51 }, state = BjSeat.Playing, result = BjSeat.Push, payout = -7 });
+            Check(new BjSeat { netId = 300, name = "Ana", bet = 25, cards = new byte[] { 12, 25, 51 }, state = BjSeat.Playing, result = BjSeat.Win, payout = -7 });
 
         [Fact]
         public void PokerSeat_round_trips() =>
@@ -80,7 +80,7 @@ namespace WeedGame.Tests
         [Fact]
         public void RollState_round_trips()
         {
-            var s = new RollState { step = 3, phase = 1, style = 1, held = true, cursor = new Vector2(0.01f, -0.02f), lidAngle = 720f,
+            var s = new RollState { step = 3, phase = 1, style = 2, held = true, cursor = new Vector2(0.01f, -0.02f), lidAngle = 720f,
                 ground = 1f, card = 0.5f, crutch = new Vector3(0.1f, 0.2f, 0.3f), crutchPlaced = true, carrying = false, pourLeft = 0.25f,
                 pouring = true, bins = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12 }, spill = 0.05f, rolled = 0.6f, pack = 0.9f,
                 lickT = 0.3f, wet = 0xA5F0, twist = 0.4f, twistAngle = 180f, grade = 2, score = 77 };

@@ -1,4 +1,5 @@
 using Mirror;
+using WeedGame.Casino;
 using WeedGame.Economy;
 
 namespace WeedGame.Networking
@@ -13,6 +14,8 @@ namespace WeedGame.Networking
 
         public override void OnServerDisconnect(NetworkConnectionToClient conn)
         {
+            // The tables let the player go while the player object is still there.
+            if (conn.identity != null) CasinoGame.NotifyServerPlayerLeaving(conn.identity.gameObject);
             base.OnServerDisconnect(conn);
             SaveKeys.Release(conn);
         }

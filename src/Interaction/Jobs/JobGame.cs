@@ -104,7 +104,7 @@ namespace WeedGame.Interaction.Jobs
         /// as old.
         /// </summary>
         private float feedbackAt = -99f; private string feedback; private bool feedbackBad;
-        protected void Say(string text, bool bad = false) { feedback = text; feedbackAt = Time.time; feedbackBad = bad; }
+        protected void Say(string text, bool tone = false) { feedback = text; feedbackAt = Time.time; feedbackBad = tone; }
 
         // ---- helpers the games use ---------------------------------------------------
         protected System.Random Rng;
@@ -246,14 +246,14 @@ namespace WeedGame.Interaction.Jobs
             => PartBuilder.Mesh(parent, name, mesh, m, pos, euler, scale);
 
         /// <summary>A lathed mesh (stone, ball, leaf...) from a small radius/height profile.</summary>
-        public static Mesh Lathe(string key, Vector2[] profile, int segments = 24, bool capBottom = true, bool capTop = true)
+        public static Mesh Lathe(string key, Vector2[] profile, int segs = 24, bool capBottom = true, bool capTop = true)
             => PartBuilder.Cached("job_lathe_" + key, () =>
             {
                 var rings = new System.Collections.Generic.List<Ring>();
                 // Radii are floored at 0.0001 so a zero-radius point such as a pole still forms a
                 // ring.
                 foreach (var p in profile) rings.Add(new Ring(p.y, Mathf.Max(0.0001f, p.x), Mathf.Max(0.0001f, p.x), 0f, 0f));
-                return Loft.Build(rings, segments, 1f, 1f, capBottom, capTop, key);
+                return Loft.Build(rings, segs, 1f, 1f, capBottom, capTop, key);
             });
 
         /// <summary>A flat annulus of radius r and width w in the local XZ plane.</summary>
