@@ -184,7 +184,7 @@ namespace WeedGame.Tests
             }
             Assert.Equal(1, stats.Get(StatKey.FishCaught));
             string caught = HudNotice.History.Last(m => m.StartsWith("You caught"));
-            Assert.EndsWith("Sold for $" + eco.Money + ".", caught);
+            Assert.EndsWith("Sold for $" + (eco.Money - 20) + ".", caught);   // + $20 for the First Catch trophy
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace UnityEngine
             foreach (var g in objects.ToArray()) if (!g.dead && g.transform.parentT is null) DestroyNow(g);
             objects.Clear(); scripted.Clear(); pendingStart.Clear(); doomed.Clear(); CoroutineRunner.routines.Clear();
             QuitRequested = false; ExitCode = 0;
-            Time.Reset(); Random.InitState(0); PlayerPrefs.Reset(); Screen.Reset(); RenderStandIn.Reset();
+            Time.Reset(); Random.InitState(0); PlayerPrefs.Reset(); Screen.Reset(); RenderStandIn.Reset(); Shader.AddShipped(game);
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
 
             var inits = new List<(RuntimeInitializeLoadType, MethodInfo)>();

@@ -6,7 +6,7 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         const string UrpSurface = "_BaseColor _BaseMap _Color _MainTex _Cull _Surface _Blend _SrcBlend _DstBlend _ZWrite _Cutoff _AlphaClip ";
-        // The built-in shaders the code names, and the game's own shaders (shipped as blank placeholder files).
+        // The built-in shaders the code names; the game's own shaders join from its .shader placeholder files (AddShipped).
         static readonly Dictionary<string, string> known = new Dictionary<string, string>
         {
             ["Universal Render Pipeline/Lit"] = UrpSurface + "_Smoothness _Metallic _EmissionColor _EmissionMap _BumpMap _OcclusionMap _SpecColor _ReceiveShadows",
@@ -19,8 +19,6 @@ namespace UnityEngine
             ["UI/Default"] = "_MainTex _Color",
             ["GUI/Text Shader"] = "_MainTex _Color",
             ["Skybox/Procedural"] = "_SunSize _AtmosphereThickness _SkyTint _GroundColor _Exposure",
-            ["WeedGame/StylizedSky"] = "_Zenith _Horizon _Ground _SunDir _SunColor _CloudLit _CloudShade _Night _Overcast _CloudCover",
-            ["WeedGame/SignText"] = "_MainTex _Color",
         };
         static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
@@ -37,6 +35,21 @@ namespace UnityEngine
                 if (!found.TryGetValue(name, out var s) || s == null)
                     found[name] = s = new Shader { name = name, props = new HashSet<string>(list.Split(' ', System.StringSplitOptions.RemoveEmptyEntries)) };
                 return s;
+            }
+        }
+
+        // Registers the game's shaders shipped as .shader files embedded in its assembly: the name and property names.
+        internal static void AddShipped(System.Reflection.Assembly game)
+        {
+            foreach (string res in game.GetManifestResourceNames())
+            {
+                if (!res.EndsWith(".shader")) continue;
+                using var reader = new System.IO.StreamReader(game.GetManifestResourceStream(res));
+                string text = reader.ReadToEnd();
+                var m = System.Text.RegularExpressions.Regex.Match(text, "Shader\\s+\"([^\"]+)\"");
+                if (!m.Success) continue;
+                var props = System.Text.RegularExpressions.Regex.Matches(text, "(_\\w+)\\s*\\(");
+                lock (found) known[m.Groups[1].Value] = string.Join(" ", System.Linq.Enumerable.Select(props, p => p.Groups[1].Value));
             }
         }
 
