@@ -38,12 +38,21 @@ namespace WeedGame.Tests
         /// frame each, then released.</summary>
         static void Drag(GameRun run, JobGame g, params Vector3[] path)
         {
-            var cam = run.Get<PlayerController>().PlayerCamera;
-            Mouse.current.SetPosition(g.ToScreen(cam, path[0]));
+            Down(run, g, path[0]);
+            Up(run, g, path.Skip(1).ToArray());
+        }
+
+        static void Down(GameRun run, JobGame g, Vector3 p)
+        {
+            Mouse.current.SetPosition(g.ToScreen(run.Get<PlayerController>().PlayerCamera, p));
             run.Frames(1);
             Mouse.current.Press(0);
             run.Frames(1);
-            foreach (var p in path.Skip(1)) { Mouse.current.SetPosition(g.ToScreen(cam, p)); run.Frames(1); }
+        }
+
+        static void Up(GameRun run, JobGame g, params Vector3[] path)
+        {
+            foreach (var p in path) { Mouse.current.SetPosition(g.ToScreen(run.Get<PlayerController>().PlayerCamera, p)); run.Frames(1); }
             Mouse.current.Release(0);
             run.Frames(1);
         }
@@ -83,8 +92,11 @@ namespace WeedGame.Tests
         {
             using var run = GameRun.Start().Host();
             var g = ClockIn<PackingGame>(run, JobKind.Packing);
-            var corner = V(g.DevCellCentre(Vector2Int.zero), 0.06f);
-            Drag(run, g, V(g.DevGrabPoint(0), 0.06f), corner, corner);
+            g.DevSolution(0, out var origin, out int rot);
+            Down(run, g, V(g.DevGrabPoint(0), 0.06f));
+            while (g.DevRot(0) != rot) { Mouse.current.Press(1); run.Frames(1); Mouse.current.Release(1); run.Frames(1); }   // right click turns it
+            var spot = V(g.DevCellCentre(origin), 0.06f);
+            Up(run, g, spot, spot);
             Assert.True(g.DevPlaced(0));
         }
 
@@ -138,10 +150,10 @@ namespace WeedGame.Tests
             int before = eco.Money;
             Assert.NotNull(ClockIn<JobGame>(run, k));
             run.Seconds(JobCatalog.Get(k).minSeconds + 1f);
-            Site(k).DevFinish(0.9f);
+            Site(k).DevFinish(0.8f);
             Assert.True(run.Until(() => run.Shows("Paid $"), 2f));
-            int pay = JobCatalog.PayTotal(k, 0, JobGrade.Perfect, 0, false);
-            Assert.True(run.Shows("Perfect") && run.Shows($"Total  ${pay}"));   // the result card
+            int pay = JobCatalog.PayTotal(k, 0, JobGrade.Great, 0, false);
+            Assert.True(run.Shows("Great") && run.Shows($"Total  ${pay}"));   // the result card
             Assert.Equal(before + pay, eco.Money);
             Assert.Equal(1, stats.Get(JobCatalog.Get(k).shifts));
             Assert.True(run.Until(() => !JobSite.LocalWorking, 2f));

@@ -29,7 +29,7 @@ namespace WeedGame.Tests
             Assert.True(run.Shows("You do not have a bong yet"));
 
             inventory.ServerAddJoint("Blue Dream");
-            inventory.ServerAddJoint(JointId.WithLeft("Hattie's Heirloom", 0.5f));
+            inventory.ServerAddJoint(JointId.WithLeft("Hattie's Heirloom", 0.3f));
             run.Hold(Key.H, PlayerSmoking.LightTime + 1.5f);   // the flame, then a pull while [H] is still held
             Assert.True(smoking.Holding);
             Assert.Equal("Hattie's Heirloom", smoking.HeldStrain);
@@ -43,9 +43,8 @@ namespace WeedGame.Tests
             Assert.True(run.Shows(PlayerStoned.StageName(high.Felt)));
             Assert.True(run.Shows("tolerance low"));
 
-            float left = smoking.HeldLeft;
-            Assert.True(left < 0.5f);
-            Assert.True(run.Until(() => !smoking.Holding, 150f));
+            Assert.True(smoking.HeldLeft < 0.3f);                 // the pull drew it down; idle, it burns on
+            Assert.True(run.Until(() => !smoking.Holding, 60f));
             Assert.True(run.Shows("Your joint burned down to a roach."));
         }
 

@@ -195,7 +195,6 @@ namespace WeedGame.Tests
             Step(run, tray, RollStep.Twist, i => L.TipSpot + 0.016f * new Vector2(Mathf.Cos(i * 0.17f), Mathf.Sin(i * 0.17f)), 0.6f);
 
             Assert.True(run.Until(() => inv.JointCount == 1, 1f));
-            System.IO.File.WriteAllText("/tmp/joint.txt", inv.joints[0] + " " + run.Get<PlayerStats>().Get(StatKey.BestRoll));
             Assert.Equal(RollStyle.Pinner, JointCraft.StyleOf(inv.joints[0]));
             Assert.Equal(1, run.Get<PlayerStats>().Get(StatKey.JointsRolled));
             Assert.Equal(2.7f, inv.GramsOf("Blue Dream"), 3);
