@@ -71,6 +71,8 @@ namespace WeedGame.Tests
             }
             Assert.True(won > 0);
             Assert.True(run.Shows("You win " + CasinoUI.Money(won) + " on $5!"));
+            var sign = Object.FindObjectsByType<JackpotSign>(FindObjectsSortMode.None).Single(s => s.name == "JackpotSign");
+            Assert.Contains(sign.GetComponentsInChildren<TextMesh>(), t => t.text == CasinoUI.Money(director.Jackpot(false)));
 
             wallet.ServerTrySpend(wallet.Money - 3);
             int spins = slot.SpinCount;

@@ -15,7 +15,7 @@ namespace WeedGame.Tests
     {
         static JobSite Site(JobKind k) => Object.FindObjectsByType<JobSite>(FindObjectsSortMode.None).First(s => s.Kind == k);
         static Vector3 V(Vector2 xz, float y) => new Vector3(xz.x, y, xz.y);
-        static bool Told(string text) => HudNotice.History.Any(m => m.Contains(text));
+        static bool Told(string text) => HudNotice.History.LastOrDefault()?.Contains(text) == true;
 
         /// <summary>Sets an hour (by default one the kind hires at), walks up to the site and presses [E]; the game
         /// once the job's view has blended in (null when none started).</summary>

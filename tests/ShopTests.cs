@@ -74,6 +74,10 @@ namespace WeedGame.Tests
             eco.ServerAddMoney(100);
             run.Press(Key.Tab);
             Assert.True(ListMenuUI.IsOpen && run.Shows("Phone"));
+            run.Click(Row("Smoke shop delivery"));
+            Assert.True(StoreUI.IsOpen && run.Shows("Smoke Shop  -  delivery"));
+            run.Press(Key.Escape);
+            run.Press(Key.Tab);
             run.Click(Row("Threads delivery"));
             Assert.True(StoreUI.IsOpen && run.Shows("Threads  -  delivery"));
             run.Click(run.FindButton("Buy  -  $65"));

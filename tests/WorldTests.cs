@@ -67,6 +67,7 @@ namespace WeedGame.Tests
             Vector3 arrival = BusStop.All.First(s => s.StopName == "Beach").transform.Find("Arrival").position;
             Assert.True(run.Until(() => Vector3.Distance(run.Player.transform.position, arrival) < 0.3f, 3f));
             Assert.Equal(8, eco.Money);
+            Assert.False(UiFocus.IsOpen);   // the shuttle menu closed on the pick
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace WeedGame.Interaction
             var wallet = interactor.GetComponent<PlayerEconomy>();
             // The money display reads 0 when the player has no wallet.
             ListMenuUI.Show("Island Shuttle", "You are at: " + stopName, rows.ToArray(),
-                pick => CmdRide(indices[pick]),
+                pick => { ListMenuUI.Close(); CmdRide(indices[pick]); },
                 () => wallet != null ? wallet.Money : 0);
         }
 
