@@ -1,3 +1,4 @@
+// Stand-in for the Unity player's start: boots the engine stand-in with the game, lays out the scene, runs frames.
 using System;
 using UnityEngine;
 using WeedGame.Networking;

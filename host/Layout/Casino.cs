@@ -1,3 +1,4 @@
+// Stand-in for the scene's casino boat and its games, laid out in code.
 using Mirror;
 using UnityEngine;
 using WeedGame.Casino;

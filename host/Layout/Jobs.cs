@@ -1,3 +1,4 @@
+// Stand-in for the scene's seven job sites and their anchors, laid out in code.
 using Mirror;
 using UnityEngine;
 using WeedGame.Economy;

@@ -1,3 +1,4 @@
+// Stand-in for the player prefab asset: the player object and its components, laid out in code.
 using Mirror;
 using UnityEngine;
 

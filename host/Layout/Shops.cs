@@ -1,3 +1,4 @@
+// Stand-in for the scene's shops, dealer and rolling trays, laid out in code.
 using Mirror;
 using UnityEngine;
 

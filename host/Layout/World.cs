@@ -1,3 +1,4 @@
+// Stand-in for the scene's island objects (sky, house, bus stops, beach, pier, neighbours, landmarks), laid out in code.
 using Mirror;
 using UnityEngine;
 using WeedGame.Audio;
