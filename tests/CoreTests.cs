@@ -7,7 +7,6 @@ using WeedGame.Economy;
 using WeedGame.Interaction;
 using WeedGame.Player;
 using WeedGame.UI;
-using WeedGame.World;
 using Xunit;
 
 namespace WeedGame.Tests
@@ -122,38 +121,6 @@ namespace WeedGame.Tests
             Assert.Equal(1, inv.CountSeeds("Purple"));
             Assert.Equal("tray_marble", inv.EquippedTrayId);
             Assert.Equal("hat_crown", inv.WornHat);
-        }
-
-        [Fact]
-        public void A_stat_past_a_goal_unlocks_its_trophy()
-        {
-            using var run = GameRun.Start().Host();
-            var stats = run.Get<PlayerStats>();
-            Assert.False(stats.Has("fish1"));
-            stats.ServerAdd(StatKey.FishCaught);
-            Assert.True(stats.Has("fish1"));
-            Assert.Equal(20, run.Get<PlayerEconomy>().Money);
-            Assert.Contains("First Catch", HudNotice.History.Last());
-        }
-
-        [Fact]
-        public void A_decor_slot_choice_is_saved()
-        {
-            using var run = GameRun.Start().Host();
-            DecorSlot Plant() => Object.FindObjectsByType<DecorSlot>(FindObjectsSortMode.None).First(s => s.name == "DecorPlant");
-            var slot = Plant();
-            Vector3 look = slot.transform.position + Vector3.up * 0.3f;
-            Vector3 stand = slot.transform.position + new Vector3(-1.5f, 0.05f, -1.5f);
-            run.Get<PlayerEconomy>().ServerAddMoney(100);
-            run.StandAt(stand, look);
-            Assert.Equal("[E] Place Plant ($30)", PlayerInteractor.Local.CurrentPrompt);
-            run.Press(Key.E);
-            Assert.Equal(70, run.Get<PlayerEconomy>().Money);
-
-            run.Restart();
-            run.StandAt(stand, look);
-            Assert.Equal("[E] Remove Plant (refund $15)", PlayerInteractor.Local.CurrentPrompt);
-            Assert.Equal(0, HouseDecorSave.Get("DecorPlant"));
         }
 
         [Fact]

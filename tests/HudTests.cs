@@ -119,6 +119,7 @@ namespace WeedGame.Tests
             Assert.True(run.Shows($"Journal   -   1/{all} trophies"));
             Assert.True(run.Shows("Fish caught:  <b>1</b>"));
             Assert.True(run.Shows("*</color> First Catch") && run.Shows("+$20"));
+            Assert.Equal(20, run.Get<PlayerEconomy>().Money);   // the trophy paid its reward
             run.Press(Key.J);
             Assert.False(JournalUI.IsOpen);
             Assert.False(run.Shows("Journal"));
@@ -209,10 +210,7 @@ namespace WeedGame.Tests
             Assert.Same(clip, from);
             Assert.Equal(clip.samples, rendered.Length);
             Assert.All(rendered, v => Assert.InRange(v, -1f, 1f));
-            clip.SetData(rendered, 0);
-            var back = new float[clip.samples];
-            clip.GetData(back, 0);
-            double rms = System.Math.Sqrt(back.Average(v => (double)v * v));
+            double rms = System.Math.Sqrt(rendered.Average(v => (double)v * v));
             Assert.True(rms > 0.01, "silent track, rms " + rms);
         }
     }

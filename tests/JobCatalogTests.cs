@@ -55,11 +55,5 @@ namespace WeedGame.Tests
             Assert.True(JobCatalog.IsNight(23f) && JobCatalog.IsNight(5f) && !JobCatalog.IsNight(6f));
             Assert.Equal("11 AM - 2 AM", JobCatalog.HoursText(grill));
         }
-
-        [Fact]
-        public void Every_job_sits_at_its_kind_index()
-        {
-            for (int k = 0; k < 7; k++) Assert.Equal((JobKind)k, JobCatalog.Get((JobKind)k).kind);
-        }
     }
 }

@@ -57,26 +57,44 @@ namespace WeedGame.Tests
             run.Frames(1);
         }
 
+        /// <summary>Works on to the shift's minimum, finishes it with a Great score and checks the result card, the
+        /// pay and the shift count.</summary>
+        static void FinishGreat(GameRun run, JobKind k, JobGame g)
+        {
+            var eco = run.Get<PlayerEconomy>();
+            int before = eco.Money;
+            run.Seconds(JobCatalog.Get(k).minSeconds + 1f);
+            Site(k).DevFinish(0.8f);
+            int pay = JobCatalog.PayTotal(k, 0, JobGrade.Great, Mathf.Max(0, g.Tips), false);
+            Assert.True(run.Until(() => run.Shows("Paid $"), 2f));
+            Assert.True(run.Shows("Great") && run.Shows($"Total  ${pay}"));   // the result card
+            Assert.Equal(before + pay, eco.Money);
+            Assert.Equal(1, run.Get<PlayerStats>().Get(JobCatalog.Get(k).shifts));
+            Assert.True(run.Until(() => !JobSite.LocalWorking, 2f));
+        }
+
         [Fact]
-        public void Grill_a_click_on_the_tray_puts_a_patty_on()
+        public void Grill_a_click_on_the_tray_puts_a_patty_on_and_the_shift_pays()
         {
             using var run = GameRun.Start().Host();
             var g = ClockIn<GrillGame>(run, JobKind.Grill);
             Drag(run, g, V(GrillGame.DevTray, 0.02f));
             Assert.Equal(1, g.DevPattyCount);
+            FinishGreat(run, JobKind.Grill, g);
         }
 
         [Fact]
-        public void Dishes_a_click_on_the_tub_takes_a_dish()
+        public void Dishes_a_click_on_the_tub_takes_a_dish_and_the_shift_pays()
         {
             using var run = GameRun.Start().Host();
             var g = ClockIn<DishesGame>(run, JobKind.Dishes);
             Drag(run, g, V(DishesGame.DevTub, 0.03f));
             Assert.True(g.DevHasDish);
+            FinishGreat(run, JobKind.Dishes, g);
         }
 
         [Fact]
-        public void Garage_circling_anticlockwise_loosens_a_nut()
+        public void Garage_circling_anticlockwise_loosens_a_nut_and_the_shift_pays()
         {
             using var run = GameRun.Start().Host();
             var g = ClockIn<GarageGame>(run, JobKind.Garage);
@@ -85,10 +103,11 @@ namespace WeedGame.Tests
             Drag(run, g, path.Prepend(new Vector3(nut.x, nut.y, GarageGame.DevNutZ)).ToArray());
             Assert.True(g.DevNutOff(0));
             Assert.False(g.DevNutOff(1));
+            FinishGreat(run, JobKind.Garage, g);
         }
 
         [Fact]
-        public void Packing_an_item_dragged_into_the_box_is_packed()
+        public void Packing_an_item_dragged_into_the_box_is_packed_and_the_shift_pays()
         {
             using var run = GameRun.Start().Host();
             var g = ClockIn<PackingGame>(run, JobKind.Packing);
@@ -98,20 +117,22 @@ namespace WeedGame.Tests
             var spot = V(g.DevCellCentre(origin), 0.06f);
             Up(run, g, spot, spot);
             Assert.True(g.DevPlaced(0));
+            FinishGreat(run, JobKind.Packing, g);
         }
 
         [Fact]
-        public void Construction_sweeping_the_bed_spreads_the_mortar()
+        public void Construction_sweeping_the_bed_spreads_the_mortar_and_the_shift_pays()
         {
             using var run = GameRun.Start().Host();
             var g = ClockIn<BrickGame>(run, JobKind.Construction);
             Vector2 a = g.DevBedStart, b = g.DevBedEnd;
             Drag(run, g, Enumerable.Range(0, 200).Select(i => { var p = Vector2.Lerp(a, b, i / 199f); return new Vector3(p.x, p.y, BrickGame.DevFaceZ); }).ToArray());
             Assert.Equal("Place", g.DevStage);
+            FinishGreat(run, JobKind.Construction, g);
         }
 
         [Fact]
-        public void Yard_walking_the_mower_cuts_grass()
+        public void Yard_walking_the_mower_cuts_grass_and_the_shift_pays()
         {
             using var run = GameRun.Start().Host();
             var g = ClockIn<YardGame>(run, JobKind.YardWork);
@@ -119,10 +140,11 @@ namespace WeedGame.Tests
             run.Hold(Key.W, 1f);
             Assert.InRange(g.DevMowed, 0.01f, 0.5f);
             Assert.Equal("Mow", g.DevPhase);
+            FinishGreat(run, JobKind.YardWork, g);
         }
 
         [Fact]
-        public void Sanitation_at_a_stop_the_prompt_shows_and_E_grabs_a_bin()
+        public void Sanitation_at_a_stop_the_prompt_shows_E_grabs_a_bin_and_the_shift_pays()
         {
             using var run = GameRun.Start().Host();
             var g = ClockIn<SanitationGame>(run, JobKind.Sanitation);
@@ -132,31 +154,7 @@ namespace WeedGame.Tests
             Assert.True(run.Until(() => run.Shows("[E] Grab the bin"), 1f));   // JobSite.LocalPrompt on the HUD
             run.Press(Key.E);
             Assert.True(g.DevCarrying);
-        }
-
-        [Theory]
-        [InlineData(JobKind.Grill)]
-        [InlineData(JobKind.Dishes)]
-        [InlineData(JobKind.Garage)]
-        [InlineData(JobKind.Packing)]
-        [InlineData(JobKind.Construction)]
-        [InlineData(JobKind.YardWork)]
-        [InlineData(JobKind.Sanitation)]
-        public void A_finished_shift_shows_the_result_card_pays_and_counts(JobKind k)
-        {
-            using var run = GameRun.Start().Host();
-            var eco = run.Get<PlayerEconomy>();
-            var stats = run.Get<PlayerStats>();
-            int before = eco.Money;
-            Assert.NotNull(ClockIn<JobGame>(run, k));
-            run.Seconds(JobCatalog.Get(k).minSeconds + 1f);
-            Site(k).DevFinish(0.8f);
-            Assert.True(run.Until(() => run.Shows("Paid $"), 2f));
-            int pay = JobCatalog.PayTotal(k, 0, JobGrade.Great, 0, false);
-            Assert.True(run.Shows("Great") && run.Shows($"Total  ${pay}"));   // the result card
-            Assert.Equal(before + pay, eco.Money);
-            Assert.Equal(1, stats.Get(JobCatalog.Get(k).shifts));
-            Assert.True(run.Until(() => !JobSite.LocalWorking, 2f));
+            FinishGreat(run, JobKind.Sanitation, g);
         }
 
         [Fact]

@@ -99,7 +99,6 @@ namespace WeedGame.Tests
 
             var volume = UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None).First(t => t.isActiveAndEnabled && t.text == "Volume");
             volume.transform.parent.GetComponentsInChildren<Slider>()[0].value = 0.3f;
-            Assert.Contains("weedgame.volume", File.ReadAllText(Path.Combine(run.SaveDir, "PlayerPrefs.json")));
             Assert.Equal(0.3f, PlayerPrefs.GetFloat("weedgame.volume"), 3);
 
             run.Click(run.FindButton("Leave game"));

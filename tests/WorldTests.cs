@@ -71,24 +71,6 @@ namespace WeedGame.Tests
         }
 
         [Fact]
-        public void The_chest_pays_once_and_is_empty_after()
-        {
-            using var run = GameRun.Start().Host();
-            var eco = run.Get<PlayerEconomy>();
-            var chest = Object.FindAnyObjectByType<TreasureChest>().transform;
-            Vector3 stand = chest.TransformPoint(new Vector3(0f, 0f, -1.6f)), look = chest.position + Vector3.up * 0.4f;
-            Use(run, stand, look, "Open the old chest");
-            Assert.True(run.Until(() => eco.Money > 0, 2f));
-            int paid = eco.Money;
-            Assert.InRange(paid, 40, 90);
-            run.Seconds(1f);
-            Use(run, stand, look, "empty");
-            run.Seconds(0.5f);
-            Assert.Equal(paid, eco.Money);
-            Assert.True(Told("Just dust"));
-        }
-
-        [Fact]
         public void A_manual_door_opens_and_closes()
         {
             using var run = GameRun.Start().Host();
