@@ -4,23 +4,21 @@ using UnityEngine;
 
 namespace Mirror
 {
-    public interface NetworkMessage { }
+    public struct TimeSnapshotMessage { public double scaledTime; }
+    public struct ReadyMessage { }
+    public struct NotReadyMessage { }
+    public struct AddPlayerMessage { }
 
-    public struct TimeSnapshotMessage : NetworkMessage { public double scaledTime; }
-    public struct ReadyMessage : NetworkMessage { }
-    public struct NotReadyMessage : NetworkMessage { }
-    public struct AddPlayerMessage : NetworkMessage { }
+    public enum SceneOperation : byte { Normal }
 
-    public enum SceneOperation : byte { Normal, LoadAdditive, UnloadAdditive }
-
-    public struct SceneMessage : NetworkMessage
+    public struct SceneMessage
     {
         public string sceneName;
         public SceneOperation sceneOperation;
         public bool customHandling;
     }
 
-    public struct CommandMessage : NetworkMessage
+    public struct CommandMessage
     {
         public uint netId;
         public byte componentIndex;
@@ -28,7 +26,7 @@ namespace Mirror
         public ArraySegment<byte> payload;
     }
 
-    public struct RpcMessage : NetworkMessage
+    public struct RpcMessage
     {
         public uint netId;
         public byte componentIndex;
@@ -38,7 +36,7 @@ namespace Mirror
 
     [Flags] public enum SpawnFlags : byte { None = 0, isOwner = 1, isLocalPlayer = 2 }
 
-    public struct SpawnMessage : NetworkMessage
+    public struct SpawnMessage
     {
         public uint netId;
         public SpawnFlags spawnFlags;
@@ -50,44 +48,44 @@ namespace Mirror
         public ArraySegment<byte> payload;
     }
 
-    public struct ChangeOwnerMessage : NetworkMessage
+    public struct ChangeOwnerMessage
     {
         public uint netId;
         public SpawnFlags spawnFlags;
     }
 
-    public struct ObjectSpawnStartedMessage : NetworkMessage { }
-    public struct ObjectSpawnFinishedMessage : NetworkMessage { }
-    public struct ObjectDestroyMessage : NetworkMessage { public uint netId; }
-    public struct ObjectHideMessage : NetworkMessage { public uint netId; }
+    public struct ObjectSpawnStartedMessage { }
+    public struct ObjectSpawnFinishedMessage { }
+    public struct ObjectDestroyMessage { public uint netId; }
+    public struct ObjectHideMessage { public uint netId; }
 
-    public struct EntityStateMessage : NetworkMessage
+    public struct EntityStateMessage
     {
         public uint netId;
         public ArraySegment<byte> payload;
     }
 
-    public struct EntityStateMessageUnreliableBaseline : NetworkMessage
-    {
-        public byte baselineTick;
-        public uint netId;
-        public ArraySegment<byte> payload;
-    }
-
-    public struct EntityStateMessageUnreliableDelta : NetworkMessage
+    public struct EntityStateMessageUnreliableBaseline
     {
         public byte baselineTick;
         public uint netId;
         public ArraySegment<byte> payload;
     }
 
-    public struct NetworkPingMessage : NetworkMessage
+    public struct EntityStateMessageUnreliableDelta
+    {
+        public byte baselineTick;
+        public uint netId;
+        public ArraySegment<byte> payload;
+    }
+
+    public struct NetworkPingMessage
     {
         public double localTime;
         public double predictedTimeAdjusted;
     }
 
-    public struct NetworkPongMessage : NetworkMessage
+    public struct NetworkPongMessage
     {
         public double localTime;
         public double predictionErrorUnadjusted;
@@ -136,9 +134,9 @@ namespace Mirror
 
 namespace Mirror.Discovery
 {
-    public struct ServerRequest : NetworkMessage { }
+    public struct ServerRequest { }
 
-    public struct ServerResponse : NetworkMessage
+    public struct ServerResponse
     {
         public Uri uri;
         public long serverId;

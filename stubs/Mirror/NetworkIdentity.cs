@@ -11,7 +11,6 @@ namespace Mirror
         public ulong sceneId { get; internal set; }
         public bool isServer { get; internal set; }
         public bool isClient { get; internal set; }
-        public bool isOwned { get; internal set; }
         public bool isLocalPlayer => ReferenceEquals(NetworkClient.localPlayer, this);
         public NetworkConnectionToClient connectionToClient { get; internal set; }
         internal bool everSpawned;
@@ -28,7 +27,7 @@ namespace Mirror
 
         internal void Clear()
         {
-            netId = 0; isServer = isClient = isOwned = false; connectionToClient = null; behaviours = null;
+            netId = 0; isServer = isClient = false; connectionToClient = null; behaviours = null;
         }
 
         void OnDestroy() { if (netId != 0) NetworkServer.Unspawn(this); }
@@ -48,7 +47,6 @@ namespace Mirror
         public uint netId => netIdentity != null ? netIdentity.netId : 0;
         public bool isServer => netIdentity != null && netIdentity.isServer;
         public bool isClient => netIdentity != null && netIdentity.isClient;
-        public bool isOwned => netIdentity != null && netIdentity.isOwned;
         public bool isLocalPlayer => netIdentity != null && netIdentity.isLocalPlayer;
         public NetworkConnectionToClient connectionToClient => netIdentity != null ? netIdentity.connectionToClient : null;
         public byte ComponentIndex => (byte)Array.IndexOf(netIdentity.NetworkBehaviours, this);
@@ -56,11 +54,7 @@ namespace Mirror
         public virtual void OnStartServer() { }
         public virtual void OnStopServer() { }
         public virtual void OnStartClient() { }
-        public virtual void OnStopClient() { }
         public virtual void OnStartLocalPlayer() { }
-        public virtual void OnStopLocalPlayer() { }
-        public virtual void OnStartAuthority() { }
-        public virtual void OnStopAuthority() { }
 
         // Called by the setters that the stand-in weaver generates for [SyncVar] fields.
         public static bool SyncVarEqual<T>(T a, T b) => EqualityComparer<T>.Default.Equals(a, b);

@@ -6,11 +6,8 @@ namespace Mirror
     public class NetworkManager : MonoBehaviour
     {
         public static NetworkManager singleton { get; internal set; }
-        public bool dontDestroyOnLoad = true;
         public string networkAddress = "localhost";
-        public bool autoCreatePlayer = true;
         public GameObject playerPrefab;
-        public Transport transport;
         const int ConnectTimeoutFrames = 10;   // a client start gives up after these frames: there is no other process
         bool serverOn, clientOn;
         int connectWait;
@@ -18,13 +15,13 @@ namespace Mirror
         public virtual void Awake()
         {
             singleton = this;
-            if (dontDestroyOnLoad) DontDestroyOnLoad(gameObject);
+            DontDestroyOnLoad(gameObject);
             SetupTransport();
         }
 
         void SetupTransport()
         {
-            if (transport == null) transport = GetComponent<Transport>();
+            var transport = GetComponent<Transport>();
             if (transport != null) Transport.active = transport;
         }
 
@@ -33,20 +30,10 @@ namespace Mirror
             if (NetworkServer.active || NetworkClient.active) { Debug.LogWarning("StartHost: already started"); return; }
             SetupServer();
             clientOn = true;
-            var local = NetworkServer.AddLocalConnection();
+            NetworkServer.AddLocalConnection();
             NetworkClient.ConnectHost();
-            OnStartClient();
             NetworkServer.SpawnObjects();
-            OnStartHost();
-            OnServerConnect(local);
             OnClientConnect();
-        }
-
-        public void StartServer()
-        {
-            if (NetworkServer.active) { Debug.LogWarning("StartServer: already started"); return; }
-            SetupServer();
-            NetworkServer.SpawnObjects();
         }
 
         void SetupServer()
@@ -54,7 +41,6 @@ namespace Mirror
             SetupTransport();
             serverOn = true;
             NetworkServer.Listen();
-            OnStartServer();
         }
 
         // There is no transport to another process: the attempt times out after a few frames and disconnects.
@@ -66,7 +52,6 @@ namespace Mirror
             NetworkClient.active = true;
             connectWait = ConnectTimeoutFrames;
             EngineHost.AfterLateUpdate += Connecting;
-            OnStartClient();
         }
 
         void Connecting()
@@ -78,7 +63,6 @@ namespace Mirror
 
         public void StopHost()
         {
-            OnStopHost();
             StopClient();
             StopServer();
         }
@@ -97,7 +81,6 @@ namespace Mirror
             }
             NetworkClient.Shutdown();
             OnClientDisconnect();
-            OnStopClient();
         }
 
         public void StopServer()
@@ -106,12 +89,6 @@ namespace Mirror
             serverOn = false;
             OnStopServer();
             NetworkServer.Shutdown();
-        }
-
-        public virtual void OnApplicationQuit()
-        {
-            if (clientOn) StopClient();
-            if (serverOn) StopServer();
         }
 
         // The engine is reset under a running game: forget the network state without callbacks.
@@ -125,15 +102,8 @@ namespace Mirror
             singleton = null;
         }
 
-        public virtual void OnStartServer() { }
         public virtual void OnStopServer() { }
-        public virtual void OnStartClient() { }
-        public virtual void OnStopClient() { }
-        public virtual void OnStartHost() { }
-        public virtual void OnStopHost() { }
-        public virtual void OnServerConnect(NetworkConnectionToClient conn) { }
         public virtual void OnServerDisconnect(NetworkConnectionToClient conn) => NetworkServer.DestroyPlayerForConnection(conn);
-        public virtual void OnServerReady(NetworkConnectionToClient conn) { }
 
         public virtual void OnServerAddPlayer(NetworkConnectionToClient conn)
         {
@@ -143,14 +113,12 @@ namespace Mirror
             NetworkServer.AddPlayerForConnection(conn, player);
         }
 
-        // The host's own client has connected: it becomes ready and asks for its player.
+        // The host's own client has connected: it asks for its player.
         public virtual void OnClientConnect()
         {
-            NetworkClient.ready = true;
             var local = NetworkServer.localConnection;
             if (local == null) return;
-            OnServerReady(local);
-            if (autoCreatePlayer) OnServerAddPlayer(local);
+            OnServerAddPlayer(local);
         }
 
         public virtual void OnClientDisconnect() => StopClient();

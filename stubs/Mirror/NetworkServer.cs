@@ -1,5 +1,4 @@
 // Stand-in for Mirror's NetworkServer, NetworkClient and connections: host mode in one process, no transport.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -11,7 +10,6 @@ namespace Mirror
         public readonly int connectionId;
         public NetworkIdentity identity { get; internal set; }
         public readonly HashSet<NetworkIdentity> owned = new HashSet<NetworkIdentity>();
-        public virtual string address => "localhost";
         protected NetworkConnection(int id) { connectionId = id; }
         public abstract void Disconnect();
     }
@@ -22,45 +20,30 @@ namespace Mirror
         public override void Disconnect() => NetworkServer.Disconnect(this);
     }
 
-    public class NetworkConnectionToServer : NetworkConnection
-    {
-        public NetworkConnectionToServer() : base(0) { }
-        public override void Disconnect() { if (NetworkManager.singleton != null) NetworkManager.singleton.StopClient(); }
-    }
-
     public static class NetworkClient
     {
         public static bool active { get; internal set; }
         public static bool isConnected { get; internal set; }
-        public static bool ready { get; internal set; }
-        public static NetworkConnectionToServer connection { get; internal set; }
         public static NetworkIdentity localPlayer { get; internal set; }
         public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
 
         internal static void ConnectHost()
         {
             active = isConnected = true;
-            connection = new NetworkConnectionToServer();
         }
 
-        // The local client goes away: client callbacks on what it saw, then its state is cleared.
+        // The local client goes away: what it saw is no longer on a client, then its state is cleared.
         internal static void Shutdown()
         {
             foreach (var id in spawned.Values.ToArray())
-            {
-                if (id.isLocalPlayer) id.Call(b => b.OnStopLocalPlayer());
-                if (id.isOwned) id.Call(b => b.OnStopAuthority());
-                id.Call(b => b.OnStopClient());
-                id.isClient = id.isOwned = false;
-            }
+                id.isClient = false;
             Reset();
         }
 
         internal static void Reset()
         {
             spawned.Clear();
-            active = isConnected = ready = false;
-            connection = null;
+            active = isConnected = false;
             localPlayer = null;
         }
     }
@@ -74,15 +57,13 @@ namespace Mirror
         static uint nextNetId = 1;
         static int nextConnectionId = 1;
         static ulong nextSceneId = 1;
-        static NetworkConnectionToClient actingAs;
 
         internal static void Listen() { Reset(); active = true; }
 
-        internal static NetworkConnectionToClient AddLocalConnection()
+        internal static void AddLocalConnection()
         {
             localConnection = new NetworkConnectionToClient(0);
             connections[0] = localConnection;
-            return localConnection;
         }
 
         /// <summary>Stand-in only: a remote client's connection on this server, for tests with a second player.</summary>
@@ -90,23 +71,12 @@ namespace Mirror
         {
             var conn = new NetworkConnectionToClient(nextConnectionId++);
             connections[conn.connectionId] = conn;
-            if (NetworkManager.singleton != null) NetworkManager.singleton.OnServerConnect(conn);
             return conn;
-        }
-
-        /// <summary>Stand-in only: commands called inside the scope come from this client (see CommandSender).</summary>
-        public static IDisposable ActAs(NetworkConnectionToClient conn) => new Acting(conn);
-
-        sealed class Acting : IDisposable
-        {
-            readonly NetworkConnectionToClient previous = actingAs;
-            public Acting(NetworkConnectionToClient conn) { actingAs = conn; }
-            public void Dispose() => actingAs = previous;
         }
 
         // Woven into [Command] methods: the connection of the calling client when the caller passed no sender.
         public static NetworkConnectionToClient CommandSender(NetworkBehaviour target)
-            => target.connectionToClient ?? actingAs ?? localConnection;
+            => target.connectionToClient ?? localConnection;
 
         // Woven into [TargetRpc] methods: the call runs only when its target is this process's client.
         public static bool TargetIsHere(NetworkBehaviour source, NetworkConnection target)
@@ -144,10 +114,8 @@ namespace Mirror
             if (!NetworkClient.isConnected) return;
             NetworkClient.spawned[id.netId] = id;
             id.isClient = true;
-            id.isOwned = ownerConnection != null && ownerConnection == localConnection;
-            if (id.isOwned && ReferenceEquals(ownerConnection.identity, id)) NetworkClient.localPlayer = id;
+            if (ownerConnection != null && ownerConnection == localConnection && ReferenceEquals(ownerConnection.identity, id)) NetworkClient.localPlayer = id;
             id.Call(b => b.OnStartClient());
-            if (id.isOwned) id.Call(b => b.OnStartAuthority());
             if (id.isLocalPlayer) id.Call(b => b.OnStartLocalPlayer());
         }
 
@@ -161,15 +129,12 @@ namespace Mirror
             return true;
         }
 
-        // Callbacks on both sides, then the identity forgets its spawn; the object itself stays.
+        // The server callback, then the identity forgets its spawn; the object itself stays.
         internal static void Unspawn(NetworkIdentity id)
         {
             if (id.netId == 0) return;
             if (id.isClient)
             {
-                if (id.isLocalPlayer) id.Call(b => b.OnStopLocalPlayer());
-                if (id.isOwned) id.Call(b => b.OnStopAuthority());
-                id.Call(b => b.OnStopClient());
                 NetworkClient.spawned.Remove(id.netId);
                 if (id.isLocalPlayer) NetworkClient.localPlayer = null;
             }
@@ -236,7 +201,6 @@ namespace Mirror
             spawned.Clear();
             connections.Clear();
             localConnection = null;
-            actingAs = null;
             active = false;
             nextNetId = 1;
             nextConnectionId = 1;

@@ -22,7 +22,6 @@ namespace Mirror
 
         public void WriteBytes(byte[] array, int offset, int count) => array.AsSpan(offset, count).CopyTo(Take(count));
         public byte[] ToArray() => buffer.AsSpan(0, Position).ToArray();
-        public ArraySegment<byte> ToArraySegment() => new ArraySegment<byte>(buffer, 0, Position);
     }
 
     public class NetworkReader
@@ -30,11 +29,7 @@ namespace Mirror
         ArraySegment<byte> buffer;
         public int Position;
 
-        public NetworkReader(byte[] bytes) { SetBuffer(bytes); }
-        public NetworkReader(ArraySegment<byte> segment) { SetBuffer(segment); }
-
         public int Remaining => buffer.Count - Position;
-        public void SetBuffer(byte[] bytes) => SetBuffer(new ArraySegment<byte>(bytes));
         public void SetBuffer(ArraySegment<byte> segment) { buffer = segment; Position = 0; }
 
         internal ArraySegment<byte> TakeSegment(int count)
@@ -56,7 +51,6 @@ namespace Mirror
 
     public sealed class NetworkReaderPooled : NetworkReader, IDisposable
     {
-        internal NetworkReaderPooled() : base(Array.Empty<byte>()) { }
         public void Dispose() => NetworkReaderPool.Return(this);
     }
 
@@ -78,12 +72,10 @@ namespace Mirror
     {
         static readonly Stack<NetworkReaderPooled> pool = new Stack<NetworkReaderPooled>();
 
-        public static NetworkReaderPooled Get(byte[] bytes) => Get(new ArraySegment<byte>(bytes));
-
-        public static NetworkReaderPooled Get(ArraySegment<byte> segment)
+        public static NetworkReaderPooled Get(byte[] bytes)
         {
             var reader = pool.Count > 0 ? pool.Pop() : new NetworkReaderPooled();
-            reader.SetBuffer(segment);
+            reader.SetBuffer(new ArraySegment<byte>(bytes));
             return reader;
         }
 
