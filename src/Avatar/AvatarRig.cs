@@ -109,7 +109,6 @@ namespace WeedGame.Avatar
             if (style == HairStyle.Afro) { PartBuilder.Ell(head, "Hair", m, new Vector3(0f, 0.17f, -0.01f), 0.17f, 0.16f, 0.17f); return; }
             if (style == HairStyle.Mohawk) { PartBuilder.Prim(PrimitiveType.Cube, head, "Hair", m, new Vector3(0f, 0.24f, -0.01f), new Vector3(0.03f, 0.07f, 0.22f)); return; }
             if (style == HairStyle.Buzz) { PartBuilder.Ell(head, "Hair", m, new Vector3(0f, 0.15f, 0f), 0.108f, 0.105f, 0.118f); return; }
-            if (style == HairStyle.Bob) { PartBuilder.Ell(head, "Hair", m, new Vector3(0f, 0.12f, -0.015f), 0.125f, 0.13f, 0.128f); return; }
             PartBuilder.Ell(head, "Hair", m, new Vector3(0f, 0.16f, -0.005f), 0.113f, 0.11f, 0.122f);
             if (style == HairStyle.Long) PartBuilder.Ell(head, "HairBack", m, new Vector3(0f, 0.04f, -0.07f), 0.11f, 0.15f, 0.06f);
             if (style == HairStyle.Bun) PartBuilder.Ell(head, "Bun", m, new Vector3(0f, 0.25f, -0.06f), 0.045f, 0.045f, 0.045f);
@@ -129,14 +128,12 @@ namespace WeedGame.Avatar
             var cyl = PrimitiveType.Cylinder;
             switch (look.hat)
             {
-                case HeadwearStyle.Beanie: PartBuilder.Ell(head, "Hat", a, new Vector3(0f, 0.19f, -0.005f), 0.118f, 0.09f, 0.126f); break;
                 case HeadwearStyle.Cap:
                     PartBuilder.Ell(head, "Hat", a, new Vector3(0f, 0.2f, 0f), 0.115f, 0.07f, 0.125f);
                     PartBuilder.Prim(PrimitiveType.Cube, head, "Brim", a, new Vector3(0f, 0.19f, 0.13f), new Vector3(0.18f, 0.01f, 0.1f));
                     break;
                 case HeadwearStyle.Bucket: Brimmed(head, a, b, 0.22f, 0.25f, 0.05f, 0.32f); break;
                 case HeadwearStyle.Cowboy: Brimmed(head, a, b, 0.26f, 0.2f, 0.06f, 0.42f); break;
-                case HeadwearStyle.Sombrero: Brimmed(head, a, b, 0.29f, 0.2f, 0.09f, 0.6f); break;
                 case HeadwearStyle.TopHat: Brimmed(head, a, b, 0.33f, 0.2f, 0.11f, 0.3f); break;
                 case HeadwearStyle.Crown:
                     var gold = AvatarMaterials.Metal(look.hatColor, 0.8f, 1f);
@@ -148,18 +145,12 @@ namespace WeedGame.Avatar
                     }
                     PartBuilder.Ell(head, "Jewel", AvatarMaterials.Emissive(look.hatColor2, 1.2f), new Vector3(0f, 0.25f, 0.1f), 0.015f, 0.015f, 0.008f);
                     break;
-                case HeadwearStyle.Wizard:
-                    PartBuilder.Mesh(head, "Hat", PartBuilder.Cached("rig_wizard", () => MeshFactory.TaperedCylinder(0.3f, 0.12f, 0.005f)), a, new Vector3(0f, 0.2f, 0f), new Vector3(-90f, 0f, 0f));
-                    PartBuilder.Prim(cyl, head, "Brim", a, new Vector3(0f, 0.2f, 0f), new Vector3(0.34f, 0.005f, 0.34f));
-                    break;
                 case HeadwearStyle.Headband: PartBuilder.Mesh(head, "Hat", Torus(0.112f, 0.012f), a, new Vector3(0f, 0.19f, 0f)); break;
-                case HeadwearStyle.LeafCrown: PartBuilder.Mesh(head, "Hat", Torus(0.118f, 0.02f), a, new Vector3(0f, 0.21f, 0f)); break;
                 case HeadwearStyle.Headphones:
                     PartBuilder.Mesh(head, "Hat", Torus(0.125f, 0.01f), a, new Vector3(0f, 0.13f, 0f), new Vector3(0f, 0f, 90f));
                     PartBuilder.Prim(cyl, head, "CupL", b, new Vector3(-0.115f, 0.12f, 0f), new Vector3(0.07f, 0.02f, 0.07f), new Vector3(0f, 0f, 90f));
                     PartBuilder.Prim(cyl, head, "CupR", b, new Vector3(0.115f, 0.12f, 0f), new Vector3(0.07f, 0.02f, 0.07f), new Vector3(0f, 0f, 90f));
                     break;
-                case HeadwearStyle.Tam: PartBuilder.Ell(head, "Hat", a, new Vector3(0f, 0.23f, -0.03f), 0.14f, 0.06f, 0.14f); break;
             }
         }
 
@@ -184,10 +175,7 @@ namespace WeedGame.Avatar
             for (int i = 0; i < 2; i++)
             {
                 float side = i == 0 ? -1f : 1f;
-                var lensColor = look.glasses != GlassesStyle.ThreeD ? look.lensColor : i == 0 ? new Color(1f, 0.1f, 0.1f, 0.7f) : new Color(0.1f, 0.9f, 1f, 0.7f);
-                var lens = AvatarMaterials.Glass(lensColor);
-                if (look.glasses == GlassesStyle.Pixel) PartBuilder.Prim(PrimitiveType.Cube, g, "Lens", lens, new Vector3(side * 0.04f, 0f, 0f), new Vector3(0.06f, 0.02f, 0.006f));
-                else PartBuilder.Ell(g, "Lens", lens, new Vector3(side * 0.04f, 0f, 0f), rx, ry, 0.005f);
+                PartBuilder.Ell(g, "Lens", AvatarMaterials.Glass(look.lensColor), new Vector3(side * 0.04f, 0f, 0f), rx, ry, 0.005f);
                 PartBuilder.Prim(PrimitiveType.Cube, g, "Arm", frame, new Vector3(side * 0.1f, 0.005f, -0.06f), new Vector3(0.005f, 0.005f, 0.12f));
             }
             PartBuilder.Prim(PrimitiveType.Cube, g, "Bridge", frame, new Vector3(0f, 0.005f, 0f), new Vector3(0.03f, 0.005f, 0.005f));
@@ -201,7 +189,6 @@ namespace WeedGame.Avatar
             {
                 case NeckStyle.Chain: PartBuilder.Mesh(spine, "NeckPiece", Torus(0.085f, 0.006f), metal, new Vector3(0f, 0.53f, 0.02f), new Vector3(15f, 0f, 0f)); break;
                 case NeckStyle.Bandana: PartBuilder.Ell(spine, "NeckPiece", m, new Vector3(0f, 0.55f, 0.05f), 0.09f, 0.05f, 0.08f); break;
-                case NeckStyle.Scarf: PartBuilder.Mesh(spine, "NeckPiece", Torus(0.075f, 0.025f), m, new Vector3(0f, 0.57f, 0f)); break;
                 case NeckStyle.Lei: PartBuilder.Mesh(spine, "NeckPiece", Torus(0.095f, 0.018f), m, new Vector3(0f, 0.53f, 0.02f), new Vector3(15f, 0f, 0f)); break;
                 case NeckStyle.Bowtie:
                     PartBuilder.Prim(PrimitiveType.Cube, spine, "NeckPiece", m, new Vector3(-0.022f, 0.56f, 0.075f), new Vector3(0.04f, 0.03f, 0.01f), new Vector3(0f, 0f, 15f));

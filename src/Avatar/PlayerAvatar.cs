@@ -194,7 +194,7 @@ namespace WeedGame.Avatar
                 held = holding ? JointModel.Create(Rig.HandR, smoking.HeldStrain, smoking.HeldPaper, true, true) : null;
                 heldKey = key;
             }
-            if (held != null) held.SetState(false, smoking.HeldLeft);
+            if (held != null) held.SetState(smoking.HeldLeft < 1f, smoking.HeldLeft);
         }
 
         /// <summary>The lighter and the joint in hand at once, before the server confirms.</summary>
