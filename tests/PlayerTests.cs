@@ -49,6 +49,27 @@ namespace WeedGame.Tests
         }
 
         [Fact]
+        public void Greening_out_counts_once_and_a_fast_strain_speeds_the_walk()
+        {
+            using var run = GameRun.Start().Host();
+            var stoned = run.Get<PlayerStoned>();
+            for (int i = 0; i < 12; i++) stoned.ServerPuff("Hattie's Heirloom", 1f, 2.6f);
+            Assert.True(stoned.GreenedOut);
+            Assert.Equal(1, run.Get<PlayerStats>().Get(StatKey.GreenedOut));
+
+            PlayerHighEffect.Local.BeginPuff("Hattie's Heirloom", false, 0f);
+            Assert.True(run.Until(() => PlayerHighEffect.Local.Felt >= 1f, 10f));
+            Vector3 start = run.Player.transform.position;
+            run.Hold(Key.W, 1f);
+            float high = Vector3.Distance(start, run.Player.transform.position);
+            PlayerHighEffect.Local.Sober();
+            run.Frames(2);
+            start = run.Player.transform.position;
+            run.Hold(Key.W, 1f);
+            Assert.True(high > Vector3.Distance(start, run.Player.transform.position) * 1.04f);
+        }
+
+        [Fact]
         public void G_picks_up_the_rolling_tray_and_puts_it_down()
         {
             using var run = GameRun.Start().Host();

@@ -8,8 +8,8 @@ namespace WeedGame.Effects
 {
     /// <summary>
     /// How high the local player feels: Felt eases toward the server's PlayerStoned level (what the HUD's
-    /// stoned card shows) and widens the view a little by the strain's fovBoost. Hits cough, sleep sobers,
-    /// munchies growl.
+    /// stoned card shows), widens the view a little by the strain's fovBoost and moves at its speedMultiplier.
+    /// Hits cough, sleep sobers, munchies growl.
     /// </summary>
     public class PlayerHighEffect : NetworkBehaviour
     {
@@ -20,6 +20,7 @@ namespace WeedGame.Effects
 
         PlayerController controller;
         float fov;             // the last strain's fovBoost
+        float speed = 1f;      // the last strain's speedMultiplier
         float kickAt = -1f;    // when the last hit reaches the head
 
         void Awake()
@@ -56,6 +57,7 @@ namespace WeedGame.Effects
         void Hit(string strain, float delay)
         {
             fov = StrainDatabase.Get(strain).fovBoost;
+            speed = StrainDatabase.Get(strain).speedMultiplier;
             kickAt = Time.time + delay;
         }
 
@@ -87,7 +89,9 @@ namespace WeedGame.Effects
             float target = Stoned != null && Time.time >= kickAt ? Stoned.Level : Felt;
             // Rises over a couple of seconds, comes down as slowly as the server's level does.
             Felt = Mathf.MoveTowards(Felt, target, (target > Felt ? 0.5f : 0.2f) * Time.deltaTime);
-            if (controller != null) controller.SetFovBoost(fov * Mathf.Clamp01(Felt));
+            if (controller == null) return;
+            controller.SetFovBoost(fov * Mathf.Clamp01(Felt));
+            controller.SetSpeedMultiplier(Mathf.Lerp(1f, speed, Mathf.Clamp01(Felt)));
         }
     }
 }

@@ -42,7 +42,9 @@ namespace WeedGame.Effects
             // Strength follows the strain's fovBoost: 8 (Blue Dream) gives 0.67, 20 (the heirloom) 1.67.
             float strength = StrainDatabase.Get(jointId).fovBoost / 12f;
             float gain = 0.35f * k * power * strength / (1f + tolerance);
+            bool wasGreen = GreenedOut;
             level = Mathf.Min(level + gain, 1.4f);
+            if (GreenedOut && !wasGreen) GetComponent<PlayerStats>()?.ServerAdd(StatKey.GreenedOut);
             tolerance = Mathf.Min(1f, tolerance + gain * 0.04f);
             strain = JointId.Base(jointId);
         }
