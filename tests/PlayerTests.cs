@@ -18,7 +18,7 @@ namespace WeedGame.Tests
     public class PlayerTests
     {
         [Fact]
-        public void H_lights_the_newest_joint_pulls_raise_the_high_and_it_burns_down_B_needs_a_bong()
+        public void H_lights_the_newest_joint_pulls_raise_the_high_and_it_burns_down_B_needs_a_bong_and_weed()
         {
             using var run = GameRun.Start().Host();
             var inventory = run.Get<PlayerInventory>();
@@ -46,6 +46,15 @@ namespace WeedGame.Tests
             Assert.True(smoking.HeldLeft < 0.3f);                 // the pull drew it down; idle, it burns on
             Assert.True(run.Until(() => !smoking.Holding, 60f));
             Assert.True(run.Shows("Your joint burned down to a roach."));
+
+            run.Get<PlayerEconomy>().ServerAddMoney(500);
+            inventory.RequestBuyGear("bong_galaxy", true);
+            inventory.ServerAddWeed("Blue Dream", 1f);
+            float before = stoned.Level;
+            run.Press(Key.B);
+            Assert.Equal(1, run.Get<PlayerStats>().Get(StatKey.BongHits));
+            Assert.Equal(0.65f, inventory.GetTotalGrams(), 3);
+            Assert.True(stoned.Level > before);
         }
 
         [Fact]
