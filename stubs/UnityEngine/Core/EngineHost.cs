@@ -157,7 +157,7 @@ namespace UnityEngine
             var go = c.go;
             if (go.asset || !go.activeInHierarchy)
             {
-                if (c is MonoBehaviour mb && !go.activeInHierarchy) CoroutineRunner.Stop(mb, null);
+                if (c is MonoBehaviour mb && !go.activeInHierarchy) CoroutineRunner.Stop(mb);
                 if (c.live) { c.live = false; Call(c, c.M.OnDisable); }
                 return;
             }
@@ -221,7 +221,7 @@ namespace UnityEngine
                 foreach (var x in all)
                 {
                     x.dead = true;
-                    foreach (var c in x.comps) { c.dead = true; if (c is MonoBehaviour mb) CoroutineRunner.Stop(mb, null); }
+                    foreach (var c in x.comps) { c.dead = true; if (c is MonoBehaviour mb) CoroutineRunner.Stop(mb); }
                 }
             }
             else if (o is Transform) Debug.LogError("Can't destroy Transform component of '" + o.name + "'.");
@@ -231,7 +231,7 @@ namespace UnityEngine
                 if (c.awoken) { c.awoken = false; Call(c, c.M.OnDestroy); }
                 c.dead = true;
                 c.go.comps.Remove(c);
-                if (c is MonoBehaviour mb) CoroutineRunner.Stop(mb, null);
+                if (c is MonoBehaviour mb) CoroutineRunner.Stop(mb);
             }
             else o.dead = true;
         }

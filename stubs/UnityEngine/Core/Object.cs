@@ -5,10 +5,10 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum HideFlags { HideInHierarchy = 1 }
+    public enum FindObjectsSortMode { None = 0 }
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4 }
 
     public class Object
     {
@@ -20,7 +20,6 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
         internal virtual Object NameHolder => this;
         public string name { get => NameHolder.objName; set => NameHolder.objName = value; }
-        public int GetInstanceID() => id;
         public override string ToString() => (dead ? "null" : name) + " (" + GetType().FullName + ")";
         public override int GetHashCode() => id;
         public override bool Equals(object other) => other is Object o ? this == o : other is null && dead;
@@ -44,16 +43,13 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)EngineHost.Clone(original, null, false, null, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)EngineHost.Clone(original, parent, false, null, default);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)EngineHost.Clone(original, parent, instantiateInWorldSpace, null, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)EngineHost.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)EngineHost.Clone(original, parent, false, position, rotation);
 
         public static T[] FindObjectsByType<T>() where T : Object => Find<T>(false, false);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Find<T>(false, false);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => Find<T>(findObjectsInactive == FindObjectsInactive.Include, false);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => Find<T>(findObjectsInactive == FindObjectsInactive.Include, false);
         public static T FindAnyObjectByType<T>() where T : Object { var a = Find<T>(false, true); return a.Length > 0 ? a[0] : null; }
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object { var a = Find<T>(findObjectsInactive == FindObjectsInactive.Include, true); return a.Length > 0 ? a[0] : null; }
 
         /// <summary>Live scene objects in creation order (prefab assets and destroyed objects excluded).</summary>
         static T[] Find<T>(bool inactive, bool first) where T : Object
@@ -72,7 +68,5 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
     }
 }

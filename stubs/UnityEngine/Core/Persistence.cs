@@ -51,12 +51,9 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => S.ints.TryGetValue(key, out var v) ? v : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => S.floats.TryGetValue(key, out var v) ? v : defaultValue;
         public static string GetString(string key, string defaultValue = "") => S.strings.TryGetValue(key, out var v) ? v : defaultValue;
-        public static bool HasKey(string key) { var s = S; return s.ints.ContainsKey(key) || s.floats.ContainsKey(key) || s.strings.ContainsKey(key); }
         public static void SetInt(string key, int value) { if (!(S.ints.TryGetValue(key, out var o) && o == value)) { Remove(key); store.ints[key] = value; Save(); } }
         public static void SetFloat(string key, float value) { if (!(S.floats.TryGetValue(key, out var o) && o == value)) { Remove(key); store.floats[key] = value; Save(); } }
         public static void SetString(string key, string value) { if (!(S.strings.TryGetValue(key, out var o) && o == value)) { Remove(key); store.strings[key] = value ?? ""; Save(); } }
-        public static void DeleteKey(string key) { Remove(key); Save(); }
-        public static void DeleteAll() { var s = S; s.ints.Clear(); s.floats.Clear(); s.strings.Clear(); Save(); }
         static void Remove(string key) { var s = S; s.ints.Remove(key); s.floats.Remove(key); s.strings.Remove(key); }
 
         /// <summary>Written through on every change as well, so a run that never calls Save keeps its settings.</summary>
@@ -89,10 +86,6 @@ namespace UnityEngine
             var o = New(type);
             Fill(JsonNode.Parse(json).AsObject(), o, 0);
             return o;
-        }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (!string.IsNullOrWhiteSpace(json)) Fill(JsonNode.Parse(json).AsObject(), objectToOverwrite, 0);
         }
 
         static FieldInfo[] Fields(Type t)

@@ -25,17 +25,6 @@ namespace UnityEngine
                 }
             }
         }
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = insideUnitSphere;
-                    if (v.sqrMagnitude > 1e-6f) return v.normalized;
-                }
-            }
-        }
         public static Vector2 insideUnitCircle
         {
             get

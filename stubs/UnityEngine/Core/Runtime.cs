@@ -11,7 +11,6 @@ namespace UnityEngine
     {
         internal const double Step = 1.0 / 50;
         static double t, ut, ft, dt, udt, fdt = Step;
-        static float scale = 1f;
         internal static bool inFixed;
 
         public static float time => (float)timeAsDouble;
@@ -20,16 +19,11 @@ namespace UnityEngine
         public static float unscaledTime => (float)ut;
         public static double unscaledTimeAsDouble => ut;
         public static float unscaledDeltaTime => (float)udt;
-        public static float fixedTime => (float)ft;
-        public static double fixedTimeAsDouble => ft;
         public static float fixedDeltaTime { get => (float)fdt; set => fdt = Math.Max(1e-4, value); }
-        public static float timeScale { get => scale; set => scale = Math.Max(0f, value); }
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)ut;
-        public static double realtimeSinceStartupAsDouble => ut;
 
-        internal static void Reset() { t = ut = ft = dt = udt = 0; fdt = Step; scale = 1f; frameCount = 0; inFixed = false; }
-        internal static void Advance() { frameCount++; udt = Step; ut += Step; dt = Step * scale; t += dt; }
+        internal static void Reset() { t = ut = ft = dt = udt = 0; fdt = Step; frameCount = 0; inFixed = false; }
+        internal static void Advance() { frameCount++; udt = Step; ut += Step; dt = Step; t += dt; }
         internal static bool NextFixed()
         {
             if (ft + fdt > t + 1e-9) return false;
@@ -39,7 +33,6 @@ namespace UnityEngine
     }
 
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
 
     public static class Application
     {
@@ -57,18 +50,10 @@ namespace UnityEngine
                 return p;
             }
         }
-        public static string dataPath => AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         public static string version => "0.3.2";
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode) { EngineHost.QuitRequested = true; EngineHost.ExitCode = exitCode; }
-        public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
 
         internal static void Raise(string condition, string stack, LogType type)
         {
@@ -79,15 +64,10 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Emit(message, LogType.Log, "");
-        public static void Log(object message, Object context) => Emit(message, LogType.Log, "");
         public static void LogWarning(object message) => Emit(message, LogType.Warning, "");
-        public static void LogWarning(object message, Object context) => Emit(message, LogType.Warning, "");
         public static void LogError(object message) => Emit(message, LogType.Error, "");
-        public static void LogError(object message, Object context) => Emit(message, LogType.Error, "");
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context) => Emit(exception.GetType().Name + ": " + exception.Message, LogType.Exception, exception.StackTrace ?? "");
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
 
         static void Emit(object message, LogType type, string stack)
         {
@@ -103,12 +83,11 @@ namespace UnityEngine
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
         public static bool fullScreen { get; set; } = true;
-        public static float dpi => 96f;
         public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
         internal static void Reset() => SetResolution(1920, 1080, true);
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
     public static class Cursor
     {
         public static CursorLockMode lockState { get; set; }
@@ -127,7 +106,6 @@ namespace UnityEngine
         static readonly Dictionary<string, Font> builtins = new Dictionary<string, Font>();
         /// <summary>The game ships no Resources assets: always null, callers fall back.</summary>
         public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
             if (typeof(T) != typeof(Font)) return null;
@@ -138,19 +116,8 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
         int mask;
         public int value { get => mask; set => mask = value; }
-        public static implicit operator int(LayerMask m) => m.mask;
-        public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
-        public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] ?? "" : "";
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
     }
 
     /// <summary>The scene has no terrain: activeTerrain is null and callers fall back.</summary>

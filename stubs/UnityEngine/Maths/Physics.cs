@@ -12,19 +12,14 @@ namespace UnityEngine
         public float distance;
         internal Collider m_Collider;
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var all = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
@@ -33,8 +28,6 @@ namespace UnityEngine
         }
 
         /// <summary>Every hit along the ray, nearest first.</summary>
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var hits = new List<RaycastHit>();
@@ -45,14 +38,6 @@ namespace UnityEngine
                     hits.Add(new RaycastHit { point = origin + d * t, normal = n, distance = t, m_Collider = c });
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits.ToArray();
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var list = new List<Collider>();
-            foreach (var c in Live(layerMask, queryTriggerInteraction))
-                if ((c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) list.Add(c);
-            return list.ToArray();
         }
 
         /// <summary>Enabled colliders on active objects that pass the layer mask and trigger rule.</summary>
@@ -71,15 +56,6 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         /// <summary>World-space axis-aligned box around the collider's world shape.</summary>
         public Bounds bounds => WorldBounds();
-        /// <summary>The point on the collider nearest to `position`; the position itself when it is inside.</summary>
-        public Vector3 ClosestPoint(Vector3 position) { Vector3 s = Surface(position, out _, out bool inside); return inside ? position : s; }
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!Cast(ray.origin, ray.direction, out float t, out Vector3 n) || t > maxDistance) return false;
-            hitInfo = new RaycastHit { point = ray.GetPoint(t), normal = n, distance = t, m_Collider = this };
-            return true;
-        }
 
         // A ray (unit direction) from outside: entry distance and normal; no hit when it starts inside, as in Unity.
         internal abstract bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n);
@@ -242,7 +218,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         Obb W { get { Bounds b = sharedMesh != null ? sharedMesh.bounds : default; return new Obb(transform, b.center, b.size); } }
         internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n) => W.Cast(o, d, out t, out n);
         internal override Vector3 Surface(Vector3 p, out Vector3 n, out bool inside) => W.Surface(p, out n, out inside);

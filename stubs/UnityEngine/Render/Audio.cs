@@ -4,7 +4,7 @@ using System;
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public enum AudioSourceCurveType { CustomRolloff }
 
     public sealed class AudioClip : Object
     {
@@ -89,7 +89,6 @@ namespace UnityEngine
     public sealed class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
     /// <summary>No device unless a test sets StandInDevices; a recording fills a silent clip whose position advances with time.</summary>
@@ -111,7 +110,6 @@ namespace UnityEngine
         }
 
         public static void End(string deviceName) => clip = null;
-        public static bool IsRecording(string deviceName) => clip != null && (looping || (Time.time - started) < clip.length);
 
         public static int GetPosition(string deviceName)
         {

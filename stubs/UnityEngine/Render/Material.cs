@@ -88,28 +88,17 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture(MainTex); set => SetTexture(MainTex, value); }
 
         public bool HasProperty(string name) => props.ContainsKey(name) || (shader != null && shader.Has(name));
-        public bool HasProperty(int id) => HasProperty(Shader.NameOf(id));
         public void SetColor(string name, Color value) => props[name] = value;
         public void SetColor(int id, Color value) => SetColor(Shader.NameOf(id), value);
         public Color GetColor(string name) => props.TryGetValue(name, out var v) && v is Color c ? c : default;
-        public Color GetColor(int id) => GetColor(Shader.NameOf(id));
         public void SetFloat(string name, float value) => props[name] = value;
         public void SetFloat(int id, float value) => SetFloat(Shader.NameOf(id), value);
         public float GetFloat(string name) => props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetVector(string name, Vector4 value) => props[name] = value;
         public void SetVector(int id, Vector4 value) => SetVector(Shader.NameOf(id), value);
-        public Vector4 GetVector(string name) => props.TryGetValue(name, out var v) && v is Vector4 f ? f : default;
-        public Vector4 GetVector(int id) => GetVector(Shader.NameOf(id));
         public void SetTexture(string name, Texture value) => props[name] = value;
-        public void SetTexture(int id, Texture value) => SetTexture(Shader.NameOf(id), value);
         public Texture GetTexture(string name) => props.TryGetValue(name, out var v) ? v as Texture : null;
-        public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -118,12 +107,5 @@ namespace UnityEngine
         public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetColor(string name, Color value) => values[name] = value;
-        public void SetColor(int id, Color value) => SetColor(Shader.NameOf(id), value);
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
-        public void SetFloat(string name, float value) => values[name] = value;
-        public void SetFloat(int id, float value) => SetFloat(Shader.NameOf(id), value);
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetVector(string name, Vector4 value) => values[name] = value;
-        public void SetTexture(string name, Texture value) => values[name] = value;
     }
 }

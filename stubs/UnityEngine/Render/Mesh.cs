@@ -21,7 +21,6 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> n) => norms = n.ToArray();
         public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uvs = u.ToArray(); }
         public void SetTriangles(List<int> t, int submesh) => tris = t.ToArray();
-        public void SetTriangles(int[] t, int submesh) => tris = (int[])t.Clone();
         public void MarkDynamic() { }
         public void Clear() { verts = new Vector3[0]; norms = new Vector3[0]; uvs = new Vector2[0]; tris = new int[0]; bounds = default; }
 
@@ -51,7 +50,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     /// <summary>The shared built-in meshes in Unity's sizes: cube 1, sphere d 1, capsule and cylinder h 2, plane 10, quad 1 facing -Z.</summary>

@@ -1,15 +1,14 @@
 // Stand-in for Unity's ParticleSystem: modules write through to the system; particles live out their lifetime in simulated time.
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5 }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color, Gradient }
 
     public class ParticleSystemRenderer : Renderer { }
 
@@ -24,7 +23,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
             internal float Pick(float random) => mode switch
             {
@@ -61,7 +59,6 @@ namespace UnityEngine
             readonly ParticleSystem s; internal MainModule(ParticleSystem s) { this.s = s; }
             public bool loop { get => s.loop; set => s.loop = value; }
             public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
-            public float duration { get => s.duration; set => s.duration = value; }
             public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
             public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
             public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
@@ -118,8 +115,6 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
-        public bool isPlaying => playing;
-        public bool isEmitting => playing && emitting;
         public int particleCount => Live.Count;
 
         public void Play(bool withChildren = true)
@@ -140,9 +135,7 @@ namespace UnityEngine
             }
         }
 
-        public void Pause(bool withChildren = true) { foreach (var p in Family(withChildren)) p.playing = false; }
         public void Clear(bool withChildren = true) { foreach (var p in Family(withChildren)) p.Live.Clear(); }
-        public void Emit(int count) => Spawn(count, null);
         public void Emit(EmitParams emitParams, int count) => Spawn(count, emitParams.hasLifetime ? emitParams.startLifetime : (float?)null);
 
         IEnumerable<ParticleSystem> Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };

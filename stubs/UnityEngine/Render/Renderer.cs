@@ -69,8 +69,8 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot = 0, Directional = 1, Point = 2, Disc = 4 }
+    public enum LightShadows { None, Soft = 2 }
 
     public sealed class Light : Behaviour
     {
@@ -98,9 +98,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum ShadowCastingMode { Off, On }
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3 }
+    public enum CullMode { Back = 2 }
 
     public abstract class RenderPipeline
     {

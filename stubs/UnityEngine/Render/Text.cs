@@ -4,9 +4,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextAlignment { Left, Center, Right }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft = 3, MiddleCenter, MiddleRight, LowerLeft, LowerCenter }
+    public enum TextAlignment { Left, Center }
+    public enum FontStyle { Normal, Bold, Italic }
 
     [RequireComponent(typeof(MeshRenderer))]
     public sealed class TextMesh : Component
@@ -27,7 +27,6 @@ namespace UnityEngine
         readonly HashSet<(char, int, FontStyle)> atlas = new HashSet<(char, int, FontStyle)>();
         Material mat;
 
-        public Font() : this("") { }
         public Font(string name) { this.name = name; dynamic = true; fontSize = 16; }
 
         /// <summary>Raised when an atlas grew to hold newly requested characters.</summary>

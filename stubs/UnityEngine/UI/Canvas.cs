@@ -1,22 +1,19 @@
 // Stand-in for Unity's Canvas, CanvasGroup, CanvasScaler, GraphicRaycaster and RectOffset: state only, headless.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     [RequireComponent(typeof(RectTransform)), DisallowMultipleComponent]
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder;
-        public bool overrideSorting, pixelPerfect;
-        public Camera worldCamera;
-        public float planeDistance = 100f, scaleFactor = 1f;
     }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool interactable = true, blocksRaycasts = true, ignoreParentGroups;
+        public bool interactable = true, blocksRaycasts = true;
     }
 
     [System.Serializable]
@@ -25,8 +22,6 @@ namespace UnityEngine
         public int left, right, top, bottom;
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 }
 
@@ -35,17 +30,12 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas)), DisallowMultipleComponent]
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public ScaleMode uiScaleMode = ScaleMode.ConstantPixelSize;
-        public ScreenMatchMode screenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
         public Vector2 referenceResolution = new Vector2(800, 600);
-        public float matchWidthOrHeight, scaleFactor = 1f, referencePixelsPerUnit = 100f;
+        public float matchWidthOrHeight;
     }
 
     [RequireComponent(typeof(Canvas))]
-    public class GraphicRaycaster : MonoBehaviour
-    {
-        public bool ignoreReversedGraphics = true;
-    }
+    public class GraphicRaycaster : MonoBehaviour { }
 }

@@ -17,21 +17,18 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable = true;
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     /// <summary>Preferred sizes are estimated: a glyph is half the font size wide, a line 1.15 font sizes high.</summary>
     public class Text : MaskableGraphic
     {
         public string text = string.Empty;
         public Font font;
-        public int fontSize = 14, resizeTextMinSize = 10, resizeTextMaxSize = 40;
+        public int fontSize = 14;
         public FontStyle fontStyle = FontStyle.Normal;
         public TextAnchor alignment = TextAnchor.UpperLeft;
         public float lineSpacing = 1f;
-        public bool supportRichText = true, resizeTextForBestFit;
+        public bool supportRichText = true;
         public HorizontalWrapMode horizontalOverflow = HorizontalWrapMode.Wrap;
         public VerticalWrapMode verticalOverflow = VerticalWrapMode.Truncate;
 
@@ -58,7 +55,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
         public Sprite sprite;
         public Type type = Type.Simple;
         public bool preserveAspect;
@@ -75,16 +72,9 @@ namespace UnityEngine.UI
     {
         public Color effectColor = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance = new Vector2(1f, -1f);
-        public bool useGraphicAlpha = true;
     }
 
     public class Outline : Shadow { }
-
-    [RequireComponent(typeof(RectTransform)), DisallowMultipleComponent]
-    public class Mask : MonoBehaviour
-    {
-        public bool showMaskGraphic = true;
-    }
 
     [RequireComponent(typeof(RectTransform)), DisallowMultipleComponent]
     public class RectMask2D : MonoBehaviour { }

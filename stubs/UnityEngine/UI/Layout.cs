@@ -12,7 +12,6 @@ namespace UnityEngine.UI
     {
         public float spacing;
         public bool childForceExpandWidth = true, childForceExpandHeight = true, childControlWidth = true, childControlHeight = true;
-        public bool childScaleWidth, childScaleHeight, reverseArrangement;
     }
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
@@ -20,12 +19,8 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
-        public enum Axis { Horizontal, Vertical }
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Constraint { Flexible, FixedColumnCount }
         public Vector2 cellSize = new Vector2(100, 100), spacing;
-        public Corner startCorner = Corner.UpperLeft;
-        public Axis startAxis = Axis.Horizontal;
         public Constraint constraint = Constraint.Flexible;
         public int constraintCount = 2;
     }
@@ -33,15 +28,13 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : MonoBehaviour
     {
-        public bool ignoreLayout;
-        public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1;
-        public int layoutPriority = 1;
+        public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1;
     }
 
     [RequireComponent(typeof(RectTransform)), DisallowMultipleComponent]
     public class ContentSizeFitter : MonoBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize = 2 }
         public FitMode horizontalFit = FitMode.Unconstrained, verticalFit = FitMode.Unconstrained;
     }
 

@@ -5,26 +5,10 @@ using UnityEngine.Events;
 
 namespace UnityEngine.UI
 {
-    [Serializable]
-    public struct ColorBlock
-    {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f), pressedColor = new Color(0.78f, 0.78f, 0.78f),
-            selectedColor = new Color(0.96f, 0.96f, 0.96f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-            colorMultiplier = 1f, fadeDuration = 0.1f,
-        };
-    }
-
     [RequireComponent(typeof(RectTransform)), DisallowMultipleComponent]
     public class Selectable : MonoBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
         public bool interactable = true;
-        public Transition transition = Transition.ColorTint;
-        public ColorBlock colors = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic;
         /// <summary>No EventSystem in the stand-in: selecting changes nothing.</summary>
         public virtual void Select() { }
@@ -38,25 +22,18 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         [Serializable] public class SliderEvent : UnityEvent<float> { }
         public RectTransform fillRect, handleRect;
-        public Direction direction = Direction.LeftToRight;
         public SliderEvent onValueChanged = new SliderEvent();
         float min, max = 1f, v;
-        bool whole;
 
         public float minValue { get => min; set { min = value; Set(v, true); } }
         public float maxValue { get => max; set { max = value; Set(v, true); } }
-        public bool wholeNumbers { get => whole; set { whole = value; Set(v, true); } }
-        public float value { get => whole ? Mathf.Round(v) : v; set => Set(value, true); }
-        public float normalizedValue => Mathf.Approximately(min, max) ? 0f : Mathf.InverseLerp(min, max, value);
-        public void SetValueWithoutNotify(float input) => Set(input, false);
+        public float value { get => v; set => Set(value, true); }
 
         void Set(float input, bool notify)
         {
             float n = Mathf.Clamp(input, min, max);
-            if (whole) n = Mathf.Round(n);
             if (n == v) return;
             v = n;
             if (notify) onValueChanged.Invoke(n);
@@ -66,8 +43,8 @@ namespace UnityEngine.UI
     /// <summary>Focus runs from ActivateInputField to DeactivateInputField; there is no typing, so tests set text.</summary>
     public class InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum ContentType { Standard, IntegerNumber = 2, Name = 5 }
+        public enum LineType { SingleLine }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         public Text textComponent;
@@ -75,7 +52,7 @@ namespace UnityEngine.UI
         public int characterLimit;
         public ContentType contentType = ContentType.Standard;
         public LineType lineType = LineType.SingleLine;
-        public SubmitEvent onEndEdit = new SubmitEvent(), onSubmit = new SubmitEvent();
+        public SubmitEvent onEndEdit = new SubmitEvent();
         public OnChangeEvent onValueChanged = new OnChangeEvent();
         public bool isFocused { get; private set; }
         string current = string.Empty;
@@ -121,12 +98,12 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : MonoBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic = 1, Clamped }
         public RectTransform content, viewport;
-        public bool horizontal = true, vertical = true, inertia = true;
+        public bool horizontal = true;
         public MovementType movementType = MovementType.Elastic;
-        public float scrollSensitivity = 1f, elasticity = 0.1f, decelerationRate = 0.135f;
+        public float scrollSensitivity = 1f;
         /// <summary>Held, not derived from content bounds: 1 is the top.</summary>
-        public float verticalNormalizedPosition = 1f, horizontalNormalizedPosition;
+        public float verticalNormalizedPosition = 1f;
     }
 }
