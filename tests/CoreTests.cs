@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -17,11 +18,12 @@ namespace WeedGame.Tests
         static Vector3 InFront(Component c, float d) => c.transform.position + c.transform.forward * d + Vector3.up * 0.05f;
 
         [Fact]
-        public void E_at_the_chest_pays_once_and_out_of_reach_there_is_no_prompt()
+        public void E_at_the_chest_pays_once_refills_later_and_out_of_reach_there_is_no_prompt()
         {
             using var run = GameRun.Start().Host();
             var chest = Object.FindAnyObjectByType<TreasureChest>();
             var eco = run.Get<PlayerEconomy>();
+            typeof(TreasureChest).GetField("refillSeconds", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(chest, 20f);   // 240 in the scene
             run.StandAt(InFront(chest, 6f), chest.transform.position + Vector3.up * 0.3f);
             Assert.Null(PlayerInteractor.Local.CurrentPrompt);
 
@@ -35,6 +37,12 @@ namespace WeedGame.Tests
             Assert.StartsWith("The chest is empty", PlayerInteractor.Local.CurrentPrompt);
             run.Press(Key.E);
             Assert.Equal(paid, eco.Money);
+            run.Seconds(19f);
+            Assert.StartsWith("The chest is empty", PlayerInteractor.Local.CurrentPrompt);
+            run.Seconds(2f);   // refills refillSeconds after it was opened
+            Assert.Equal("[E] Open the old chest", PlayerInteractor.Local.CurrentPrompt);
+            run.Press(Key.E);
+            Assert.InRange(eco.Money - paid, 40, 90);
         }
 
         [Fact]
@@ -113,6 +121,7 @@ namespace WeedGame.Tests
             inv.ServerAddWeed("Blue Dream", 3.5f);
             inv.ServerAddJoint("Blue Dream+Purple");
             inv.ServerAddSeed("Purple");
+            run.Get<PlayerStats>().ServerAdd(StatKey.FishCaught);
 
             run.Restart();
             inv = run.Get<PlayerInventory>();
@@ -121,6 +130,8 @@ namespace WeedGame.Tests
             Assert.Equal(1, inv.CountSeeds("Purple"));
             Assert.Equal("tray_marble", inv.EquippedTrayId);
             Assert.Equal("hat_crown", inv.WornHat);
+            Assert.Equal(1, run.Get<PlayerStats>().Get(StatKey.FishCaught));   // the stats file too
+            Assert.True(run.Get<PlayerStats>().Has("fish1"));
         }
 
         [Fact]

@@ -118,11 +118,15 @@ namespace WeedGame.Tests
         }
 
         [Fact]
-        public void Z_waves_and_N_lists_the_emotes()
+        public void Z_X_C_play_their_emotes_and_N_lists_them()
         {
             using var run = GameRun.Start().Host();
             run.Press(Key.Z);
             Assert.Equal(1, PlayerAvatar.Local.Rig.EmoteId);
+            run.Press(Key.X);
+            Assert.Equal(2, PlayerAvatar.Local.Rig.EmoteId);
+            run.Press(Key.C);
+            Assert.Equal(3, PlayerAvatar.Local.Rig.EmoteId);
 
             run.Press(Key.N);
             Assert.True(run.Shows("Show the island how you feel"));

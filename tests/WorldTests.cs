@@ -71,7 +71,7 @@ namespace WeedGame.Tests
         }
 
         [Fact]
-        public void A_manual_door_opens_and_closes()
+        public void A_manual_door_opens_and_closes_and_the_back_door_opens_as_you_come_near()
         {
             using var run = GameRun.Start().Host();
             var door = Named<SwingDoor>("FrontDoor").transform;
@@ -82,6 +82,16 @@ namespace WeedGame.Tests
             Use(run, new Vector3(-14f, 0f, 0.8f), door.TransformPoint(new Vector3(0.7f, 1.1f, 0f)), "[E] Close front door");
             run.Seconds(1f);
             Assert.Equal(0f, Mathf.DeltaAngle(shut, door.eulerAngles.y), 1);
+
+            var back = Named<SwingDoor>("BackDoor").transform;   // automatic: opens as you come near
+            shut = back.eulerAngles.y;
+            run.StandAt(new Vector3(-23.5f, 0f, 2.7f), new Vector3(-25f, 1.1f, 2.7f));
+            Assert.Null(PlayerInteractor.Local.CurrentPrompt);
+            run.Seconds(1f);
+            Assert.Equal(100f, Mathf.DeltaAngle(shut, back.eulerAngles.y), 1);
+            run.StandAt(new Vector3(-27.2f, 0f, -3f), new Vector3(-29f, 0.5f, -3f));   // out to the garden
+            run.Seconds(1f);
+            Assert.Equal(0f, Mathf.DeltaAngle(shut, back.eulerAngles.y), 1);
         }
 
         [Fact]
@@ -171,7 +181,7 @@ namespace WeedGame.Tests
         }
 
         [Fact]
-        public void Forced_rain_makes_the_rain_fall()
+        public void Forced_rain_makes_the_rain_fall_cloudy_stops_it_and_clear_clears_the_sky()
         {
             using var run = GameRun.Start().Host();
             WeatherSystem.Forced = (0.95f, 1f);
@@ -184,6 +194,13 @@ namespace WeedGame.Tests
                 Assert.True(WeatherState.Overcast > 0.9f);
             }
             finally { WeatherSystem.Forced = null; }
+            SleepClock.Instance.ServerSetWeather(1);   // cloudy: grey sky, no rain
+            run.Seconds(5f);
+            Assert.Equal(0f, WeatherState.Rain);
+            Assert.Equal(0.75f, WeatherState.Overcast, 2);
+            SleepClock.Instance.ServerSetWeather(0);   // clear
+            run.Seconds(3f);
+            Assert.Equal(0f, WeatherState.Overcast);
         }
 
         [Fact]
