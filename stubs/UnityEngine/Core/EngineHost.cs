@@ -28,6 +28,7 @@ namespace UnityEngine
             objects.Clear(); scripted.Clear(); pendingStart.Clear(); doomed.Clear(); CoroutineRunner.routines.Clear();
             QuitRequested = false; ExitCode = 0;
             Time.Reset(); Random.InitState(0); PlayerPrefs.Reset(); Screen.Reset(); RenderStandIn.Reset(); Shader.AddShipped(game);
+            Application.version = game.GetName().Version?.ToString(3) ?? "";
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
 
             var inits = new List<(RuntimeInitializeLoadType, MethodInfo)>();

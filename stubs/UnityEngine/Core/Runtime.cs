@@ -50,7 +50,8 @@ namespace UnityEngine
                 return p;
             }
         }
-        public static string version => "0.3.2";
+        /// <summary>The game's version, from its build file (the game assembly's version), as Unity takes it from the project's settings.</summary>
+        public static string version { get; internal set; } = "";
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode) { EngineHost.QuitRequested = true; EngineHost.ExitCode = exitCode; }
