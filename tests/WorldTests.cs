@@ -113,6 +113,7 @@ namespace WeedGame.Tests
         [Fact]
         public void A_decor_slot_cycles_and_is_saved()
         {
+            HouseDecorSave.Reset();   // the cache is per process; this run has a fresh save folder
             using var run = GameRun.Start().Host();
             var eco = run.Get<PlayerEconomy>();
             eco.ServerAddMoney(100, false);
@@ -130,6 +131,7 @@ namespace WeedGame.Tests
             run.Frames(2);
             run.Restart();
             Assert.Equal(0, Field<int>(Named<DecorSlot>("DecorPlant"), "decorId"));
+            HouseDecorSave.Reset();
         }
 
         [Fact]
