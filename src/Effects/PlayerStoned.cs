@@ -15,7 +15,7 @@ namespace WeedGame.Effects
 
         [SyncVar] float level;
         [SyncVar] float tolerance;
-        string strain = string.Empty;   // (server) the last strain smoked: its high is wearing off
+        float highDuration = StrainDatabase.Get(string.Empty).highDuration;   // (server) of the last strain smoked, whose high is wearing off
 
         public float Level => level;
         /// <summary>0..1; builds with every hit and wears off over about an hour.</summary>
@@ -40,13 +40,14 @@ namespace WeedGame.Effects
         public void ServerPuff(string jointId, float power, float k)
         {
             // Strength follows the strain's fovBoost: 8 (Blue Dream) gives 0.67, 20 (the heirloom) 1.67.
-            float strength = StrainDatabase.Get(jointId).fovBoost / 12f;
+            StrainEffect smoked = StrainDatabase.Get(jointId);
+            float strength = smoked.fovBoost / 12f;
             float gain = 0.35f * k * power * strength / (1f + tolerance);
             bool wasGreen = GreenedOut;
             level = Mathf.Min(level + gain, 1.4f);
             if (GreenedOut && !wasGreen) GetComponent<PlayerStats>()?.ServerAdd(StatKey.GreenedOut);
             tolerance = Mathf.Min(1f, tolerance + gain * 0.04f);
-            strain = JointId.Base(jointId);
+            highDuration = smoked.highDuration;
         }
 
         /// <summary>Admin: set the level outright; an empty strain keeps the last one.</summary>
@@ -54,7 +55,7 @@ namespace WeedGame.Effects
         public void ServerAdminSet(float value, string strainId)
         {
             level = Mathf.Max(0f, value);
-            if (!string.IsNullOrEmpty(strainId)) strain = strainId;
+            if (!string.IsNullOrEmpty(strainId)) highDuration = StrainDatabase.Get(strainId).highDuration;
         }
 
         void Update()
@@ -63,7 +64,7 @@ namespace WeedGame.Effects
             if (tolerance > 0f) tolerance = Mathf.Max(0f, tolerance - Time.deltaTime / 3600f);
             if (level <= 0f) return;
             // A full high (level 1) wears off over the strain's duration.
-            level = Mathf.Max(0f, level - Time.deltaTime / StrainDatabase.Get(strain).highDuration);
+            level = Mathf.Max(0f, level - Time.deltaTime / highDuration);
         }
     }
 }
