@@ -56,8 +56,9 @@ namespace WeedGame.Effects
 
         void Hit(string strain, float delay)
         {
-            fov = StrainDatabase.Get(strain).fovBoost;
-            speed = StrainDatabase.Get(strain).speedMultiplier;
+            StrainEffect s = StrainDatabase.Get(strain);
+            fov = s.fovBoost;
+            speed = s.speedMultiplier;
             kickAt = Time.time + delay;
         }
 
