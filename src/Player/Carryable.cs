@@ -1,5 +1,6 @@
 using Mirror;
 using UnityEngine;
+using WeedGame.Casino;
 
 namespace WeedGame.Player
 {
@@ -54,16 +55,10 @@ namespace WeedGame.Player
         void LateUpdate()
         {
             if (carrier == 0) return;
-            Transform t = Find(carrier);
-            if (t == null) return;
+            GameObject c = CasinoBank.PlayerByNetId(carrier);
+            if (c == null) return;
+            Transform t = c.transform;
             transform.SetPositionAndRotation(t.position + t.forward * 0.7f + Vector3.up * 1f, Quaternion.Euler(0f, t.eulerAngles.y, 0f));
-        }
-
-        static Transform Find(uint id)
-        {
-            if (NetworkServer.active && NetworkServer.spawned.TryGetValue(id, out NetworkIdentity s) && s != null) return s.transform;
-            if (NetworkClient.active && NetworkClient.spawned.TryGetValue(id, out NetworkIdentity c) && c != null) return c.transform;
-            return null;
         }
     }
 }
