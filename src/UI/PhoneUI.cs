@@ -30,7 +30,11 @@ namespace WeedGame.UI
 
         private static PlayerEconomy Wallet() => PlayerInteractor.Local != null ? PlayerInteractor.Local.GetComponent<PlayerEconomy>() : null;
 
-        private static int Money() => Wallet() != null ? Wallet().Money : 0;
+        private static int Money()
+        {
+            PlayerEconomy wallet = Wallet();
+            return wallet != null ? wallet.Money : 0;
+        }
 
         private static void ShowPhone()
         {
@@ -66,7 +70,7 @@ namespace WeedGame.UI
             ListMenuUI.Show("Text the dealer", "Which strain?", rows, index =>
             {
                 ListMenuUI.Close();
-                if (Wallet() != null) { Wallet().CmdTextDealer(strains[index].strainId); }
+                if (wallet != null) { wallet.CmdTextDealer(strains[index].strainId); }
             }, Money);
         }
     }
