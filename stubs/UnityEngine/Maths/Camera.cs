@@ -29,7 +29,7 @@ namespace UnityEngine
             get
             {
                 foreach (var c in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None))
-                    if (c != null && c.isActiveAndEnabled && c.tag == "MainCamera") return c;
+                    if (c.enabled && c.tag == "MainCamera") return c;
                 return null;
             }
         }

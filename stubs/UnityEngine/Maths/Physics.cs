@@ -40,12 +40,12 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        /// <summary>Enabled colliders on active objects that pass the layer mask and trigger rule.</summary>
+        /// <summary>Enabled colliders on active objects (FindObjectsByType leaves out the rest) that pass the layer mask and trigger rule.</summary>
         internal static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-                if (c != null && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger))
+                if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger))
                     yield return c;
         }
     }
