@@ -254,7 +254,7 @@ namespace UnityEngine
             Bounds sweep = cap.Bounds(), moved = sweep; moved.center += motion; sweep.Encapsulate(moved);
             var others = new List<Collider>();
             foreach (var c in Physics.Live(Physics.AllLayers, QueryTriggerInteraction.Ignore))
-                if (c != this && !Within(c.transform) && c.bounds.Intersects(sweep)) others.Add(c);
+                if (!c.transform.IsChildOf(transform) && c.bounds.Intersects(sweep)) others.Add(c);
             float walkable = MathF.Cos(slopeLimit * Mathf.Deg2Rad);
             var flags = CollisionFlags.None;
             int steps = Math.Clamp((int)MathF.Ceiling(motion.magnitude / MathF.Max(0.01f, r * 0.5f)), 1, 64);
@@ -280,12 +280,6 @@ namespace UnityEngine
             collisionFlags = flags;
             isGrounded = (flags & CollisionFlags.Below) != 0;
             return flags;
-        }
-
-        bool Within(Transform t)
-        {
-            for (; t != null; t = t.parent) if (t == transform) return true;
-            return false;
         }
 
         // Penetration of the capsule (segment a-b, radius r) into c: push direction n and depth.
