@@ -1,6 +1,5 @@
 // Stand-in for Unity's ParticleSystem: modules write through to the system; particles live out their lifetime in simulated time.
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -105,17 +104,16 @@ namespace UnityEngine
         bool playing = true, emitting = true;
         float playTime, owed;
 
-        // Remaining lifetimes, kept outside the component so a cloned system starts with its own.
-        static readonly ConditionalWeakTable<ParticleSystem, List<float>> live = new ConditionalWeakTable<ParticleSystem, List<float>>();
+        // Remaining lifetimes; [NonSerialized] so Instantiate leaves a cloned system its own, empty list.
+        [System.NonSerialized] readonly List<float> live = new List<float>();
         static readonly System.Random rng = new System.Random(1);
-        List<float> Live => live.GetValue(this, _ => new List<float>());
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
-        public int particleCount => Live.Count;
+        public int particleCount => live.Count;
 
         public void Play(bool withChildren = true)
         {
@@ -131,18 +129,18 @@ namespace UnityEngine
             foreach (var p in Family(withChildren))
             {
                 p.playing = p.emitting = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.Live.Clear();
+                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.live.Clear();
             }
         }
 
-        public void Clear(bool withChildren = true) { foreach (var p in Family(withChildren)) p.Live.Clear(); }
+        public void Clear(bool withChildren = true) { foreach (var p in Family(withChildren)) p.live.Clear(); }
         public void Emit(EmitParams emitParams, int count) => Spawn(count, emitParams.hasLifetime ? emitParams.startLifetime : (float?)null);
 
         IEnumerable<ParticleSystem> Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
         void Spawn(int count, float? lifetime)
         {
-            var l = Live;
+            var l = live;
             for (int i = 0; i < count && l.Count < maxParticles; i++)
                 l.Add(lifetime ?? startLifetime.Pick((float)rng.NextDouble()));
         }
@@ -150,7 +148,7 @@ namespace UnityEngine
         /// <summary>One simulated step: particles age and die; a playing system emits rateOverTime per second.</summary>
         internal void Step(float dt)
         {
-            var l = Live;
+            var l = live;
             for (int i = l.Count - 1; i >= 0; i--)
                 if ((l[i] -= dt) <= 0f) l.RemoveAt(i);
             if (!playing) return;
