@@ -27,16 +27,16 @@ namespace UnityEngine.UI
         public SliderEvent onValueChanged = new SliderEvent();
         float min, max = 1f, v;
 
-        public float minValue { get => min; set { min = value; Set(v, true); } }
-        public float maxValue { get => max; set { max = value; Set(v, true); } }
-        public float value { get => v; set => Set(value, true); }
+        public float minValue { get => min; set { min = value; Set(v); } }
+        public float maxValue { get => max; set { max = value; Set(v); } }
+        public float value { get => v; set => Set(value); }
 
-        void Set(float input, bool notify)
+        void Set(float input)
         {
             float n = Mathf.Clamp(input, min, max);
             if (n == v) return;
             v = n;
-            if (notify) onValueChanged.Invoke(n);
+            onValueChanged.Invoke(n);
         }
     }
 
