@@ -339,8 +339,7 @@ namespace UnityEngine
                 return n;
             }
             if (depth > 10) return null;
-            var r = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
-                ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
+            var r = JsonUtility.New(t);
             CopyFields(v, r, map, depth + 1);
             return r;
         }

@@ -113,7 +113,7 @@ namespace UnityEngine
             t.IsArray ? (t.GetArrayRank() == 1 ? t.GetElementType() : null)
             : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
 
-        static object New(Type t) => t.IsValueType ? Activator.CreateInstance(t)
+        internal static object New(Type t) => t.IsValueType ? Activator.CreateInstance(t)
             : t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                 ? Activator.CreateInstance(t, true) : RuntimeHelpers.GetUninitializedObject(t);
 
