@@ -40,12 +40,12 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        /// <summary>Enabled colliders on active objects that pass the layer mask and trigger rule.</summary>
+        /// <summary>Enabled colliders on active objects (FindObjectsByType leaves out the rest) that pass the layer mask and trigger rule.</summary>
         internal static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-                if (c != null && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger))
+                if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger))
                     yield return c;
         }
     }
@@ -254,7 +254,7 @@ namespace UnityEngine
             Bounds sweep = cap.Bounds(), moved = sweep; moved.center += motion; sweep.Encapsulate(moved);
             var others = new List<Collider>();
             foreach (var c in Physics.Live(Physics.AllLayers, QueryTriggerInteraction.Ignore))
-                if (c != this && !Within(c.transform) && c.bounds.Intersects(sweep)) others.Add(c);
+                if (!c.transform.IsChildOf(transform) && c.bounds.Intersects(sweep)) others.Add(c);
             float walkable = MathF.Cos(slopeLimit * Mathf.Deg2Rad);
             var flags = CollisionFlags.None;
             int steps = Math.Clamp((int)MathF.Ceiling(motion.magnitude / MathF.Max(0.01f, r * 0.5f)), 1, 64);
@@ -280,12 +280,6 @@ namespace UnityEngine
             collisionFlags = flags;
             isGrounded = (flags & CollisionFlags.Below) != 0;
             return flags;
-        }
-
-        bool Within(Transform t)
-        {
-            for (; t != null; t = t.parent) if (t == transform) return true;
-            return false;
         }
 
         // Penetration of the capsule (segment a-b, radius r) into c: push direction n and depth.
