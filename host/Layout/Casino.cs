@@ -1,5 +1,4 @@
 // Stand-in for the scene's casino boat and its games, laid out in code.
-using Mirror;
 using UnityEngine;
 using WeedGame.Casino;
 using WeedGame.World;
@@ -14,7 +13,7 @@ namespace WeedGame.Host
         /// and the roulette amidships, two poker tables (the second VIP) aft, the paddle wheel astern.</summary>
         static partial void LayoutCasino()
         {
-            CasinoNet<CasinoDirector>(Obj("CasinoDirector", Vector3.zero));
+            Net<CasinoDirector>(Obj("CasinoDirector", Vector3.zero));
 
             Vector3 moored = new Vector3(-14f, 0f, -75f);
             var boat = Obj("CasinoBoat", moored, 90f).transform;
@@ -56,13 +55,7 @@ namespace WeedGame.Host
         {
             var go = Obj(name, pos, yaw, boat);
             Box(go, size, center + Vector3.up * (size.y * 0.5f));
-            return CasinoNet<T>(go, ("vip", vip));
-        }
-
-        static T CasinoNet<T>(GameObject go, params (string, object)[] fields) where T : Component
-        {
-            Add<NetworkIdentity>(go);
-            return Add<T>(go, fields);
+            return Net<T>(go, ("vip", vip));
         }
     }
 }

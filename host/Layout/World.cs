@@ -1,5 +1,4 @@
 // Stand-in for the scene's island objects (sky, house, bus stops, beach, pier, neighbours, landmarks), laid out in code.
-using Mirror;
 using UnityEngine;
 using WeedGame.Audio;
 using WeedGame.Avatar;
@@ -21,7 +20,7 @@ namespace WeedGame.Host
             Add<SkyController>(Obj("SkyController", Vector3.zero));
             Add<NightSky>(Obj("NightSky", Vector3.zero));
             Add<AmbientAudio>(Obj("Ambience", Vector3.zero));
-            WorldNet<SleepClock>(Obj("SleepClock", Vector3.zero));
+            Net<SleepClock>(Obj("SleepClock", Vector3.zero));
             Add<WeatherSystem>(Obj("Weather", Vector3.zero));
 
             // The house: 10 x 8, front door (manual) facing the spawn, back door (automatic) to the garden.
@@ -53,14 +52,14 @@ namespace WeedGame.Host
             Box(bed, new Vector3(2f, 0.55f, 1.4f), new Vector3(0f, 0.275f, 0f));
             DecorCatalog.Prim(PrimitiveType.Cube, bed.transform, new Vector3(0f, 0.2f, 0f), new Vector3(2f, 0.4f, 1.4f), wood);
             DecorCatalog.Prim(PrimitiveType.Cube, bed.transform, new Vector3(0.1f, 0.47f, 0f), new Vector3(1.8f, 0.15f, 1.3f), new Color(0.85f, 0.88f, 0.95f));
-            WorldNet<Bed>(bed);
-            WorldNet<DecorSlot>(Obj("DecorPlant", new Vector3(3.6f, 0f, 3.2f), 0f, house), ("decorChoice", 0));
-            WorldNet<DecorSlot>(Obj("DecorLamp", new Vector3(-4.2f, 0f, 3.2f), 0f, house), ("decorChoice", 1));
-            WorldNet<DecorSlot>(Obj("DecorPoster", new Vector3(0f, 1.6f, -3.85f), 180f, house), ("decorChoice", 2));
-            WorldNet<DecorSlot>(Obj("DecorRug", new Vector3(-0.5f, 0f, 0f), 0f, house), ("decorChoice", 3));
+            Net<Bed>(bed);
+            Net<DecorSlot>(Obj("DecorPlant", new Vector3(3.6f, 0f, 3.2f), 0f, house), ("decorChoice", 0));
+            Net<DecorSlot>(Obj("DecorLamp", new Vector3(-4.2f, 0f, 3.2f), 0f, house), ("decorChoice", 1));
+            Net<DecorSlot>(Obj("DecorPoster", new Vector3(0f, 1.6f, -3.85f), 180f, house), ("decorChoice", 2));
+            Net<DecorSlot>(Obj("DecorRug", new Vector3(-0.5f, 0f, 0f), 0f, house), ("decorChoice", 3));
             // The garden behind the back door: four planters, saved by name.
             for (int i = 0; i < 4; i++)
-                WorldNet<GrowPot>(Obj("GrowPot" + (i + 1), new Vector3(-29f, 0f, -3f + i * 1.6f)));
+                Net<GrowPot>(Obj("GrowPot" + (i + 1), new Vector3(-29f, 0f, -3f + i * 1.6f)));
 
             WorldStop("Town", new Vector3(5f, 0f, 5f), 0f);
             WorldStop("Beach", new Vector3(-4f, 0f, -36f), 180f);
@@ -72,7 +71,7 @@ namespace WeedGame.Host
             DecorCatalog.Prim(PrimitiveType.Cube, chest.transform, new Vector3(0f, 0.25f, 0f), new Vector3(1f, 0.5f, 0.7f), wood);
             var lid = Anchor(chest.transform, "LidPivot", new Vector3(0f, 0.5f, 0.35f));
             DecorCatalog.Prim(PrimitiveType.Cube, lid, new Vector3(0f, 0.06f, -0.35f), new Vector3(1.02f, 0.12f, 0.72f), wood);
-            WorldNet<TreasureChest>(chest, ("lidPivot", lid));
+            Net<TreasureChest>(chest, ("lidPivot", lid));
             var fire = Obj("Campfire", new Vector3(2f, 0f, -30f));
             for (int i = 0; i < 3; i++)
                 DecorCatalog.Prim(PrimitiveType.Cylinder, fire.transform, new Vector3(0f, 0.1f, 0f), new Vector3(0.12f, 0.45f, 0.12f), wood)
@@ -89,7 +88,7 @@ namespace WeedGame.Host
             Add<Telescope>(scope);
             DecorCatalog.Prim(PrimitiveType.Cube, Obj("Pier", new Vector3(-14f, 0f, -50f)).transform, new Vector3(0f, 0.05f, 0f), new Vector3(5f, 0.1f, 12f), wood);
             foreach (var p in new[] { new Vector3(-15.5f, 0f, -51f), new Vector3(-12.5f, 0f, -51f), new Vector3(-15.5f, 0f, -55f), new Vector3(-12.5f, 0f, -55f) })
-                WorldNet<FishingSpot>(Obj("FishingSpot", p, 180f));
+                Net<FishingSpot>(Obj("FishingSpot", p, 180f));
 
             // Palm Lane: three neighbours at their front fences, houses behind them (they face -z, the street).
             WorldNeighbour("Mrs. Hattie", "Palm Lane", "Biscuit", 5, new Vector3(-38f, 0f, 40f));
@@ -100,12 +99,6 @@ namespace WeedGame.Host
             WorldMark("Lookout", new Vector3(10f, 0f, -14f), new Color(0.7f, 0.9f, 1f));
             WorldMark("Pier", new Vector3(-14f, 0f, -52f), new Color(0.5f, 0.9f, 0.9f));
             WorldMark("Palm Lane", new Vector3(-44f, 0f, 44f), new Color(0.6f, 1f, 0.6f));
-        }
-
-        static T WorldNet<T>(GameObject go, params (string, object)[] fields) where T : Component
-        {
-            Add<NetworkIdentity>(go);
-            return Add<T>(go, fields);
         }
 
         /// <summary>A solid box with its look.</summary>
@@ -123,7 +116,7 @@ namespace WeedGame.Host
             var go = Obj("BusStop " + name, pos, yaw);
             Box(go, new Vector3(2.4f, 2.4f, 0.6f), new Vector3(0f, 1.2f, 0f));
             DecorCatalog.Prim(PrimitiveType.Cube, go.transform, new Vector3(0f, 1.2f, 0f), new Vector3(2.4f, 2.4f, 0.6f), new Color(0.3f, 0.55f, 0.8f));
-            WorldNet<BusStop>(go, ("stopName", name), ("arrival", Anchor(go.transform, "Arrival", new Vector3(0f, 0f, 2.5f))));
+            Net<BusStop>(go, ("stopName", name), ("arrival", Anchor(go.transform, "Arrival", new Vector3(0f, 0f, 2.5f))));
         }
 
         static void WorldLamp(Vector3 pos)
@@ -157,7 +150,7 @@ namespace WeedGame.Host
                 DecorCatalog.Prim(PrimitiveType.Cube, go.transform, new Vector3(x, 0.6f, 1.2f), new Vector3(5f, 0.08f, 0.05f), Color.white);
             foreach (float x in new[] { -3.4f, -2.2f, 2.2f, 3.4f })
                 Anchor(fence, "Picket", new Vector3(x, 0f, 0f));
-            WorldNet<NeighbourNpc>(go, ("displayName", who), ("street", street), ("catName", cat));
+            Net<NeighbourNpc>(go, ("displayName", who), ("street", street), ("catName", cat));
         }
 
         static void WorldMark(string label, Vector3 pos, Color color)
