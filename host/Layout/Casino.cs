@@ -18,9 +18,7 @@ namespace WeedGame.Host
             Vector3 moored = new Vector3(-14f, 0f, -75f);
             var boat = Obj("CasinoBoat", moored, 90f).transform;
             Color hull = new Color(0.92f, 0.92f, 0.88f), deck = new Color(0.5f, 0.33f, 0.2f);
-            var hullGo = Obj("Hull", new Vector3(0f, -0.75f, -1f), 0f, boat);
-            Box(hullGo, new Vector3(15.6f, 1.5f, 50f));
-            DecorCatalog.Prim(PrimitiveType.Cube, hullGo.transform, Vector3.zero, new Vector3(15.6f, 1.5f, 50f), hull);
+            Solid("Hull", boat, new Vector3(0f, -0.75f, -1f), new Vector3(15.6f, 1.5f, 50f), hull);
             DecorCatalog.Prim(PrimitiveType.Cube, boat, new Vector3(0f, 0.01f, -1f), new Vector3(15f, 0.02f, 49f), deck);
             DecorCatalog.Prim(PrimitiveType.Cube, boat, new Vector3(0f, 4.2f, -1f), new Vector3(15.6f, 0.2f, 50f), new Color(0.7f, 0.15f, 0.15f));   // the awning
             var wheel = Anchor(boat, "Wheel", new Vector3(0f, 1f, -28.2f));

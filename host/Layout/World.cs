@@ -26,18 +26,18 @@ namespace WeedGame.Host
             // The house: 10 x 8, front door (manual) facing the spawn, back door (automatic) to the garden.
             var house = Obj("House", new Vector3(-20f, 0f, 0f)).transform;
             Color wall = new Color(0.93f, 0.87f, 0.74f), wood = new Color(0.55f, 0.36f, 0.22f);
-            WorldSolid("WallBackA", house, new Vector3(-5f, 1.5f, -1f), new Vector3(0.2f, 3f, 6f), wall);
-            WorldSolid("WallBackB", house, new Vector3(-5f, 1.5f, 3.7f), new Vector3(0.2f, 3f, 0.6f), wall);
-            WorldSolid("WallSouth", house, new Vector3(0f, 1.5f, -4f), new Vector3(10f, 3f, 0.2f), wall);
-            WorldSolid("WallNorth", house, new Vector3(0f, 1.5f, 4f), new Vector3(10f, 3f, 0.2f), wall);
-            WorldSolid("WallFrontA", house, new Vector3(5f, 1.5f, -2.375f), new Vector3(0.2f, 3f, 3.25f), wall);
-            WorldSolid("WallFrontB", house, new Vector3(5f, 1.5f, 2.375f), new Vector3(0.2f, 3f, 3.25f), wall);
-            WorldSolid("Roof", house, new Vector3(0f, 3.1f, 0f), new Vector3(10.6f, 0.2f, 8.6f), new Color(0.6f, 0.25f, 0.2f));
+            Solid("WallBackA", house, new Vector3(-5f, 1.5f, -1f), new Vector3(0.2f, 3f, 6f), wall);
+            Solid("WallBackB", house, new Vector3(-5f, 1.5f, 3.7f), new Vector3(0.2f, 3f, 0.6f), wall);
+            Solid("WallSouth", house, new Vector3(0f, 1.5f, -4f), new Vector3(10f, 3f, 0.2f), wall);
+            Solid("WallNorth", house, new Vector3(0f, 1.5f, 4f), new Vector3(10f, 3f, 0.2f), wall);
+            Solid("WallFrontA", house, new Vector3(5f, 1.5f, -2.375f), new Vector3(0.2f, 3f, 3.25f), wall);
+            Solid("WallFrontB", house, new Vector3(5f, 1.5f, 2.375f), new Vector3(0.2f, 3f, 3.25f), wall);
+            Solid("Roof", house, new Vector3(0f, 3.1f, 0f), new Vector3(10.6f, 0.2f, 8.6f), new Color(0.6f, 0.25f, 0.2f));
             var front = Obj("FrontDoor", new Vector3(5f, 0f, -0.7f), -90f, house);
-            WorldSolid("Leaf", front.transform, new Vector3(0.7f, 1.1f, 0f), new Vector3(1.4f, 2.2f, 0.08f), wood);
+            Solid("Leaf", front.transform, new Vector3(0.7f, 1.1f, 0f), new Vector3(1.4f, 2.2f, 0.08f), wood);
             Add<SwingDoor>(front, ("autoOpen", false), ("prompt", "front door"));
             var back = Obj("BackDoor", new Vector3(-5f, 0f, 2f), -90f, house);
-            WorldSolid("Leaf", back.transform, new Vector3(0.7f, 1.1f, 0f), new Vector3(1.4f, 2.2f, 0.08f), wood);
+            Solid("Leaf", back.transform, new Vector3(0.7f, 1.1f, 0f), new Vector3(1.4f, 2.2f, 0.08f), wood);
             Add<SwingDoor>(back, ("openAngle", 100f), ("prompt", "back door"));
             var glass = new Material(AvatarMaterials.Get(new Color(0.55f, 0.7f, 0.8f), 0.8f));
             foreach (float x in new[] { -2.5f, 2f })
@@ -101,15 +101,6 @@ namespace WeedGame.Host
             WorldMark("Palm Lane", new Vector3(-44f, 0f, 44f), new Color(0.6f, 1f, 0.6f));
         }
 
-        /// <summary>A solid box with its look.</summary>
-        static GameObject WorldSolid(string name, Transform parent, Vector3 pos, Vector3 size, Color color)
-        {
-            var go = Obj(name, pos, 0f, parent);
-            Box(go, size);
-            DecorCatalog.Prim(PrimitiveType.Cube, go.transform, Vector3.zero, size, color);
-            return go;
-        }
-
         /// <summary>A shuttle shelter; you arrive 2.5 m in front of it.</summary>
         static void WorldStop(string name, Vector3 pos, float yaw)
         {
@@ -138,7 +129,7 @@ namespace WeedGame.Host
             var go = Obj("Neighbour " + who, pos, 180f);
             Box(go, new Vector3(0.8f, 1.8f, 0.8f), new Vector3(0f, 0.9f, 0f));
             Add<ShopNpc>(Obj("Body", Vector3.zero, 0f, go.transform), ("preset", preset));
-            WorldSolid("House", go.transform, new Vector3(0f, 1.5f, -6f), new Vector3(7f, 3f, 5f), new Color(0.95f, 0.8f, 0.7f));
+            Solid("House", go.transform, new Vector3(0f, 1.5f, -6f), new Vector3(7f, 3f, 5f), new Color(0.95f, 0.8f, 0.7f));
             var bags = Anchor(go.transform, "Bags", new Vector3(2.5f, 0f, 3f));
             DecorCatalog.Prim(PrimitiveType.Cube, bags, new Vector3(0.8f, 0.6f, 0f), new Vector3(0.3f, 1.2f, 0.3f), new Color(0.3f, 0.3f, 0.6f));
             var spots = Anchor(go.transform, "Cat", Vector3.zero);
