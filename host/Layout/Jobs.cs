@@ -58,7 +58,7 @@ namespace WeedGame.Host
             Box(go, size, center);
             DecorCatalog.Prim(PrimitiveType.Cube, go.transform, center, size, color);
             DecorCatalog.Prim(PrimitiveType.Cylinder, go.transform, new Vector3(center.x, 0.01f, center.z - size.z * 0.5f - 0.9f), new Vector3(1.2f, 0.01f, 1.2f), new Color(1f, 0.8f, 0.3f)).name = "Ring";
-            Add(go, "WeedGame.Economy.JobSite", ("kind", kind));
+            Add<JobSite>(go, ("kind", kind));
             return go.transform;
         }
     }

@@ -1,18 +1,25 @@
 // Stand-in for the player prefab asset: the player object and its components, laid out in code.
+using System;
 using Mirror;
 using UnityEngine;
+using WeedGame.Admin;
+using WeedGame.Avatar;
+using WeedGame.Economy;
+using WeedGame.Effects;
+using WeedGame.Networking;
+using WeedGame.Player;
 
 namespace WeedGame.Host
 {
     public static partial class SceneLayout
     {
-        /// <summary>Player components, each added when its class is in the build.</summary>
-        static readonly string[] PlayerParts =
+        /// <summary>Player components, added in this order after the interactor.</summary>
+        static readonly Type[] PlayerParts =
         {
-            "WeedGame.Player.PlayerGrants", "WeedGame.Economy.PlayerStats", "WeedGame.Economy.PlayerEconomy",
-            "WeedGame.Economy.PlayerInventory", "WeedGame.Economy.PlayerGigs", "WeedGame.Avatar.PlayerAvatar",
-            "WeedGame.Effects.PlayerStoned", "WeedGame.Effects.PlayerHighEffect", "WeedGame.Effects.PlayerSmoking",
-            "WeedGame.Player.PlayerCarry", "WeedGame.Admin.PlayerAdmin", "WeedGame.Networking.VoiceChat",
+            typeof(PlayerGrants), typeof(PlayerStats), typeof(PlayerEconomy),
+            typeof(PlayerInventory), typeof(PlayerGigs), typeof(PlayerAvatar),
+            typeof(PlayerStoned), typeof(PlayerHighEffect), typeof(PlayerSmoking),
+            typeof(PlayerCarry), typeof(PlayerAdmin), typeof(VoiceChat),
         };
 
         /// <summary>The player prefab: feet at its origin, a capsule body, a first-person camera at eye height.</summary>
@@ -32,8 +39,8 @@ namespace WeedGame.Host
             Add<AudioListener>(eye);
             Add<NetworkTransformReliable>(p);
             Add<PlayerInteractor>(p);
-            foreach (var part in PlayerParts) Add(p, part);
-            Add(p, "WeedGame.Player.PlayerController", ("playerCamera", cam));
+            foreach (var part in PlayerParts) p.AddComponent(part);
+            Add<PlayerController>(p, ("playerCamera", cam));
         }
     }
 }

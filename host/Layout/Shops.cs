@@ -1,6 +1,12 @@
 // Stand-in for the scene's shops, dealer and rolling trays, laid out in code.
 using Mirror;
 using UnityEngine;
+using WeedGame.Dealer;
+using WeedGame.Effects;
+using WeedGame.Interaction;
+using WeedGame.Interaction.Tray;
+using WeedGame.Player;
+using WeedGame.World;
 
 namespace WeedGame.Host
 {
@@ -18,8 +24,8 @@ namespace WeedGame.Host
         /// the prefab of the tray a player sets down with [R].</summary>
         static partial void LayoutShops()
         {
-            Shop("SurfAndThreads", new Vector3(14f, 0f, 14f), "WeedGame.Interaction.ThreadsCounter", 5, "outfit_hawaiian");
-            Shop("SmokeShack", new Vector3(24f, 0f, 14f), "WeedGame.Interaction.GearCounter", 2, "outfit_default");
+            Shop<ThreadsCounter>("SurfAndThreads", new Vector3(14f, 0f, 14f), 5, "outfit_hawaiian");
+            Shop<GearCounter>("SmokeShack", new Vector3(24f, 0f, 14f), 2, "outfit_default");
 
             var points = new GameObject[MeetPoints.Length];
             for (int i = 0; i < points.Length; i++) points[i] = Obj(MeetPoints[i].name, MeetPoints[i].pos);
@@ -27,24 +33,23 @@ namespace WeedGame.Host
             Add<NetworkIdentity>(dealer);
             Add<NetworkTransformReliable>(dealer);
             Box(dealer, new Vector3(0.6f, 1.8f, 0.6f), new Vector3(0f, -0.1f, 0f));
-            Add(dealer, "WeedGame.Dealer.DealerNpc", ("meetPoints", points));
+            Add<DealerNpc>(dealer, ("meetPoints", points));
 
             Tray(Obj("RollingTray", new Vector3(6f, 0f, 12f)), true);
             var own = EngineHost.NewPrefab("OwnRollingTray");
             Tray(own, false);
-            var smoking = Game.GetType("WeedGame.Effects.PlayerSmoking");
-            if (smoking != null) Set(PlayerPrefab.GetComponent(smoking), ("trayPrefab", own));
+            Set(PlayerPrefab.GetComponent<PlayerSmoking>(), ("trayPrefab", own));
         }
 
         /// <summary>A shop: its ShopInfo, a counter (collider + the counter's IInteractable) and a keeper behind it.</summary>
-        static void Shop(string name, Vector3 pos, string counterType, int preset, string outfit)
+        static void Shop<TCounter>(string name, Vector3 pos, int preset, string outfit) where TCounter : Component
         {
             var shop = Obj(name, pos);
-            Add(shop, "WeedGame.World.ShopInfo", ("origin", pos), ("width", 8f), ("depth", 6f), ("height", 3.5f));
+            Add<ShopInfo>(shop, ("origin", pos), ("width", 8f), ("depth", 6f), ("height", 3.5f));
             var counter = Obj("Counter", Vector3.zero, 0f, shop.transform);
             Box(counter, new Vector3(2f, 1.1f, 0.6f), new Vector3(0f, 0.55f, 0f));
-            Add(counter, counterType);
-            Add(Obj("Keeper", new Vector3(0f, 0f, 1.1f), 180f, shop.transform), "WeedGame.World.ShopNpc", ("preset", preset), ("outfit", outfit));
+            Add<TCounter>(counter);
+            Add<ShopNpc>(Obj("Keeper", new Vector3(0f, 0f, 1.1f), 180f, shop.transform), ("preset", preset), ("outfit", outfit));
         }
 
         /// <summary>A rolling tray on the ground: the floor the rig sits on is about 1 x 0.64 m.</summary>
@@ -52,8 +57,8 @@ namespace WeedGame.Host
         {
             Add<NetworkIdentity>(go);
             Box(go, new Vector3(1f, 0.06f, 0.66f), new Vector3(0f, 0.03f, 0f));
-            if (carryable) Add(go, "WeedGame.Player.Carryable");
-            Add(go, "WeedGame.Interaction.Tray.RollingTray");
+            if (carryable) Add<Carryable>(go);
+            Add<RollingTray>(go);
         }
     }
 }
