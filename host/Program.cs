@@ -10,14 +10,20 @@ namespace WeedGame.Host
     {
         public static int Main()
         {
-            // The pause menu's LAN-address probe stays on this machine.
-            Environment.SetEnvironmentVariable("WEEDGAME_LAN_PROBE", "127.0.0.1");
             Debug.Log("Boot: " + Application.persistentDataPath);
-            EngineHost.Boot(typeof(MainMenuController).Assembly, SceneLayout.Build);
+            Boot();
             EngineHost.Frame();
             Debug.Log(MainMenuController.Instance != null ? "Main menu is up" : "No main menu");
             EngineHost.RunUntilQuit();
             return EngineHost.ExitCode;
+        }
+
+        /// <summary>The start itself, shared with the tests: the game's assembly booted with the scene layout.</summary>
+        public static void Boot()
+        {
+            // The pause menu's LAN-address probe stays on this machine.
+            Environment.SetEnvironmentVariable("WEEDGAME_LAN_PROBE", "127.0.0.1");
+            EngineHost.Boot(SceneLayout.Game, SceneLayout.Build);
         }
     }
 }

@@ -27,8 +27,7 @@ namespace WeedGame.Tests
         void Boot()
         {
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", SaveDir);
-            Environment.SetEnvironmentVariable("WEEDGAME_LAN_PROBE", "127.0.0.1");
-            EngineHost.Boot(SceneLayout.Game, SceneLayout.Build);
+            Program.Boot();
             Frames(3);
         }
 
