@@ -72,13 +72,7 @@ namespace Mirror
             if (!clientOn) return;
             clientOn = false;
             EngineHost.AfterLateUpdate -= Connecting;
-            var local = NetworkServer.localConnection;
-            if (local != null)
-            {
-                OnServerDisconnect(local);
-                NetworkServer.connections.Remove(local.connectionId);
-                NetworkServer.localConnection = null;
-            }
+            if (NetworkServer.localConnection != null) NetworkServer.RemoveConnection(NetworkServer.localConnection, this);
             NetworkClient.Shutdown();
             OnClientDisconnect();
         }

@@ -175,6 +175,12 @@ namespace Mirror
             if (!connections.ContainsKey(conn.connectionId)) return;
             var manager = NetworkManager.singleton;
             if (conn == localConnection && manager != null) { manager.StopClient(); return; }
+            RemoveConnection(conn, manager);
+        }
+
+        // The server side of a disconnect: the manager's callback (else the player goes), then the connection is dropped.
+        internal static void RemoveConnection(NetworkConnectionToClient conn, NetworkManager manager)
+        {
             if (manager != null) manager.OnServerDisconnect(conn);
             else DestroyPlayerForConnection(conn);
             connections.Remove(conn.connectionId);
