@@ -1,5 +1,4 @@
 // Stand-in for the scene's casino boat and its games, laid out in code.
-using Mirror;
 using UnityEngine;
 using WeedGame.Casino;
 using WeedGame.World;
@@ -14,14 +13,12 @@ namespace WeedGame.Host
         /// and the roulette amidships, two poker tables (the second VIP) aft, the paddle wheel astern.</summary>
         static partial void LayoutCasino()
         {
-            CasinoNet<CasinoDirector>(Obj("CasinoDirector", Vector3.zero));
+            Net<CasinoDirector>(Obj("CasinoDirector", Vector3.zero));
 
             Vector3 moored = new Vector3(-14f, 0f, -75f);
             var boat = Obj("CasinoBoat", moored, 90f).transform;
             Color hull = new Color(0.92f, 0.92f, 0.88f), deck = new Color(0.5f, 0.33f, 0.2f);
-            var hullGo = Obj("Hull", new Vector3(0f, -0.75f, -1f), 0f, boat);
-            Box(hullGo, new Vector3(15.6f, 1.5f, 50f));
-            DecorCatalog.Prim(PrimitiveType.Cube, hullGo.transform, Vector3.zero, new Vector3(15.6f, 1.5f, 50f), hull);
+            Solid("Hull", boat, new Vector3(0f, -0.75f, -1f), new Vector3(15.6f, 1.5f, 50f), hull);
             DecorCatalog.Prim(PrimitiveType.Cube, boat, new Vector3(0f, 0.01f, -1f), new Vector3(15f, 0.02f, 49f), deck);
             DecorCatalog.Prim(PrimitiveType.Cube, boat, new Vector3(0f, 4.2f, -1f), new Vector3(15.6f, 0.2f, 50f), new Color(0.7f, 0.15f, 0.15f));   // the awning
             var wheel = Anchor(boat, "Wheel", new Vector3(0f, 1f, -28.2f));
@@ -56,13 +53,7 @@ namespace WeedGame.Host
         {
             var go = Obj(name, pos, yaw, boat);
             Box(go, size, center + Vector3.up * (size.y * 0.5f));
-            return CasinoNet<T>(go, ("vip", vip));
-        }
-
-        static T CasinoNet<T>(GameObject go, params (string, object)[] fields) where T : Component
-        {
-            Add<NetworkIdentity>(go);
-            return Add<T>(go, fields);
+            return Net<T>(go, ("vip", vip));
         }
     }
 }
