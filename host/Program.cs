@@ -14,7 +14,8 @@ namespace WeedGame.Host
             Boot();
             EngineHost.Frame();
             Debug.Log(MainMenuController.Instance != null ? "Main menu is up" : "No main menu");
-            EngineHost.RunUntilQuit();
+            // The plain start runs at the game's pace; the -selftest play-through steps flat out.
+            EngineHost.RunUntilQuit(realTime: Array.IndexOf(Environment.GetCommandLineArgs(), "-selftest") < 0);
             return EngineHost.ExitCode;
         }
 

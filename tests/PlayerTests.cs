@@ -58,13 +58,14 @@ namespace WeedGame.Tests
         }
 
         [Fact]
-        public void Greening_out_counts_once_and_a_fast_strain_speeds_the_walk()
+        public void Getting_baked_and_greening_out_count_once_and_a_fast_strain_speeds_the_walk()
         {
             using var run = GameRun.Start().Host();
             var stoned = run.Get<PlayerStoned>();
             for (int i = 0; i < 12; i++) stoned.ServerPuff("Hattie's Heirloom", 1f, 2.6f);
             Assert.True(stoned.GreenedOut);
             Assert.Equal(1, run.Get<PlayerStats>().Get(StatKey.GreenedOut));
+            Assert.Equal(1, run.Get<PlayerStats>().Get(StatKey.TimesBaked));   // passing 0.9 on the way
 
             PlayerHighEffect.Local.BeginPuff("Hattie's Heirloom", false, 0f);
             Assert.True(run.Until(() => PlayerHighEffect.Local.Felt >= 1f, 10f));
@@ -111,6 +112,9 @@ namespace WeedGame.Tests
             Assert.False(run.Shows(said));
 
             run.Press(Key.T);
+            Vector3 at = run.Player.transform.position;
+            run.Hold(Key.W, 0.5f);   // typing a "w" into the open chat does not walk
+            Assert.True(Vector3.Distance(at, run.Player.transform.position) < 0.05f);
             field.text = "hello island";
             run.Press(Key.Enter);
             Assert.True(run.Shows(said + "hello island"));
@@ -127,6 +131,7 @@ namespace WeedGame.Tests
             Assert.Equal(2, PlayerAvatar.Local.Rig.EmoteId);
             run.Press(Key.C);
             Assert.Equal(3, PlayerAvatar.Local.Rig.EmoteId);
+            Assert.Equal(3, run.Get<PlayerStats>().Get(StatKey.Emotes));
 
             run.Press(Key.N);
             Assert.True(run.Shows("Show the island how you feel"));

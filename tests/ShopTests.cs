@@ -67,7 +67,7 @@ namespace WeedGame.Tests
         }
 
         [Fact]
-        public void Phone_delivery_from_the_threads_shop_costs_five_more()
+        public void Phone_delivery_from_the_threads_shop_costs_five_more_and_the_phone_asks_for_a_gig_and_gives_it_up()
         {
             using var run = GameRun.Start().Host();
             var eco = run.Get<PlayerEconomy>();
@@ -83,6 +83,16 @@ namespace WeedGame.Tests
             run.Click(run.FindButton("Buy  -  $65"));
             Assert.Equal(35, eco.Money);
             Assert.Equal("outfit_hawaiian", run.Get<PlayerInventory>().WornOutfit);
+
+            var gigs = run.Get<PlayerGigs>();
+            run.Press(Key.Escape);
+            run.Press(Key.Tab);
+            run.Click(Row("Any work today?"));
+            Assert.True(run.Until(() => gigs.State == PlayerGigs.Offered, 1f));
+            Assert.Contains(HudNotice.History, m => m.Contains("look for the \"!\" on their porch"));
+            run.Press(Key.Tab);
+            run.Click(Row("Give up the gig"));
+            Assert.True(run.Until(() => gigs.State == PlayerGigs.None, 1f));
         }
 
         [Fact]
@@ -221,7 +231,7 @@ namespace WeedGame.Tests
         }
 
         [Fact]
-        public void R_sets_your_own_tray_down_and_R_again_puts_it_away()
+        public void R_sets_your_own_tray_down_G_carries_it_and_R_again_puts_it_away()
         {
             using var run = GameRun.Start().Host();
             int Trays() => Object.FindObjectsByType<RollingTray>(FindObjectsSortMode.None).Length;
@@ -233,6 +243,9 @@ namespace WeedGame.Tests
             Assert.InRange(Vector3.Distance(own.transform.position, run.Player.transform.position), 0.5f, 2f);
             run.LookAt(own.transform.position);
             Assert.StartsWith("[E] Roll a joint", PlayerInteractor.Local.CurrentPrompt);
+            run.Press(Key.G);
+            Assert.True(own.GetComponent<Carryable>().IsCarried);
+            run.Press(Key.G);
 
             run.Press(Key.R);
             Assert.Equal(before, Trays());

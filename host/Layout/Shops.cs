@@ -35,9 +35,9 @@ namespace WeedGame.Host
             Box(dealer, new Vector3(0.6f, 1.8f, 0.6f), new Vector3(0f, -0.1f, 0f));
             Add<DealerNpc>(dealer, ("meetPoints", points));
 
-            Tray(Obj("RollingTray", new Vector3(6f, 0f, 12f)), true);
+            Tray(Obj("RollingTray", new Vector3(6f, 0f, 12f)));
             var own = EngineHost.NewPrefab("OwnRollingTray");
-            Tray(own, false);
+            Tray(own);
             Set(PlayerPrefab.GetComponent<PlayerSmoking>(), ("trayPrefab", own));
         }
 
@@ -52,12 +52,12 @@ namespace WeedGame.Host
             Add<ShopNpc>(Obj("Keeper", new Vector3(0f, 0f, 1.1f), 180f, shop.transform), ("preset", preset), ("outfit", outfit));
         }
 
-        /// <summary>A rolling tray on the ground: the floor the rig sits on is about 1 x 0.64 m.</summary>
-        static void Tray(GameObject go, bool carryable)
+        /// <summary>A carryable rolling tray on the ground: the floor the rig sits on is about 1 x 0.64 m.</summary>
+        static void Tray(GameObject go)
         {
             Add<NetworkIdentity>(go);
             Box(go, new Vector3(1f, 0.06f, 0.66f), new Vector3(0f, 0.03f, 0f));
-            if (carryable) Add<Carryable>(go);
+            Add<Carryable>(go);
             Add<RollingTray>(go);
         }
     }

@@ -154,7 +154,11 @@ namespace WeedGame.Avatar
         public void DoEmote(int id) => CmdEmote(id);
 
         [Command]
-        void CmdEmote(int id) => RpcEmote(id);
+        void CmdEmote(int id)
+        {
+            GetComponent<PlayerStats>()?.ServerAdd(StatKey.Emotes);
+            RpcEmote(id);
+        }
 
         [ClientRpc]
         void RpcEmote(int id) => Rig?.PlayEmote(id);

@@ -43,8 +43,9 @@ namespace WeedGame.Effects
             StrainEffect smoked = StrainDatabase.Get(jointId);
             float strength = smoked.fovBoost / 12f;
             float gain = 0.35f * k * power * strength / (1f + tolerance);
-            bool wasGreen = GreenedOut;
+            bool wasGreen = GreenedOut, wasBaked = level >= 0.9f;
             level = Mathf.Min(level + gain, 1.4f);
+            if (level >= 0.9f && !wasBaked) GetComponent<PlayerStats>()?.ServerAdd(StatKey.TimesBaked);
             if (GreenedOut && !wasGreen) GetComponent<PlayerStats>()?.ServerAdd(StatKey.GreenedOut);
             tolerance = Mathf.Min(1f, tolerance + gain * 0.04f);
             highDuration = smoked.highDuration;

@@ -5,8 +5,8 @@ using UnityEngine;
 namespace WeedGame.Player
 {
     /// <summary>
-    /// The stack of open panels. Esc runs the top entry's action; the cursor is free while any
-    /// panel is open and locked again when the last one closes.
+    /// The stack of open panels. Esc runs the top entry's action; the cursor is free and the local
+    /// player held still while any panel is open, and both are given back when the last one closes.
     /// </summary>
     public static class UiFocus
     {
@@ -25,6 +25,7 @@ namespace WeedGame.Player
         {
             stack.RemoveAll(e => e.owner == owner);
             stack.Add(new Entry { owner = owner, onEscape = onEscape });
+            HoldPlayer(true);
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
         }
@@ -32,10 +33,19 @@ namespace WeedGame.Player
         public static void Pop(object owner)
         {
             if (stack.RemoveAll(e => e.owner == owner) == 0 || stack.Count > 0) return;
+            HoldPlayer(false);
             // Back to mouse-look only when a local player is there to look around.
             if (PlayerInteractor.Local == null) return;
             Cursor.lockState = CursorLockMode.Locked;
             Cursor.visible = false;
+        }
+
+        static void HoldPlayer(bool hold)
+        {
+            var pc = PlayerInteractor.Local != null ? PlayerInteractor.Local.GetComponent<PlayerController>() : null;
+            if (pc == null) return;
+            pc.SetMovementLocked(hold);
+            pc.SetLookLocked(hold);
         }
 
         public static bool IsTop(object owner) => stack.Count > 0 && stack[stack.Count - 1].owner == owner;

@@ -8,7 +8,7 @@ namespace WeedGame.UI
 {
     /// <summary>
     /// The phone: [Tab] opens it, [P] goes straight to texting the dealer. Text the dealer for a
-    /// strain unlocked by your lifetime earnings, or order from the shops with delivery.
+    /// strain unlocked by your lifetime earnings, order from the shops with delivery, or ask for a gig.
     /// </summary>
     public class PhoneUI : MonoBehaviour
     {
@@ -38,18 +38,27 @@ namespace WeedGame.UI
 
         private static void ShowPhone()
         {
-            ListMenuUI.Row[] rows =
+            PlayerGigs gigs = PlayerGigs.Local;
+            var rows = new List<ListMenuUI.Row>
             {
                 new ListMenuUI.Row { label = "Text the dealer", hint = "Pick a strain - he names a meet point", enabled = true },
                 new ListMenuUI.Row { label = "Smoke shop delivery", hint = "Gear and seeds, +$5 an item", enabled = true },
                 new ListMenuUI.Row { label = "Threads delivery", hint = "Clothes, +$5 an item", enabled = true },
+                new ListMenuUI.Row { label = "Any work today?", hint = "Ask the neighbours for a gig", enabled = gigs != null },
             };
-            ListMenuUI.Show("Phone", null, rows, index =>
+            // Only while a gig is offered or running.
+            if (gigs != null && gigs.State != PlayerGigs.None)
+            {
+                rows.Add(new ListMenuUI.Row { label = "Give up the gig", hint = "Tell them you can't make it", enabled = true });
+            }
+            ListMenuUI.Show("Phone", null, rows.ToArray(), index =>
             {
                 if (index == 0) { ShowDealer(); return; }
                 ListMenuUI.Close();
                 if (index == 1) { GearShopUI.Show(true); }
-                else { StoreUI.Show(StoreUI.Kind.Threads, true); }
+                else if (index == 2) { StoreUI.Show(StoreUI.Kind.Threads, true); }
+                else if (index == 3) { gigs.RequestGig(); }
+                else { gigs.CmdGiveUp(); }
             }, Money);
         }
 

@@ -91,10 +91,17 @@ namespace UnityEngine
             for (int i = 0; i < maxFrames; i++) { if (done()) return true; Frame(); }
             return done();
         }
-        public static int RunUntilQuit(int maxFrames = int.MaxValue)
+        /// <summary>realTime: one frame per step of wall-clock time, as the player runs; else flat out.</summary>
+        public static int RunUntilQuit(int maxFrames = int.MaxValue, bool realTime = false)
         {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             int n = 0;
-            while (!QuitRequested && n < maxFrames) { Frame(); n++; }
+            while (!QuitRequested && n < maxFrames)
+            {
+                Frame(); n++;
+                double ahead = n * Time.Step - clock.Elapsed.TotalSeconds;
+                if (realTime && ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
+            }
             return n;
         }
 
