@@ -24,12 +24,15 @@ namespace WeedGame.Audio
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Bootstrap()
         {
-            // This runs after each scene load. It only adds a new instance when none exists.
+            // This runs once, after the first scene load. It only adds a new instance when none
+            // exists, and that instance is kept across later scene loads.
             if (FindAnyObjectByType<AmbientAudio>() != null)
             {
                 return;
             }
-            new GameObject("Ambience").AddComponent<AmbientAudio>();
+            var ambience = new GameObject("Ambience");
+            DontDestroyOnLoad(ambience);
+            ambience.AddComponent<AmbientAudio>();
         }
 
         private void Awake()
