@@ -263,6 +263,21 @@ namespace WeedGame.Avatar
             }
             mesh.vertices = v;
             if (nn.Length == v.Length) mesh.normals = nn;
+            // A mirroring matrix flips handedness, so each triangle's index order is reversed.
+            if (m.determinant < 0f)
+            {
+                for (int sub = 0; sub < mesh.subMeshCount; sub++)
+                {
+                    int[] t = mesh.GetTriangles(sub);
+                    for (int k = 0; k + 2 < t.Length; k += 3)
+                    {
+                        int tmp = t[k + 1];
+                        t[k + 1] = t[k + 2];
+                        t[k + 2] = tmp;
+                    }
+                    mesh.SetTriangles(t, sub);
+                }
+            }
             mesh.RecalculateBounds();
             return mesh;
         }

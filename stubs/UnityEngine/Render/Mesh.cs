@@ -21,6 +21,10 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> n) => norms = n.ToArray();
         public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uvs = u.ToArray(); }
         public void SetTriangles(List<int> t, int submesh) => tris = t.ToArray();
+        // One submesh: every SetTriangles call replaces the whole index list.
+        public int subMeshCount => 1;
+        public int[] GetTriangles(int submesh) => triangles;
+        public void SetTriangles(int[] t, int submesh) => triangles = t;
         public void MarkDynamic() { }
         public void Clear() { verts = new Vector3[0]; norms = new Vector3[0]; uvs = new Vector2[0]; tris = new int[0]; bounds = default; }
 
