@@ -185,6 +185,23 @@ namespace WeedGame.Tests
         }
 
         [Fact]
+        public void Poker_a_raise_below_the_minimum_from_a_short_stack_puts_in_only_what_it_has()
+        {
+            using var run = Docked(out _);
+            var table = Game<PokerTable>();
+            Join(run, table, PokerTable.SeatLocal(1, 1.15f), new Vector3(0f, 0.75f, 0f));
+            table.BuyIn(100);
+            int me = table.MySeat();
+            Assert.True(run.Until(() => table.TurnSeat == me && table.Phase == PokerTable.Preflop, 60f));
+            var seat = table.seats[me];
+            seat.stack = 1;   // what is left after earlier hands: less than any full raise
+            table.seats[me] = seat;
+            table.Act(PokerTable.ActRaise, 0);
+            Assert.Equal(0, table.seats[me].stack);
+            Assert.True(table.seats[me].allIn);
+        }
+
+        [Fact]
         public void The_boat_keeps_the_day_clock_refuses_bets_away_and_the_jackpots_are_saved()
         {
             using var run = GameRun.Start().Host();

@@ -398,7 +398,7 @@ namespace WeedGame.Casino
                     // The raise is clamped between a minimum raise and everything the seat has. An
                     // all-in always targets the whole stack, even when that is less than a minimum
                     // raise.
-                    int target = action == ActAllIn ? cap : Mathf.Clamp(raiseTo, currentBet + minRaise, cap);
+                    int target = action == ActAllIn ? cap : Mathf.Min(Mathf.Max(raiseTo, currentBet + minRaise), cap);
                     // A "raise" that doesn't top the current bet becomes a check or call. Here
                     // action stays ActRaise, so the chip sound still plays.
                     if (target <= currentBet) goto case ActCheckCall;   // too small to be a raise
