@@ -389,8 +389,8 @@ namespace WeedGame.Casino
                     // The winding is picked from the cross product against the outward normal, so
                     // each quad is front-facing on the outside whatever the vertex order yields.
                     bool facesOut = Vector3.Dot(Vector3.Cross(v[b + 1] - v[b], v[b + 3] - v[b]), nseg) >= 0;
-                    if (facesOut) { tri.Add(b); tri.Add(b + 3); tri.Add(b + 1); tri.Add(b + 1); tri.Add(b + 3); tri.Add(b + 2); }
-                    else { tri.Add(b); tri.Add(b + 1); tri.Add(b + 3); tri.Add(b + 1); tri.Add(b + 2); tri.Add(b + 3); }
+                    if (facesOut) { tri.Add(b); tri.Add(b + 1); tri.Add(b + 3); tri.Add(b + 1); tri.Add(b + 2); tri.Add(b + 3); }
+                    else { tri.Add(b); tri.Add(b + 3); tri.Add(b + 1); tri.Add(b + 1); tri.Add(b + 3); tri.Add(b + 2); }
                 }
                 var m = new Mesh { name = "SlotDrum" };
                 m.SetVertices(v); m.SetUVs(0, uv); m.SetNormals(nrm); m.SetTriangles(tri, 0);
