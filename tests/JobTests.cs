@@ -107,16 +107,25 @@ namespace WeedGame.Tests
         }
 
         [Fact]
-        public void Packing_an_item_dragged_into_the_box_is_packed_and_the_shift_pays()
+        public void Packing_the_items_dragged_into_the_box_are_packed_tape_held_past_the_seam_end_stays_straight_and_the_shift_pays()
         {
             using var run = GameRun.Start().Host();
             var g = ClockIn<PackingGame>(run, JobKind.Packing);
-            g.DevSolution(0, out var origin, out int rot);
-            Down(run, g, V(g.DevGrabPoint(0), 0.06f));
-            while (g.DevRot(0) != rot) { Mouse.current.Press(1); run.Frames(1); Mouse.current.Release(1); run.Frames(1); }   // right click turns it
-            var spot = V(g.DevCellCentre(origin), 0.06f);
-            Up(run, g, spot, spot);
-            Assert.True(g.DevPlaced(0));
+            for (int i = 0; i < g.DevPieceCount; i++)
+            {
+                g.DevSolution(i, out var origin, out int rot);
+                Down(run, g, V(g.DevGrabPoint(i), 0.06f));
+                while (g.DevRot(i) != rot) { Mouse.current.Press(1); run.Frames(1); Mouse.current.Release(1); run.Frames(1); }   // right click turns it
+                var spot = V(g.DevCellCentre(origin), 0.06f);
+                Up(run, g, spot, spot);
+                Assert.True(g.DevPlaced(i));
+            }
+            Assert.True(run.Until(() => g.DevStage == "Tape", 2f));
+            // Pulled 5 mm beside the seam and held a moment past its right end: still straight tape.
+            Vector2 a = g.DevSeamStart, b = g.DevSeamEnd + new Vector2(0.1f, 0f), off = new Vector2(0f, 0.005f);
+            Drag(run, g, Enumerable.Range(0, 60).Select(i => V(Vector2.Lerp(a, b, Mathf.Min(i / 39f, 1f)) + off, 0.13f)).ToArray());
+            Assert.Equal("Label", g.DevStage);
+            Assert.True(run.Shows("Nice straight tape."));
             FinishGreat(run, JobKind.Packing, g);
         }
 

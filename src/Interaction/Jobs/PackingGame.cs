@@ -621,11 +621,11 @@ namespace WeedGame.Interaction.Jobs
             if (input.held)
             {
                 // Only forward motion counts. Moving back or standing still changes nothing.
-                if (cursor.x > tapeEnd)
+                if (Mathf.Min(cursor.x, SeamX1 + 0.04f) > tapeEnd)
                 {
                     // Sideways error times the distance advanced: an area. Divided by the length
                     // later, it gives the mean distance from the seam.
-                    tapeDev += Mathf.Abs(cursor.y - SeamZ) * (cursor.x - tapeEnd);
+                    tapeDev += Mathf.Abs(cursor.y - SeamZ) * (Mathf.Min(cursor.x, SeamX1 + 0.04f) - tapeEnd);
                     tapeEnd = Mathf.Min(cursor.x, SeamX1 + 0.04f);
                     tapeSamples++;
                 }
