@@ -363,7 +363,7 @@ namespace WeedGame.Interaction.Jobs
             var move = (mowerPos - lastMowerPos) / Mathf.Max(0.001f, dt);
             // Below 0.25 units per second nothing is cut, so standing still with the mower never
             // mows.
-            if (move.magnitude < 0.25f) return;
+            if (move.magnitude < 0.25f) { if (Site.EPressed && Prompt != null) StartHedge(); return; }
 
             // mostly-horizontal movement is an along-the-length pass
             bool along = Mathf.Abs(move.x) > move.magnitude * 0.94f;
