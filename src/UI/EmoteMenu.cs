@@ -28,7 +28,9 @@ namespace WeedGame.UI
         private static void Bootstrap()
         {
             if (FindAnyObjectByType<EmoteMenu>() != null) return;
-            new GameObject("EmoteMenu").AddComponent<EmoteMenu>();
+            var go = new GameObject("EmoteMenu");
+            go.AddComponent<EmoteMenu>();
+            DontDestroyOnLoad(go);
         }
 
         private void Update()
