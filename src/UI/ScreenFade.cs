@@ -84,7 +84,14 @@ namespace WeedGame.UI
             // The loop ends with alpha just short of 1, so this sets full black before the
             // callback runs.
             cover.color = Color.black;
-            atBlack?.Invoke();
+            try
+            {
+                atBlack?.Invoke();
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogException(e);
+            }
             yield return null;
             yield return null; // let the swap settle under the black
             t = 0f;
