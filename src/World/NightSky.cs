@@ -50,7 +50,7 @@ namespace WeedGame.World
             // stars never expire or get replaced.
             main.startLifetime = 1e7f;
             main.startSpeed = 0f;
-            main.simulationSpace = ParticleSystemSimulationSpace.World;
+            main.simulationSpace = ParticleSystemSimulationSpace.Local;
             // The cap is above the 900 stars emitted, so none are dropped.
             main.maxParticles = 1200;
             var emission = stars.emission;
