@@ -184,7 +184,7 @@ namespace WeedGame.World
                 foreach (var l in leaves)
                     l.GetComponent<Renderer>().sharedMaterial = leafMat;
                 // Everything on the cola but the pistils takes the bud colour.
-                foreach (var r in cola.GetComponentsInChildren<Renderer>())
+                foreach (var r in cola.GetComponentsInChildren<Renderer>(true))
                     if (r.sharedMaterial != pistilMat) r.sharedMaterial = budMat;
             }
 
