@@ -113,8 +113,9 @@ namespace WeedGame.World
             pending.Clear();
             var all = Object.FindObjectsByType<TextMesh>(FindObjectsInactive.Include);
             RequestAll(all);
-            // Requesting characters can rebuild the atlas again and re-queue fonts; clearing here
-            // keeps that from starting another refresh next frame.
+            // Requesting characters can rebuild the atlas again and re-queue fonts; those are
+            // regenerated here too, and clearing keeps that from starting another refresh next frame.
+            fonts.UnionWith(pending);
             pending.Clear();
             RegenerateAll(all, fonts);
         }
