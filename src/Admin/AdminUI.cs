@@ -35,7 +35,7 @@ namespace WeedGame.Admin
             // Runs once after the first scene loads. It skips creating a second instance if one is
             // already in the scene.
             if (Object.FindAnyObjectByType<AdminUI>() != null) return;
-            new GameObject("AdminUI").AddComponent<AdminUI>();
+            DontDestroyOnLoad(new GameObject("AdminUI").AddComponent<AdminUI>().gameObject);
         }
 
         /// <summary>Only the host sees it.</summary>

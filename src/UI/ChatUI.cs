@@ -44,7 +44,7 @@ namespace WeedGame.UI
         {
             lines.Clear();
             if (FindAnyObjectByType<ChatUI>() != null) return;
-            new GameObject("ChatUI").AddComponent<ChatUI>();
+            DontDestroyOnLoad(new GameObject("ChatUI").AddComponent<ChatUI>().gameObject);
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace WeedGame.UI
         private static void Bootstrap()
         {
             if (FindAnyObjectByType<GoalHud>() != null) return;
-            new GameObject("GoalHud").AddComponent<GoalHud>();
+            DontDestroyOnLoad(new GameObject("GoalHud").AddComponent<GoalHud>().gameObject);
         }
 
         private void Update()

@@ -37,7 +37,7 @@ namespace WeedGame.UI
         {
             // Skips creation when an InventoryUI already exists in the loaded scene.
             if (FindAnyObjectByType<InventoryUI>() != null) { return; }
-            new GameObject("InventoryUI").AddComponent<InventoryUI>();
+            DontDestroyOnLoad(new GameObject("InventoryUI").AddComponent<InventoryUI>().gameObject);
         }
 
         private void Awake()

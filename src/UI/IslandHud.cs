@@ -70,7 +70,7 @@ namespace WeedGame.UI
         {
             // Runs before the first scene loads and adds a HUD only if none exists yet.
             if (FindAnyObjectByType<IslandHud>() != null) return;
-            new GameObject("IslandHud").AddComponent<IslandHud>();
+            DontDestroyOnLoad(new GameObject("IslandHud").AddComponent<IslandHud>().gameObject);
         }
 
         void OnEnable() { HudNotice.Notified += OnNotice; }

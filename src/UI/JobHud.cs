@@ -23,7 +23,7 @@ namespace WeedGame.UI
         {
             if (FindAnyObjectByType<JobHud>())
                 return;
-            new GameObject("JobHud").AddComponent<JobHud>();
+            DontDestroyOnLoad(new GameObject("JobHud").AddComponent<JobHud>().gameObject);
         }
 
         void OnEnable()

@@ -29,9 +29,11 @@ namespace WeedGame.UI
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Bootstrap()
         {
-            // Runs after every scene load, so this guard keeps it to one logbook.
+            // Runs once, after the first scene load; the guard keeps it to one logbook, and the
+            // logbook is kept across later scene loads.
             if (FindAnyObjectByType<JournalUI>() != null) return;
             instance = new GameObject("JournalUI").AddComponent<JournalUI>();
+            DontDestroyOnLoad(instance.gameObject);
         }
 
         void Awake() => instance = this;

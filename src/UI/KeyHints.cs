@@ -20,7 +20,7 @@ namespace WeedGame.UI
         static void Bootstrap()
         {
             if (FindAnyObjectByType<KeyHints>() != null) return;
-            new GameObject("KeyHints").AddComponent<KeyHints>();
+            DontDestroyOnLoad(new GameObject("KeyHints").AddComponent<KeyHints>().gameObject);
         }
 
         void Update()

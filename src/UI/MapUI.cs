@@ -40,7 +40,7 @@ namespace WeedGame.UI
         static void Bootstrap()
         {
             if (FindAnyObjectByType<MapUI>() != null) return;
-            new GameObject("MapUI").AddComponent<MapUI>();
+            DontDestroyOnLoad(new GameObject("MapUI").AddComponent<MapUI>().gameObject);
         }
 
         /// <summary>

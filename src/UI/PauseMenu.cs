@@ -38,7 +38,7 @@ namespace WeedGame.UI
         static void Bootstrap()
         {
             if (FindAnyObjectByType<PauseMenu>() != null) return;
-            new GameObject("PauseMenu").AddComponent<PauseMenu>();
+            DontDestroyOnLoad(new GameObject("PauseMenu").AddComponent<PauseMenu>().gameObject);
         }
 
         void Update()

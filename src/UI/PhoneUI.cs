@@ -16,7 +16,7 @@ namespace WeedGame.UI
         private static void Bootstrap()
         {
             if (FindAnyObjectByType<PhoneUI>() != null) { return; }
-            new GameObject("PhoneUI").AddComponent<PhoneUI>();
+            DontDestroyOnLoad(new GameObject("PhoneUI").AddComponent<PhoneUI>().gameObject);
         }
 
         private void Update()

@@ -58,7 +58,7 @@ namespace WeedGame.UI
         {
             if (FindAnyObjectByType<RollingHud>())
                 return;
-            new GameObject("RollingHud").AddComponent<RollingHud>();
+            DontDestroyOnLoad(new GameObject("RollingHud").AddComponent<RollingHud>().gameObject);
         }
 
         void OnEnable()

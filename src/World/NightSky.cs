@@ -26,7 +26,7 @@ namespace WeedGame.World
             // Only adds a sky when none exists after the scene loads, so a NightSky placed in the
             // scene is kept.
             if (FindAnyObjectByType<NightSky>() != null) return;
-            new GameObject("NightSky").AddComponent<NightSky>();
+            DontDestroyOnLoad(new GameObject("NightSky").AddComponent<NightSky>().gameObject);
         }
 
         private void Start()
