@@ -12,7 +12,7 @@ using Xunit;
 
 namespace WeedGame.Tests
 {
-    /// <summary>Jobs 47-51 of ../shared/jobs.md: the casino boat in host's scene, docked through the director's
+    /// <summary>The casino boat in host's scene, docked through the director's
     /// test mode 1 unless the schedule itself is under test.</summary>
     public class CasinoTests
     {

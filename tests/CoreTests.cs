@@ -12,7 +12,7 @@ using Xunit;
 
 namespace WeedGame.Tests
 {
-    /// <summary>Issue 3's shared core (interaction, focus, reach, catalogues, saves) through host's layout.</summary>
+    /// <summary>The shared core (interaction, focus, reach, catalogues, saves) through host's layout.</summary>
     public class CoreTests
     {
         static Vector3 InFront(Component c, float d) => c.transform.position + c.transform.forward * d + Vector3.up * 0.05f;

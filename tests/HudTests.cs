@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 namespace WeedGame.Tests
 {
-    /// <summary>Jobs 14, 16, 21, 36 and 46 of ../shared/jobs.md: the HUD, the [I] and [J] screens, day and night,
+    /// <summary>The HUD, the [I] and [J] screens, day and night,
     /// ambient sound and the radio, through host's scene and the keyboard.</summary>
     public class HudTests
     {

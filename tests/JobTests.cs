@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace WeedGame.Tests
 {
-    /// <summary>Jobs 28-34 of ../shared/jobs.md: the seven shifts at host's job sites, through [E], the mouse and the keys.</summary>
+    /// <summary>The seven shifts at host's job sites, through [E], the mouse and the keys.</summary>
     public class JobTests
     {
         static JobSite Site(JobKind k) => Object.FindObjectsByType<JobSite>(FindObjectsSortMode.None).First(s => s.Kind == k);

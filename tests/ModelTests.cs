@@ -14,7 +14,7 @@ using Object = UnityEngine.Object;
 
 namespace WeedGame.Tests
 {
-    /// <summary>Issue 5: the code-built models, each through the first commit's caller in host's scene.</summary>
+    /// <summary>The code-built models, each through its caller in src, in host's scene.</summary>
     public class ModelTests
     {
         static Transform Child(Transform t, string name) => t.GetComponentsInChildren<Transform>(true).FirstOrDefault(c => c.name == name);

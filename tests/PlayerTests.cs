@@ -14,7 +14,7 @@ using Xunit;
 
 namespace WeedGame.Tests
 {
-    /// <summary>Jobs 9-13, 25-27 and 52 of ../shared/jobs.md: the player's keys after Host, through host's scene layout.</summary>
+    /// <summary>The player's keys after Host, through host's scene layout.</summary>
     public class PlayerTests
     {
         [Fact]

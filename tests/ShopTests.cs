@@ -12,7 +12,7 @@ using Xunit;
 
 namespace WeedGame.Tests
 {
-    /// <summary>Issue 10: the shops, the phone, the dealer, the rolling tray and your own tray, through host's layout.</summary>
+    /// <summary>The shops, the phone, the dealer, the rolling tray and your own tray, through host's layout.</summary>
     public class ShopTests
     {
         /// <summary>A shown button whose text starts with the label (list rows add a hint line under it).</summary>

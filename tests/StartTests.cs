@@ -16,7 +16,7 @@ using Xunit;
 
 namespace WeedGame.Tests
 {
-    /// <summary>Jobs 1-5, 7 and 8 of ../shared/jobs.md, from the start through host's scene layout.</summary>
+    /// <summary>From the start on, through host's scene layout.</summary>
     public class StartTests
     {
         [Fact]

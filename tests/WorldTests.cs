@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace WeedGame.Tests
 {
-    /// <summary>Jobs 22 and 35-45 of ../shared/jobs.md: the island's objects in host's scene, through [E] and the keyboard.</summary>
+    /// <summary>The island's objects in host's scene, through [E] and the keyboard.</summary>
     public class WorldTests
     {
         static T Field<T>(object o, string name)

@@ -3,7 +3,7 @@ using UnityEngine.UI;
 
 namespace WeedGame.UI
 {
-    /// <summary>Keeps a label readable on whatever surface is behind it (VALIDATION release-bar item 5).
+    /// <summary>Keeps a label readable on whatever surface is behind it.
     /// The problem: UiFactory defaults labels to dark ink, which is right on a cream panel, but an
     /// HUD label sitting over bright scenery (the objective card's ribbon, the coordinates readout in
     /// the top corner) lost almost all contrast. Rather than tune every label by
