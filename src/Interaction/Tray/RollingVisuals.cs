@@ -385,7 +385,7 @@ namespace WeedGame.Interaction.Tray
                     // streaks.
                     float grain = WeedModels.Fbm(arc * 50f, warp * 5f, 41);
                     float chalk = WeedModels.Fbm(i * 0.8f, j * 0.8f, 43);
-                    var px = (Color)paper * (0.93f + 0.08f * grain + 0.04f * (chalk - 0.5f));
+                    var px = paper * (0.93f + 0.08f * grain + 0.04f * (chalk - 0.5f));
                     // The gum strip along one edge.
                     if (warp < 0.075f) px = Color.Lerp(px, px * new Color(0.97f, 0.94f, 0.84f), 0.7f);
                     // The crease and the band seams.
@@ -586,10 +586,10 @@ namespace WeedGame.Interaction.Tray
             ground = Mathf.Lerp(ground, state.ground, k);
             cardT = Mathf.Lerp(cardT, state.card, k);
             pourLeft = Mathf.Lerp(pourLeft, state.pourLeft, k);
-            rolled = Mathf.Lerp(rolled, (float)state.rolled, 1f - Mathf.Exp(-18f * dt));
-            pack = Mathf.Lerp(pack, (float)state.pack, k);
-            lickT = Mathf.Lerp(lickT, (float)state.lickT, k);
-            twist = Mathf.Lerp(twist, (float)state.twist, k);
+            rolled = Mathf.Lerp(rolled, state.rolled, 1f - Mathf.Exp(-18f * dt));
+            pack = Mathf.Lerp(pack, state.pack, k);
+            lickT = Mathf.Lerp(lickT, state.lickT, k);
+            twist = Mathf.Lerp(twist, state.twist, k);
             twistAngle = Mathf.Lerp(twistAngle, state.twistAngle, k);
             if (state.bins != null)
                 for (int i = 0; i < 12 && i < state.bins.Length; i++)
