@@ -51,7 +51,7 @@ namespace WeedGame.Interaction.Tray
         public float GumZ => Crease + paperWidth * 0.5f + LiftToward + 0.004f;
         public Vector2 CrutchSpot => new Vector2(PaperX0 + crutchLength * 0.5f, Crease);
         public Vector2 TipSpot => new Vector2(PaperX1 + 0.002f, Crease + paperWidth * 0.5f);
-        public float LickPlaneY => 0.05f + ropeR1 * 1.6f;
+        public float LickPlaneY => LiftHeight + ropeR1 * 1.6f;
 
         public RollLayout(RollStyle s)
         {

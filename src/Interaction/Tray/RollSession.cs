@@ -224,7 +224,7 @@ namespace WeedGame.Interaction.Tray
                     ground = Mathf.Min(1f, ground + Mathf.Abs(da) / (360f * grindTurns));
                     grindSpeed = Mathf.Lerp(grindSpeed, Mathf.Abs(da) / 360f / dt, 1f - Mathf.Exp(-8f * dt));
                     // Radius quality peaks at 0.0406 and reaches 0 about 0.03 to either side.
-                    float radial = 1f - Mathf.Clamp01(Mathf.Abs(r - 0.0406f) / 0.030450001f);
+                    float radial = 1f - Mathf.Clamp01(Mathf.Abs(r - RollLayout.GrindRing) / 0.030450001f);
                     // Up to 2.2 turns per second is full quality; it falls to 0.35 at 4.5.
                     float speed = grindSpeed <= 2.2f ? 1f
                         : Mathf.Lerp(1f, 0.35f, Mathf.InverseLerp(2.2f, 4.5f, grindSpeed));

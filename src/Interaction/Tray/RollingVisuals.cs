@@ -254,7 +254,7 @@ namespace WeedGame.Interaction.Tray
             grinder.localPosition = new Vector3(Layout.grinder.x, 0f, Layout.grinder.y);
 
             var gs = 1f;
-            Piece(grinder, "Body", Knurled(0.028f * gs, 0.028f * gs, 30, 0.05f, floral), bodyMat, Vector3.zero, Quaternion.identity);
+            Piece(grinder, "Body", Knurled(RollLayout.GrinderR * gs, RollLayout.BodyH * gs, 30, 0.05f, floral), bodyMat, Vector3.zero, Quaternion.identity);
             // 0.02912 is 1.04 × the body radius, so the band stands just proud of the body.
             if (modern) Piece(grinder, "Band", Knurled(0.02912f * gs, 0.006f * gs, 30, 0f, false), AvatarMaterials.Metal(item.color2, 0.85f, 1f), new Vector3(0f, 0.0098f * gs, 0f), Quaternion.identity);
             Piece(grinder, "Floor", Knurled(0.0224f * 1.1f * gs, 0.0012f * gs, 20, 0f, false), blackMat, new Vector3(0f, 0.0235f, 0f), Quaternion.identity);
@@ -266,8 +266,8 @@ namespace WeedGame.Interaction.Tray
                 heaps.Add(WeedModels.Place(grinder, "HeapB", WeedModels.GroundHeap(strainB, 0.0224f * gs, 0.009f * gs, 240, 1), strainB, new Vector3(0f, 0.024f * gs, 0f), Quaternion.Euler(0f, 90f, 0f), 1f));
 
             lid = new GameObject("Lid").transform; lid.SetParent(transform, false);
-            Piece(lid, "Cap", Knurled(0.02856f * gs, 0.011f * gs, 30, 0.06f, floral), capMat, Vector3.zero, Quaternion.identity);
-            Piece(lid, "Top", Knurled(0.0196f * gs, 0.0015f * gs, 20, 0f, false), item.glow ? AvatarMaterials.Emissive(item.color2, 1.8f) : AvatarMaterials.Metal(body * 0.9f, 0.8f, 0.9f), new Vector3(0f, 0.011f * gs, 0f), Quaternion.identity);
+            Piece(lid, "Cap", Knurled(0.02856f * gs, RollLayout.LidH * gs, 30, 0.06f, floral), capMat, Vector3.zero, Quaternion.identity);
+            Piece(lid, "Top", Knurled(0.0196f * gs, 0.0015f * gs, 20, 0f, false), item.glow ? AvatarMaterials.Emissive(item.color2, 1.8f) : AvatarMaterials.Metal(body * 0.9f, 0.8f, 0.9f), new Vector3(0f, RollLayout.LidH * gs, 0f), Quaternion.identity);
             Piece(lid, "Teeth", Teeth(0.0224f * 1.1f * gs, 0.004f * gs, true), toothMat, new Vector3(0f, 0.0004f * gs, 0f), Quaternion.identity);
             if (item.glow)
             {
@@ -277,7 +277,7 @@ namespace WeedGame.Interaction.Tray
                 var light = lightGo.AddComponent<Light>();
                 light.color = item.color2; light.range = 0.6f; light.intensity = 0.5f; light.shadows = LightShadows.None;
             }
-            lid.localPosition = new Vector3(Layout.lidRest.x, 0.011f * gs, Layout.lidRest.y);
+            lid.localPosition = new Vector3(Layout.lidRest.x, RollLayout.LidH * gs, Layout.lidRest.y);
             lid.localRotation = Quaternion.Euler(180f, 0f, 0f);
         }
 
@@ -462,9 +462,9 @@ namespace WeedGame.Interaction.Tray
             guideRoot = new GameObject("Guides").transform; guideRoot.SetParent(transform, false);
             var mint = AvatarMaterials.Emissive(new Color(0.55f, 1f, 0.6f), 0.9f);
             var cream = AvatarMaterials.Emissive(new Color(1f, 0.9f, 0.55f), 0.6f);
-            grindRing = Piece(guideRoot, "GrindRing", Annulus(0.0406f, 0.0012f), mint, new Vector3(Layout.grinder.x, 0.0396f, Layout.grinder.y), Quaternion.identity);
+            grindRing = Piece(guideRoot, "GrindRing", Annulus(RollLayout.GrindRing, 0.0012f), mint, new Vector3(Layout.grinder.x, 0.0396f, Layout.grinder.y), Quaternion.identity);
             crutchMark = Piece(guideRoot, "CrutchMark", Annulus(Layout.crutchRadius * 2.2f, 0.0008f), mint, new Vector3(Layout.CrutchSpot.x, 0.0006f, Layout.CrutchSpot.y), Quaternion.identity);
-            twistRing = Piece(guideRoot, "TwistRing", Annulus(0.016f, 0.0009f), mint, Vector3.zero, Quaternion.identity);
+            twistRing = Piece(guideRoot, "TwistRing", Annulus(RollLayout.TwistRing, 0.0009f), mint, Vector3.zero, Quaternion.identity);
 
             // the crease: two thin lines the weed is sprinkled between
             float x0 = Layout.RopeX0, x1 = Layout.RopeX1;
@@ -643,7 +643,7 @@ namespace WeedGame.Interaction.Tray
             var rotation = Quaternion.Euler(-112f * tilted + shake, 0f, shake * 0.4f);
             if (spriked)
             {
-                var mouth = new Vector3(0f, 0.028f, 0f);
+                var mouth = new Vector3(0f, RollLayout.BodyH, 0f);
                 // Subtracting the rotated mouth offset puts the mouth over the cursor. The mouth
                 // hangs at 0.018 when fully tipped and 0.030 when level.
                 target = Cursor3(0.018f + 0.012f * (1f - tilted)) - rotation * mouth;
@@ -657,11 +657,11 @@ namespace WeedGame.Interaction.Tray
             float closed = step == RollStep.Grind && stepTimer > 0.75f || step == RollStep.Crutch || step >= RollStep.Roll ? 1f : 0f;
             // The grinder's mouth is at 0.028, the body's height, so the lid lands on top however
             // the grinder is tipped.
-            var cupHere = base.transform.InverseTransformPoint(grinder.TransformPoint(new Vector3(0f, 0.028f, 0f)));
+            var cupHere = base.transform.InverseTransformPoint(grinder.TransformPoint(new Vector3(0f, RollLayout.BodyH, 0f)));
             // The grinder's rotation is taken into construction space, then turned by lidAngle
             // about its axis.
             var toggled = Quaternion.Inverse(transform.rotation) * grinder.rotation * Quaternion.Euler(0f, -lidAngle, 0f);
-            var rest = new Vector3(Layout.lidRest.x, 0.011f, Layout.lidRest.y);
+            var rest = new Vector3(Layout.lidRest.x, RollLayout.LidH, Layout.lidRest.y);
             var beside = Quaternion.Euler(180f, 0f, 0f);
             lidBlend = Mathf.MoveTowards(lidBlend, closed, dt / 0.4f);
             var blend = lidBlend * lidBlend * (3f - 2f * lidBlend);
@@ -865,7 +865,7 @@ namespace WeedGame.Interaction.Tray
             lift = Mathf.SmoothDamp(lift, tLift, ref liftVel, 0.28f, float.PositiveInfinity, force ? 1f : dt);
             var curl = roll.RadiusAt(0f);
             var posedRot = Quaternion.Euler(-105f * lift, 0f, 0f);
-            var floor_ = new Vector3(Layout.paperCenter.x, 0.05f, Layout.paperCenter.y - 0.045f + cz);
+            var floor_ = new Vector3(Layout.paperCenter.x, RollLayout.LiftHeight, Layout.paperCenter.y + RollLayout.LiftToward + cz);
             // shift the group so the roll stays on its anchor while it rises
             var anchor = new Vector3(Layout.paperCenter.x, 0f, Layout.paperCenter.y);
             // The rotation pivots about the roll's axis point (0, curl, cz). Subtracting the
