@@ -37,7 +37,7 @@ namespace WeedGame.Interaction.Tray
         private float spill, pourLeft = 1f;
         private Vector2 pourAt;
         private bool hasPourAt;
-        private readonly float[] bins = new float[12];
+        private readonly float[] bins = new float[RollLayout.Bins];
 
         // --- roll ---
         private float pack, rolled = 0.02f, lastZ, strokeFrom = 0.06f, strokeDir, strokePeak;
@@ -367,7 +367,7 @@ namespace WeedGame.Interaction.Tray
             else
             {
                 float err = 0f;
-                for (int k = 0; k < 12; k++) err += Mathf.Abs(bins[k] / sum - layout.target[k]);
+                for (int k = 0; k < RollLayout.Bins; k++) err += Mathf.Abs(bins[k] / sum - layout.target[k]);
                 // Evenness is 1 - err / 1.2: err 0.3 gives 0.75 and 1.2 or more gives 0.
                 Evenness = Mathf.Clamp01(1f - err * 0.5f / 0.6f);
             }
@@ -594,8 +594,8 @@ namespace WeedGame.Interaction.Tray
             s.pouring = Step == RollStep.Sprinkle && held && pourLeft > 0f && StepTime >= 0.5f;
             // The array is allocated only when missing or the wrong size, so a reused state keeps
             // its buffer.
-            if (s.bins == null || s.bins.Length != 12) s.bins = new byte[12];
-            for (int k = 0; k < 12; k++)
+            if (s.bins == null || s.bins.Length != RollLayout.Bins) s.bins = new byte[RollLayout.Bins];
+            for (int k = 0; k < RollLayout.Bins; k++)
                 s.bins[k] = (byte)Mathf.Clamp(Mathf.RoundToInt(bins[k] / layout.target[k] * 128f), 0, 255);
             s.spill = spill;
             s.rolled = rolled;
@@ -631,7 +631,7 @@ namespace WeedGame.Interaction.Tray
                 case RollStep.Sprinkle:
                     // Bins proportional to target give Evenness 1 at any quality; only the spill
                     // of (1 - quality) × 0.3 lowers the score.
-                    for (int k = 0; k < 12; k++) bins[k] = layout.target[k] * Mathf.Lerp(0.6f, 1f, quality);
+                    for (int k = 0; k < RollLayout.Bins; k++) bins[k] = layout.target[k] * Mathf.Lerp(0.6f, 1f, quality);
                     pourLeft = 0f; spill = (1f - quality) * 0.3f; ScoreSprinkle();
                     break;
                 case RollStep.Roll:
@@ -659,7 +659,7 @@ namespace WeedGame.Interaction.Tray
                 case RollStep.Crutch: card = amount; break;
                 case RollStep.Sprinkle:
                     pourLeft = 1f - amount;
-                    for (int k = 0; k < 12; k++) bins[k] = layout.target[k] * amount * Mathf.Clamp01((amount * 12f - k) * 0.9f + 0.3f);
+                    for (int k = 0; k < RollLayout.Bins; k++) bins[k] = layout.target[k] * amount * Mathf.Clamp01((amount * RollLayout.Bins - k) * 0.9f + 0.3f);
                     break;
                 case RollStep.Roll:
                     pack = Mathf.Clamp01(amount * 2f);

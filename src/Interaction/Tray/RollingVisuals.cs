@@ -592,7 +592,7 @@ namespace WeedGame.Interaction.Tray
             twist = Mathf.Lerp(twist, state.twist, k);
             twistAngle = Mathf.Lerp(twistAngle, state.twistAngle, k);
             if (state.bins != null)
-                for (int i = 0; i < 12 && i < state.bins.Length; i++)
+                for (int i = 0; i < bins && i < state.bins.Length; i++)
                     binShown[i] = Mathf.Lerp(binShown[i], state.bins[i] / 128f, 1f - Mathf.Exp(-10f * dt));
 
             UpdateGrinder(dt);
@@ -1115,15 +1115,15 @@ namespace WeedGame.Interaction.Tray
 
         readonly List<Transform> heaps = new List<Transform>();
         /// <summary>
-        /// Sized with a literal 12 that must match bins; the loops index up to bins.
+        /// One list per bin, holding that bin's rope slice for each strain.
         /// </summary>
-        readonly List<Transform>[] ropeParts = new List<Transform>[12];
+        readonly List<Transform>[] ropeParts = new List<Transform>[bins];
         int shownStep = -1;
         float pourLeft = 1f, rolled = 0.02f;
         /// <summary>
-        /// Same literal 12 as bins. Values are amounts where 1.0 is 128 units of a state bin.
+        /// Values are amounts where 1.0 is 128 units of a state bin.
         /// </summary>
-        readonly float[] binShown = new float[12];
+        readonly float[] binShown = new float[bins];
         /// <summary>
         /// -1 means no finish yet; Update checks for &gt;= 0.
         /// </summary>
