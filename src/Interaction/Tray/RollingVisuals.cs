@@ -632,8 +632,8 @@ namespace WeedGame.Interaction.Tray
             float tilt = 0f;
             // Tipping starts 0.35 s into the sprinkle. It rests at 0.3 between pours, and at 3 per
             // second a full swing takes about 0.33 s.
-            bool spriked = step == RollStep.Sprinkle && stepTimer > 0.35f;
-            if (spriked) tilt = state.pouring ? 1f : 0.3f;
+            bool tipping = step == RollStep.Sprinkle && stepTimer > 0.35f;
+            if (tipping) tilt = state.pouring ? 1f : 0.3f;
             grinderTilt = Mathf.MoveTowards(grinderTilt, tilt, dt * 3f);
 
             // Tipped about its mouth, so the mouth stays over the cursor.
@@ -641,14 +641,14 @@ namespace WeedGame.Interaction.Tray
             float shake = state.pouring ? Mathf.Sin(age * 30f) * 3.5f : 0f;
             // Full tilt is -112°. Pouring adds a ±3.5° shake at 30 rad/s, about 4.8 Hz.
             var rotation = Quaternion.Euler(-112f * tilted + shake, 0f, shake * 0.4f);
-            if (spriked)
+            if (tipping)
             {
                 var mouth = new Vector3(0f, RollLayout.BodyH, 0f);
                 // Subtracting the rotated mouth offset puts the mouth over the cursor. The mouth
                 // hangs at 0.018 when fully tipped and 0.030 when level.
                 target = Cursor3(0.018f + 0.012f * (1f - tilted)) - rotation * mouth;
             }
-            grinderPos = Vector3.SmoothDamp(grinderPos, target, ref grinderVel, spriked ? 0.06f : 0.2f, float.PositiveInfinity, dt);
+            grinderPos = Vector3.SmoothDamp(grinderPos, target, ref grinderVel, tipping ? 0.06f : 0.2f, float.PositiveInfinity, dt);
             grinder.localPosition = grinderPos;
             grinder.localRotation = rotation;
 
@@ -660,7 +660,7 @@ namespace WeedGame.Interaction.Tray
             var cupHere = base.transform.InverseTransformPoint(grinder.TransformPoint(new Vector3(0f, RollLayout.BodyH, 0f)));
             // The grinder's rotation is taken into construction space, then turned by lidAngle
             // about its axis.
-            var toggled = Quaternion.Inverse(transform.rotation) * grinder.rotation * Quaternion.Euler(0f, -lidAngle, 0f);
+            var onCup = Quaternion.Inverse(transform.rotation) * grinder.rotation * Quaternion.Euler(0f, -lidAngle, 0f);
             var rest = new Vector3(Layout.lidRest.x, RollLayout.LidH, Layout.lidRest.y);
             var beside = Quaternion.Euler(180f, 0f, 0f);
             lidBlend = Mathf.MoveTowards(lidBlend, closed, dt / 0.4f);
@@ -668,7 +668,7 @@ namespace WeedGame.Interaction.Tray
             // Arcs 0.05 up at the midpoint of the move, lying level at both ends.
             float half = Mathf.Sin(blend * Mathf.PI);
             lid.localPosition = Vector3.Lerp(rest, cupHere, blend) + Vector3.up * (half * 0.05f);
-            lid.localRotation = Quaternion.Slerp(beside, toggled, blend);
+            lid.localRotation = Quaternion.Slerp(beside, onCup, blend);
 
             // heaps in the teeth
             float dome = step == RollStep.Sprinkle ? Mathf.Max(0.04f, pourLeft) : step == RollStep.Crutch ? 1f : step == RollStep.Grind ? ground : 0.04f;
@@ -740,9 +740,9 @@ namespace WeedGame.Interaction.Tray
         {
             var step = Step;
             float a = step == RollStep.Crutch ? cardT : step > RollStep.Crutch ? 1f : 0f;
-            bool cardAway = a < 0.999f;
-            if (card.gameObject.activeSelf != cardAway) card.gameObject.SetActive(cardAway);
-            if (cardAway)
+            bool cardShown = a < 0.999f;
+            if (card.gameObject.activeSelf != cardShown) card.gameObject.SetActive(cardShown);
+            if (cardShown)
             {
                 // The card narrows from its near edge as it is rolled up.
                 float folded = 0.05f * (1f - a);
@@ -783,8 +783,8 @@ namespace WeedGame.Interaction.Tray
             crutch.localPosition = crutchPos;
             crutch.localRotation = Quaternion.Slerp(crutch.localRotation, rot, k);
             crutch.localScale = new Vector3(scale, scale, 1f);
-            bool onRope = step > RollStep.Grind || a > 0.02f;
-            if (crutch.gameObject.activeSelf != onRope) crutch.gameObject.SetActive(onRope);
+            bool crutchShown = step > RollStep.Grind || a > 0.02f;
+            if (crutch.gameObject.activeSelf != crutchShown) crutch.gameObject.SetActive(crutchShown);
         }
 
         // ------------------------------------------------------------ roll
@@ -865,15 +865,15 @@ namespace WeedGame.Interaction.Tray
             lift = Mathf.SmoothDamp(lift, tLift, ref liftVel, 0.28f, float.PositiveInfinity, force ? 1f : dt);
             var curl = roll.RadiusAt(0f);
             var posedRot = Quaternion.Euler(-105f * lift, 0f, 0f);
-            var floor_ = new Vector3(Layout.paperCenter.x, RollLayout.LiftHeight, Layout.paperCenter.y + RollLayout.LiftToward + cz);
+            var raised = new Vector3(Layout.paperCenter.x, RollLayout.LiftHeight, Layout.paperCenter.y + RollLayout.LiftToward + cz);
             // shift the group so the roll stays on its anchor while it rises
             var anchor = new Vector3(Layout.paperCenter.x, 0f, Layout.paperCenter.y);
             // The rotation pivots about the roll's axis point (0, curl, cz). Subtracting the
-            // rotated pivot keeps that point on board2, which moves from the resting anchor to
-            // floor_ as lift goes from 0 to 1.
-            var board2 = Vector3.Lerp(anchor + new Vector3(0f, curl, cz), floor_, lift);
+            // rotated pivot keeps that point on axisAt, which moves from the resting anchor to
+            // raised as lift goes from 0 to 1.
+            var axisAt = Vector3.Lerp(anchor + new Vector3(0f, curl, cz), raised, lift);
             rollGroup.localRotation = posedRot;
-            rollGroup.localPosition = board2 - posedRot * new Vector3(0f, curl, cz);
+            rollGroup.localPosition = axisAt - posedRot * new Vector3(0f, curl, cz);
 
             // gum: a strip along the paper's free edge, from late in the roll
             bool gumVisible = step >= RollStep.Lick && step <= RollStep.Twist || step == RollStep.Roll && rolled > 0.8f;
@@ -883,8 +883,8 @@ namespace WeedGame.Interaction.Tray
                 var g = gum[i];
                 if (g.gameObject.activeSelf != gumVisible) g.gameObject.SetActive(gumVisible);
                 if (!gumVisible) continue;
-                float fracWidth = (i + 0.5f) / GumSegments;
-                float x = Layout.PaperX0 - Layout.paperCenter.x + Layout.paperLength * fracWidth;
+                float fracLength = (i + 0.5f) / GumSegments;
+                float x = Layout.PaperX0 - Layout.paperCenter.x + Layout.paperLength * fracLength;
                 // The strip starts 0.0004 past the roll centre line and spans flatFar (at least
                 // 0.0015). GumLine uses the same offset and must stay in step with it.
                 g.transform.localPosition = new Vector3(x, 0.00035f, cz + depth * 0.5f + 0.0004f);
@@ -1030,14 +1030,14 @@ namespace WeedGame.Interaction.Tray
                 case RollStep.Lick:
                 case RollStep.Twist:
                 {
-                    bool tipv = step == RollStep.Twist;
+                    bool twisting = step == RollStep.Twist;
                     handL.SetPose(HandPose.Pinch, false); handR.SetPose(HandPose.Pinch, false);
                     var relL = Quaternion.LookRotation(new Vector3(0.8f, -0.35f, 0.55f), new Vector3(0f, 1f, 0.2f));
                     // During the twist the wrist saw-tooths from -30° to +30° with every 60° of
                     // twistAngle.
-                    var relR = Quaternion.Euler(0f, 0f, tipv ? Mathf.Repeat(twistAngle, 60f) - 30f : 0f) * Quaternion.LookRotation(new Vector3(-0.85f, -0.3f, 0.5f), new Vector3(0f, 1f, 0.3f));
+                    var relR = Quaternion.Euler(0f, 0f, twisting ? Mathf.Repeat(twistAngle, 60f) - 30f : 0f) * Quaternion.LookRotation(new Vector3(-0.85f, -0.3f, 0.5f), new Vector3(0f, 1f, 0.3f));
                     PlaceHand(handL, true, 0, OnRoll(Layout.PaperX0 + 0.004f, 0.5f, 1.05f), relL, dt);
-                    PlaceHand(handR, true, 0, OnRoll(tipv ? Layout.PaperX1 + 0.003f : Layout.RopeX1 - 0.003f, 0.5f, 1.05f), relR, dt);
+                    PlaceHand(handR, true, 0, OnRoll(twisting ? Layout.PaperX1 + 0.003f : Layout.RopeX1 - 0.003f, 0.5f, 1.05f), relR, dt);
                     break;
                 }
                 default:
