@@ -308,7 +308,7 @@ namespace WeedGame.Interaction.Jobs
             if (Vector2.Distance(cursor, NutPos(active)) > HoldR)
             {
                 slips++;
-                Say(Stoned > 0.2f ? "The socket keeps sliding off the nut..." : "Slipped off - keep circling around the nut.", tone: true);
+                Say(Stoned > 0.2f ? "The socket keeps sliding off the nut..." : "Slipped off - keep circling around the nut.", bad: true);
                 GameAudio.Play("drop", 0.25f, 1.6f);
                 if (!loosen) ReleaseTighten(active);
                 active = -1;
@@ -357,7 +357,7 @@ namespace WeedGame.Interaction.Jobs
                     // An overtightened nut still completes and enters the order, but it adds zero
                     // to the torque average.
                     order.Add(active); torqueSum += 0f; torqueCount++;
-                    Say("Crack - overtightened! You stripped that stud.", tone: true);
+                    Say("Crack - overtightened! You stripped that stud.", bad: true);
                     GameAudio.Play("crack", 0.6f, 1f);
                     active = -1;
                     CheckTightened();
@@ -382,7 +382,7 @@ namespace WeedGame.Interaction.Jobs
             torqueSum += q; torqueCount++;
             n.state = NutState.Done; nuts[i] = n; order.Add(i);
             GameAudio.Play("clink", 0.45f, 0.85f);
-            Say(q >= 1f ? "Spot on." : "A touch too tight.", tone: q < 1f);
+            Say(q >= 1f ? "Spot on." : "A touch too tight.", bad: q < 1f);
             CheckTightened();
         }
 
@@ -420,7 +420,7 @@ namespace WeedGame.Interaction.Jobs
             // score 1 - 1/4 = 0.75. A single nut scores 1.
             float p = order.Count > 1 ? 1f - wrong / (float)(order.Count - 1) : 1f;
             patternSum += p; patternCount++;
-            if (p < 0.99f) Say("Star pattern - skip one nut each time.", tone: true);
+            if (p < 0.99f) Say("Star pattern - skip one nut each time.", bad: true);
         }
 
         int NextStar()
@@ -542,7 +542,7 @@ namespace WeedGame.Interaction.Jobs
                 // The pour rate ramps up to 0.11 per second over about 0.71 s of holding. At full
                 // rate, 0.3 to 0.7 takes about 3.6 s.
                 oil += Mathf.Min(1f, pourHeld * 1.4f) * 0.11f * dt; // the longer it's held, the faster it pours
-                if (oil > 1f) { oil = 1f; Say("It's glugging out the top!", tone: true); }
+                if (oil > 1f) { oil = 1f; Say("It's glugging out the top!", bad: true); }
                 if (Time.time > pourSound) { pourSound = Time.time + 0.8f; GameAudio.Play("pour", 0.35f, 0.7f); }
             }
             else pourHeld = 0f;
@@ -555,7 +555,7 @@ namespace WeedGame.Interaction.Jobs
                 // scores 1 - 0.05/0.15 ≈ 0.67.
                 oilScore = oil <= OilHi ? 1f : Mathf.Clamp01(1f - (oil - OilHi) / 0.15f);
                 stage = Stage.CapOn;
-                Say(oilScore >= 1f ? "Right in the band. Cap back on." : "A bit over... cap back on.", tone: oilScore < 1f);
+                Say(oilScore >= 1f ? "Right in the band. Cap back on." : "A bit over... cap back on.", bad: oilScore < 1f);
             }
             else if (!pouring && input.released && oil > 0.05f) Say("A bit more.");
         }

@@ -104,7 +104,7 @@ namespace WeedGame.Interaction.Jobs
         /// as old.
         /// </summary>
         private float feedbackAt = -99f; private string feedback; private bool feedbackBad;
-        protected void Say(string text, bool tone = false) { feedback = text; feedbackAt = Time.time; feedbackBad = tone; }
+        protected void Say(string text, bool bad = false) { feedback = text; feedbackAt = Time.time; feedbackBad = bad; }
 
         // ---- helpers the games use ---------------------------------------------------
         protected System.Random Rng;
