@@ -129,8 +129,8 @@ namespace WeedGame.Interaction.Jobs
             level = JobKit.Node(transform, "SpiritLevel", Vector3.zero, default);
             JobKit.Box(level, "Body", JobKit.Mat(new Color(0.95f, 0.78f, 0.1f), 0.4f), Vector3.zero, new Vector3(0.30f, 0.022f, 0.028f));
             JobKit.Box(level, "Vial", JobKit.Glow(new Color(0.7f, 1f, 0.4f), 0.4f), new Vector3(0, 0.004f, -0.0145f), new Vector3(0.07f, 0.012f, 0.002f));
-            JobKit.Box(level, "MarkL", JobKit.Mat(Color.black, FaceZ), new Vector3(-0.009f, 0.004f, -0.016f), new Vector3(0.002f, 0.014f, 0.001f));
-            JobKit.Box(level, "MarkR", JobKit.Mat(Color.black, FaceZ), new Vector3(0.009f, 0.004f, -0.016f), new Vector3(0.002f, 0.014f, 0.001f));
+            JobKit.Box(level, "MarkL", JobKit.Mat(Color.black, 0.2f), new Vector3(-0.009f, 0.004f, -0.016f), new Vector3(0.002f, 0.014f, 0.001f));
+            JobKit.Box(level, "MarkR", JobKit.Mat(Color.black, 0.2f), new Vector3(0.009f, 0.004f, -0.016f), new Vector3(0.002f, 0.014f, 0.001f));
             bubble = JobKit.Ball(level, "Bubble", JobKit.Glow(new Color(1f, 1f, 0.9f), 1.2f),
                 new Vector3(0, 0.004f, -0.0165f), new Vector3(0.014f, 0.009f, 0.002f));
             level.gameObject.SetActive(false);
