@@ -70,8 +70,8 @@ namespace WeedGame.Interaction.Jobs
             JobKit.Box(transform, "SinkFloor", steel, new Vector3(SinkC.x, 0.004f, SinkC.y), new Vector3(SinkSize.x, 0.008f, SinkSize.y));
             foreach (int sx in new[] { -1, 1 })
             {
-                JobKit.Box(transform, "SinkWallX", steel, new Vector3(SinkC.x + sx * SinkSize.x / 2, 0.035f, SinkC.y), new Vector3(0.012f, TapR, SinkSize.y));
-                JobKit.Box(transform, "SinkWallZ", steel, new Vector3(SinkC.x, 0.035f, SinkC.y + sx * SinkSize.y / 2), new Vector3(SinkSize.x, TapR, 0.012f));
+                JobKit.Box(transform, "SinkWallX", steel, new Vector3(SinkC.x + sx * SinkSize.x / 2, 0.035f, SinkC.y), new Vector3(0.012f, 0.07f, SinkSize.y));
+                JobKit.Box(transform, "SinkWallZ", steel, new Vector3(SinkC.x, 0.035f, SinkC.y + sx * SinkSize.y / 2), new Vector3(SinkSize.x, 0.07f, 0.012f));
             }
             JobKit.Box(transform, "Suds", sudsM, new Vector3(SinkC.x, 0.022f, SinkC.y), new Vector3(SinkSize.x - 0.02f, 0.002f, SinkSize.y - 0.02f));
             JobKit.Cyl(transform, "TapPost", steel, new Vector3(TapC.x, 0.12f, SinkC.y + SinkSize.y / 2 + 0.02f), 0.012f, 0.24f);
