@@ -87,7 +87,7 @@ namespace WeedGame.Interaction.Jobs
             var bolt = JobKit.Metal(new Color(0.85f, 0.86f, 0.88f), 0.85f);
 
             // --- the car ---
-            JobKit.Box(transform, "WellBack", dark, new Vector3(0f, 0.5f, 0.24f), new Vector3(0.9f, 0.9f, WheelZ));
+            JobKit.Box(transform, "WellBack", dark, new Vector3(0f, 0.5f, 0.24f), new Vector3(0.9f, 0.9f, 0.02f));
             JobKit.Box(transform, "PanelL", car, new Vector3(-0.83f, 0.56f, 0.12f), new Vector3(0.8f, 0.72f, 0.22f));
             JobKit.Box(transform, "PanelR", car, new Vector3(0.665f, 0.56f, 0.12f), new Vector3(0.47f, 0.72f, 0.22f));
             JobKit.Box(transform, "Fender", car, new Vector3(0.03f, 0.83f, 0.12f), new Vector3(0.9f, 0.18f, 0.22f));
@@ -212,7 +212,7 @@ namespace WeedGame.Interaction.Jobs
                     threadT += dt;
                     // Threading lasts 0.9 s, and the nuts finish settling at 0.8 s. The loosening
                     // order is cleared here so the tightening pattern is scored on its own.
-                    if (threadT >= BandHi) { stage = Stage.Tighten; order.Clear(); Say("Hand-tight. Now torque them - star pattern."); }
+                    if (threadT >= 0.9f) { stage = Stage.Tighten; order.Clear(); Say("Hand-tight. Now torque them - star pattern."); }
                     break;
                 case Stage.Tighten: PlayNuts(input, false); break;
                 case Stage.CapOff: PlayCap(input, true); break;
@@ -343,7 +343,7 @@ namespace WeedGame.Interaction.Jobs
                     // shrinks as torque rises, so the needle slows on the way into the band. At 60
                     // fps and torque 0.8 that is 1.3/60 × (1 - 0.55 × 0.8) ≈ 0.012 turns per
                     // frame.
-                    if (n.turns >= SnugTurns) turn = Mathf.Min(turn, Time.deltaTime * TightenRate) * (1f - SnugTurns * Mathf.Clamp01(n.torque));
+                    if (n.turns >= SnugTurns) turn = Mathf.Min(turn, Time.deltaTime * TightenRate) * (1f - 0.55f * Mathf.Clamp01(n.torque));
                     n.turns += turn;
                     ratchetUntil = Time.time + 0.12f;
                 }
