@@ -129,7 +129,7 @@ namespace WeedGame.Interaction.Jobs
             // spatula
             spatula = JobKit.Node(transform, "Spatula", new Vector3(0, 0.05f, -0.1f));
             JobKit.Box(spatula, "Blade", JobKit.Metal(new Color(0.8f, 0.8f, 0.82f), 0.7f), new Vector3(0, 0, 0), new Vector3(0.075f, 0.003f, 0.07f));
-            JobKit.Box(spatula, "Handle", JobKit.Mat(new Color(0.12f, 0.1f, 0.09f), 0.2f), new Vector3(0, GriddleY, -0.09f), new Vector3(0.022f, 0.018f, 0.11f), new Vector3(-18, 0, 0));
+            JobKit.Box(spatula, "Handle", JobKit.Mat(new Color(0.12f, 0.1f, 0.09f), 0.2f), new Vector3(0, 0.02f, -0.09f), new Vector3(0.022f, 0.018f, 0.11f), new Vector3(-18, 0, 0));
 
             if (Interactive)
                 sizzle = JobKit.Loop(transform, "sizzle_loop", 0f, true, 12f);
@@ -594,7 +594,7 @@ namespace WeedGame.Interaction.Jobs
         void UpdateVisuals(float dt, Vector2 tool)
         {
             // spatula
-            spatula.localPosition = Vector3.Lerp(spatula.localPosition, new Vector3(tool.x + 0.01f, PattyR, tool.y - 0.03f), JobKit.Ease(25f, dt));
+            spatula.localPosition = Vector3.Lerp(spatula.localPosition, new Vector3(tool.x + 0.01f, 0.045f, tool.y - 0.03f), JobKit.Ease(25f, dt));
             foreach (var pt in patties)
             {
                 if (pt.t == null) continue;
