@@ -129,7 +129,7 @@ namespace WeedGame.Interaction.Jobs
             ghostRoot = JobKit.Node(transform, "Ghost");
             tapeGun = JobKit.Node(transform, "TapeGun", new Vector3(0.3f, 0.05f, -0.3f));
             JobKit.MeshAt(tapeGun, "Roll", Loft.Torus(0.03f, 0.012f, 1.6f, 24, 10), JobKit.Mat(new Color(0.75f, 0.6f, 0.4f), 0.4f), new Vector3(0, 0.035f, 0), new Vector3(0, 0, 90));
-            JobKit.Box(tapeGun, "Frame", JobKit.Mat(new Color(0.85f, 0.2f, 0.15f), 0.4f), new Vector3(0, 0.02f, -0.02f), new Vector3(0.012f, 0.05f, LabelD));
+            JobKit.Box(tapeGun, "Frame", JobKit.Mat(new Color(0.85f, 0.2f, 0.15f), 0.4f), new Vector3(0, 0.02f, -0.02f), new Vector3(0.012f, 0.05f, 0.09f));
             JobKit.Box(tapeGun, "Handle", JobKit.Mat(new Color(0.1f, 0.1f, 0.1f), 0.3f), new Vector3(0, 0.06f, -0.05f), new Vector3(0.02f, 0.06f, 0.025f), new Vector3(30f, 0, 0));
 
             BuildOrder();
@@ -948,7 +948,7 @@ namespace WeedGame.Interaction.Jobs
         public Vector2 DevGrabPoint(int i) => O.pieces[i].placed ? CellCentre(O.pieces[i].origin) : StagedCell(O.pieces[i], 0);
         public int DevRot(int i) => O.pieces[i].rot;
         public Vector2 DevCellCentre(Vector2Int c) => CellCentre(c);
-        public Vector2 DevSeamStart => new Vector2(SeamX0 + LabelY, SeamZ);
+        public Vector2 DevSeamStart => new Vector2(SeamX0 + 0.01f, SeamZ);
         public Vector2 DevSeamEnd => new Vector2(SeamX1 + 0.02f, SeamZ);
         public Vector2 DevLabel(int i) => new Vector2(LabelHome(i).x, LabelHome(i).z);
         public int DevRightLabel => O.rightLabel;
