@@ -162,7 +162,7 @@ namespace WeedGame.Interaction.Jobs
                 trimmer = JobKit.Node(Worker.PlayerCamera.transform, "Trimmer", new Vector3(0.22f, -0.28f, 0.55f), new Vector3(0, -6f, 0));
                 JobKit.Box(trimmer, "Body", JobKit.Mat(new Color(0.95f, 0.7f, 0.1f), 0.4f), Vector3.zero, new Vector3(0.10f, 0.10f, 0.25f), Vector3.zero);
                 JobKit.Box(trimmer, "Bar", JobKit.Metal(new Color(0.7f, 0.7f, 0.72f)), new Vector3(0, 0, 0.35f), new Vector3(0.06f, 0.012f, 0.5f), Vector3.zero);
-                for (int t = 0; t < HRows; t++)
+                for (int t = 0; t < 10; t++)
                     JobKit.Box(trimmer, "Tooth", JobKit.Metal(new Color(0.5f, 0.5f, 0.52f)), new Vector3(0, 0, 0.12f + t * 0.05f),
                         new Vector3(0.09f, 0.008f, 0.012f), Vector3.zero);
                 JobKit.NoShadows(trimmer);
