@@ -709,7 +709,7 @@ namespace WeedGame.Interaction.Jobs
                         // Torque and its band are divided by 1.1 to fit the 0..1 meter, so the
                         // rank 0 band shows as about 0.62 to 0.82.
                         meter = nuts[active].torque / 1.1f;
-                        meterLo = bandLo / 1.1f; meterHi = 0.9f / 1.1f;
+                        meterLo = bandLo / 1.1f; meterHi = BandHi / 1.1f;
                         meterLabel = "torque";
                     }
                     break;
