@@ -595,7 +595,7 @@ namespace WeedGame.Interaction.Jobs
                 {
                     int bin = -1;
                     for (int k = 0; k < 4; k++)
-                        if (Mathf.Abs(held.pos.x - BinX(k)) < 0.13f && Mathf.Abs(held.pos.y - (-0.22f)) < 0.13f) bin = k;
+                        if (Mathf.Abs(held.pos.x - BinX(k)) < 0.13f && Mathf.Abs(held.pos.y - BinZ) < 0.13f) bin = k;
                     if (bin >= 0)
                     {
                         held.done = true;
@@ -893,7 +893,7 @@ namespace WeedGame.Interaction.Jobs
                 if (!it.done && !it.grabbed && t >= it.spawnAt)
                 {
                     pos = it.pos;
-                    binAt = new Vector2(BinX((byte)it.kind), -0.22f);
+                    binAt = new Vector2(BinX((byte)it.kind), BinZ);
                     return true;
                 }
             binAt = pos = default;
