@@ -232,20 +232,20 @@ namespace WeedGame.Interaction.Jobs
 
             // Mark the fragile ones: only pieces whose known-good spot is off the walls, so the order
             // can still be packed without a fragile item touching a wall.
-            var edge = new List<int>();
+            var offWall = new List<int>();
             for (int i = 0; i < cells.Count; i++)
             {
                 bool onWall = false;
                 foreach (var c in cells[i]) { if (c.x == 0 || c.y == 0 || c.x == w - 1 || c.y == h - 1) { onWall = true; } }
-                if (!onWall) { edge.Add(i); }
+                if (!onWall) { offWall.Add(i); }
             }
             // There may be fewer off-wall pieces than asked for. Then the order simply holds fewer
             // fragile items.
-            for (int k = 0; k < fragileCount && edge.Count > 0; k++)
+            for (int k = 0; k < fragileCount && offWall.Count > 0; k++)
             {
-                int idx = Next(edge.Count);
-                o.pieces[edge[idx]].fragile = true;
-                edge.RemoveAt(idx);
+                int idx = Next(offWall.Count);
+                o.pieces[offWall[idx]].fragile = true;
+                offWall.RemoveAt(idx);
             }
 
             // The selection order IS the order sheet - shuffle it so the right answer is not a prefix
@@ -537,7 +537,7 @@ namespace WeedGame.Interaction.Jobs
         private void FinishPacking()
         {
             var o = O;
-            var boxd = new bool[o.w, o.h];
+            var filled = new bool[o.w, o.h];
             int fragileTouch = 0;
             foreach (var p in o.pieces)
             {
@@ -545,7 +545,7 @@ namespace WeedGame.Interaction.Jobs
                 foreach (var c in Shapes[p.shape])
                 {
                     var cell = p.origin + Rot(c, p.rot);
-                    boxd[cell.x, cell.y] = true;
+                    filled[cell.x, cell.y] = true;
                     if (cell.x == 0 || cell.y == 0 || cell.x == o.w - 1 || cell.y == o.h - 1) { touch = true; }
                 }
                 if (p.fragile && touch) { fragileTouch++; }
@@ -560,7 +560,7 @@ namespace WeedGame.Interaction.Jobs
                 {
                     // Each free cell not yet reached starts a new gap. The fill is 4-connected, so
                     // diagonal contact does not join gaps.
-                    if (boxd[x, y] || seen[x, y]) { continue; }
+                    if (filled[x, y] || seen[x, y]) { continue; }
                     holes++;
                     var stack = new Stack<Vector2Int>();
                     stack.Push(new Vector2Int(x, y)); seen[x, y] = true;
@@ -570,7 +570,7 @@ namespace WeedGame.Interaction.Jobs
                         foreach (var d in new[] { Vector2Int.left, Vector2Int.right, Vector2Int.up, Vector2Int.down })
                         {
                             var q = c + d;
-                            if (q.x >= 0 && q.y >= 0 && q.x < o.w && q.y < o.h && !boxd[q.x, q.y] && !seen[q.x, q.y])
+                            if (q.x >= 0 && q.y >= 0 && q.x < o.w && q.y < o.h && !filled[q.x, q.y] && !seen[q.x, q.y])
                             { seen[q.x, q.y] = true; stack.Push(q); }
                         }
                     }
@@ -592,7 +592,7 @@ namespace WeedGame.Interaction.Jobs
             {
                 for (int y = 0; y < o.h; y++)
                 {
-                    if (boxd[x, y]) { continue; }
+                    if (filled[x, y]) { continue; }
                     // Box-local coordinates, centred on boxRoot, so the peanuts slide off with the
                     // box.
                     JobKit.Ball(boxRoot, "Peanuts", peanuts, new Vector3(-o.w * C * 0.5f + (x + 0.5f) * C, 0.03f, -o.h * C * 0.5f + (y + 0.5f) * C), new Vector3(C * 0.95f, 0.05f, C * 0.95f));
