@@ -350,14 +350,14 @@ namespace WeedGame.Interaction.Jobs
         void PlayMow(float dt)
         {
             if (Worker == null) return;
-            var fwd = Worker.transform;
-            var pos = fwd.position + fwd.forward * 0.95f;
+            var body = Worker.transform;
+            var pos = body.position + body.forward * 0.95f;
             // being stoned makes the mower wander a little
             float wander = Stoned > 0.1f ? (Mathf.PerlinNoise(Time.time * 0.6f, 4.2f) - 0.5f) * 0.5f * Stoned : 0f;
-            pos += fwd.right * wander;
+            pos += body.right * wander;
             lastMowerPos = mowerPos;
             mowerPos = ToLawn(pos);
-            mowerYaw = fwd.eulerAngles.y;
+            mowerYaw = body.eulerAngles.y;
             // This is a speed in lawn units per second. The dt floor keeps a zero frame time from
             // dividing by zero.
             var move = (mowerPos - lastMowerPos) / Mathf.Max(0.001f, dt);
