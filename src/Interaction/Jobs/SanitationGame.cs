@@ -140,9 +140,9 @@ namespace WeedGame.Interaction.Jobs
                 // truck pulls past the stop until its rear lines up with the bins. The clamp keeps
                 // each stop at least 1 m beyond the previous one and 1 m short of the route end,
                 // so stops are reached in list order.
-                float dA = Mathf.Clamp(Project(w.position) + TruckRear, far + 1f, len - 1f);
-                far = dA;
-                stopDist.Add(dA);
+                float halt = Mathf.Clamp(Project(w.position) + TruckRear, far + 1f, len - 1f);
+                far = halt;
+                stopDist.Add(halt);
                 int n = 0;
                 // At Rank 0, stops alternate between one bin (even stops) and two (odd stops).
                 // Higher ranks use two. Extra child transforms are ignored.
