@@ -556,17 +556,17 @@ namespace WeedGame.Interaction.Jobs
             board.Clear();
             RebuildBoard();
 
-            int perfect = 0;
+            int tip = 0;
             // A tip needs stack > 0.9 and cook > 0.75: 2, plus 2 when speed > 0.7, plus Rank. For
             // example, a fast Rank 1 order earns 5. The Stoned bonus is added even on orders that
             // earn no tip.
-            if (stackScore > 0.9f && cookScore > 0.75f) perfect = 2 + (speed > 0.7f ? 2 : 0) + Rank;
-            if (Stoned > 0.2f) perfect += 2;
-            Tips += perfect;
+            if (stackScore > 0.9f && cookScore > 0.75f) tip = 2 + (speed > 0.7f ? 2 : 0) + Rank;
+            if (Stoned > 0.2f) tip += 2;
+            Tips += tip;
             GameAudio.Play("bell", 0.7f);
             if (stackScore < 0.7f) Say("That's not what they ordered...", true);
             else if (cookScore < 0.5f) Say(pattyCount == 0 ? "Where's the patty?!" : "The customer sends their compliments... to the vet.", true);
-            else Say(perfect > 0 ? $"Order up!  +${perfect} tip" : "Order up!", false);
+            else Say(tip > 0 ? $"Order up!  +${tip} tip" : "Order up!", false);
         }
 
         /// <summary>1 inside the band, tapering to 0 a quarter outside it.</summary>
