@@ -433,8 +433,7 @@ namespace WeedGame.Interaction.Jobs
                 // The weights sum to 1. Packing counts most, then speed, then tape, then label.
                 Score = Weighted(new[] { 0.4f, 0.2f, 0.15f, 0.25f });
                 if (Parts[0] > 0.9f && fragileHits == 0) { Tips += 3; }
-                string note = JobCatalog.IsNight(JobCatalog.Hour(DayNightCycle.CurrentT)) ? "Night shift: +20% on the base pay." : fragileHits > 0 ? "Something in one of those boxes is going to arrive in pieces." : null;
-                Note = note;
+                Note = JobCatalog.IsNight(JobCatalog.Hour(DayNightCycle.CurrentT)) ? "Night shift: +20% on the base pay." : fragileHits > 0 ? "Something in one of those boxes is going to arrive in pieces." : null;
                 Done = true;
             }
         }
