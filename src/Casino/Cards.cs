@@ -141,15 +141,15 @@ namespace WeedGame.Casino
 
             // Group ranks by how many copies: quads, trips/pairs, kickers.
             int p1 = -1, p2 = -1, k1 = -1, k2 = -1, k3 = -1;
-            int q1 = 0, t1 = 0;
+            int count1 = 0, count2 = 0;
             // Counts are scanned high to low, so p1 is the highest rank with the most copies; e.g.
-            // 8,8,8,K,K gives p1=8 (q1=3), p2=K (t1=2).
+            // 8,8,8,K,K gives p1=8 (count1=3), p2=K (count2=2).
             for (int count = 4; count >= 1; count--)
                 for (int r = 12; r >= 0; r--)
                     if (counts[r] == count)
                     {
-                        if (p1 < 0) { p1 = r; q1 = count; }
-                        else if (p2 < 0) { p2 = r; t1 = count; }
+                        if (p1 < 0) { p1 = r; count1 = count; }
+                        else if (p2 < 0) { p2 = r; count2 = count; }
                         else if (k1 < 0) k1 = r;
                         else if (k2 < 0) k2 = r;
                         else k3 = r;
@@ -158,13 +158,13 @@ namespace WeedGame.Casino
             int cat;
             // Straights are packed by top card only, since the other ranks follow from it.
             if (straightTop >= 0 && flush) return Pack(8, straightTop);
-            if (q1 == 4) cat = 7;                 // quads, kicker p2
-            else if (q1 == 3 && t1 == 2) cat = 6; // full house
+            if (count1 == 4) cat = 7;                 // quads, kicker p2
+            else if (count1 == 3 && count2 == 2) cat = 6; // full house
             else if (flush) cat = 5;
             else if (straightTop >= 0) return Pack(4, straightTop);
-            else if (q1 == 3) cat = 3;            // three of a kind, kickers p2 k1
-            else if (q1 == 2 && t1 == 2) cat = 2; // two pair
-            else if (q1 == 2) cat = 1;            // pair
+            else if (count1 == 3) cat = 3;            // three of a kind, kickers p2 k1
+            else if (count1 == 2 && count2 == 2) cat = 2; // two pair
+            else if (count1 == 2) cat = 1;            // pair
             else cat = 0;                          // high card
             return Pack(cat, p1, p2, k1, k2, k3);
         }
