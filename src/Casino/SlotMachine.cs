@@ -125,7 +125,7 @@ namespace WeedGame.Casino
             if (payAt > 0 || NetworkTime.time - spinAtServer < SpinSeconds) return;   // spin spam / spinning reels
             int bet = bets[betIndex];
             // The stake is taken before the roll. If the bet fails, nothing else changes.
-            if (!CasinoBank.TryBet(sender, transform.position, bet, vip, out var uiConn)) return;
+            if (!CasinoBank.TryBet(sender, transform.position, bet, vip, out var bettor)) return;
 
             // seed the progressive from the house cut, so the jackpot climbs as people play
             CasinoDirector.Instance?.ServerFeedJackpot(vip, Mathf.Max(bet >= 5 ? 1 : 0, Mathf.RoundToInt(bet * 0.03f)));
@@ -164,13 +164,13 @@ namespace WeedGame.Casino
                 payAt = NetworkTime.time + SpinSeconds;
                 payAmount = win;
                 payStake = bet;
-                payTo = uiConn;
+                payTo = bettor;
             }
             if (jackpot)
             {
-                CasinoBank.Stat(uiConn, StatKey.Jackpots);
+                CasinoBank.Stat(bettor, StatKey.Jackpots);
                 CasinoDirector.Instance?.ServerAnnounce(
-                    "JACKPOT! " + CasinoBank.NameOf(uiConn) + " just won " + CasinoUI.Money(win)
+                    "JACKPOT! " + CasinoBank.NameOf(bettor) + " just won " + CasinoUI.Money(win)
                     + " on the " + (vip ? "VIP " : "") + "slots aboard The Lucky Tide!");
             }
         }
@@ -333,9 +333,9 @@ namespace WeedGame.Casino
             {
                 drums[i] = JobKit.MeshAt(root, "Reel" + i, drumMesh, atlas, new Vector3((i - 1) * 0.205f, 1.14f, 0));
                 // Before any spin, reel i rests on symbol id i.
-                float ast = SlotSymbols.StripIndexOf(i, i) * 360f / SlotSymbols.Strip.Length;
-                angle[i] = ast; from[i] = ast; to[i] = ast;
-                drums[i].localRotation = Quaternion.Euler(ast, 0, 0);
+                float rest = SlotSymbols.StripIndexOf(i, i) * 360f / SlotSymbols.Strip.Length;
+                angle[i] = rest; from[i] = rest; to[i] = rest;
+                drums[i].localRotation = Quaternion.Euler(rest, 0, 0);
             }
 
             // the pull lever down the right side
@@ -362,14 +362,14 @@ namespace WeedGame.Casino
             // Built once and shared by every machine.
             return PartBuilder.Cached("slot_drum", () =>
             {
-                int half = SlotSymbols.Strip.Length;
+                int faces = SlotSymbols.Strip.Length;
                 var v = new System.Collections.Generic.List<Vector3>();
                 var uv = new System.Collections.Generic.List<Vector2>();
                 var nrm = new System.Collections.Generic.List<Vector3>();
                 var tri = new System.Collections.Generic.List<int>();
                 const float radius = 0.155f, halfWidth = 0.085f;
-                float step = 360f / half;
-                for (int i = 0; i < half; i++)
+                float step = 360f / faces;
+                for (int i = 0; i < faces; i++)
                 {
                     // Quad i is centred on i * step, so a rotation of StripIndexOf * 360 / Length
                     // lands that symbol's centre in the window.
