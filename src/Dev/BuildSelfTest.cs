@@ -221,10 +221,10 @@ namespace WeedGame.Dev
             Check(tray != null, "rolling tray exists");
             if (tray != null)
             {
-                var traySize = tray.GetComponentInChildren<Collider>().bounds;
+                var trayBounds = tray.GetComponentInChildren<Collider>().bounds;
                 // Stands 1.5 units on the -z side of the tray collider's centre, just above the
                 // ground.
-                controller.Teleport(new Vector3(traySize.center.x, 0.1f, traySize.center.z - 1.5f), 0f);
+                controller.Teleport(new Vector3(trayBounds.center.x, 0.1f, trayBounds.center.z - 1.5f), 0f);
                 yield return new WaitForSeconds(0.5f);
                 // More weed is added here so the strain picker always has something to offer.
                 inv.ServerAddWeed("Blue Dream", 3.5f);
