@@ -345,7 +345,7 @@ namespace WeedGame.Casino
                 // ball has landed.
                 bool show = phase == Showing || (phase == Spinning && frac >= 1f);
                 marker.gameObject.SetActive(show);
-                if (show) marker.localPosition = LayoutSpot(Straight, (byte)result) + Vector3.up * 0.03f;
+                if (show) marker.localPosition = LayoutSpot(Straight, result) + Vector3.up * 0.03f;
             }
         }
 
