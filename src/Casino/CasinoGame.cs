@@ -54,7 +54,7 @@ namespace WeedGame.Casino
             if (vip && !CasinoBank.IsVipEligible(interactor.gameObject))
             {
                 WeedGame.Player.HudNotice.Show(
-                    string.Format("VIP tables are for islanders who've earned ${0:N0}.", 2500));
+                    string.Format("VIP tables are for islanders who've earned ${0:N0}.", CasinoBank.VipEarnedNeeded));
                 return;
             }
             if (!TryJoin(interactor)) return;
