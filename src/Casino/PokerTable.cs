@@ -56,12 +56,12 @@ namespace WeedGame.Casino
         /// These are the server-only hole cards, two per seat. Clients only get them through
         /// TargetHole or shown.
         /// </summary>
-        private readonly byte[,] hole = new byte[6, 2];
+        private readonly byte[,] hole = new byte[SeatCount, 2];
         /// <summary>
         /// acted is set per seat once the seat has acted since the last full raise or the start of
         /// the street.
         /// </summary>
-        private readonly bool[] acted = new bool[6];
+        private readonly bool[] acted = new bool[SeatCount];
         private readonly System.Random rng = new System.Random();
         private bool runningOut;
         private double runOutNext;
