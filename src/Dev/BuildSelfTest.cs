@@ -306,7 +306,7 @@ namespace WeedGame.Dev
 
             if (casinoDirector != null)
             {
-                casinoDirector.ServerSetMode(1);
+                casinoDirector.ServerSetMode(CasinoSchedule.ModeDocked);
                 yield return null;
                 SlotMachine slot = null;
                 // Takes the first non-VIP machine found.
@@ -327,7 +327,7 @@ namespace WeedGame.Dev
                     yield return new WaitForSeconds(0.4f);
                 }
                 // Set back after the spin, so the mode change only covers the slot test.
-                casinoDirector.ServerSetMode(-1);
+                casinoDirector.ServerSetMode(CasinoSchedule.ModeSchedule);
             }
 
             // The name billboard, the fishing line, and photo mode all lean on renderer paths
