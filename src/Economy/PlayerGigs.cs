@@ -190,8 +190,8 @@ namespace WeedGame.Economy
             {
                 // Integer Range gives 5 to 11, so cash is $25 to $55 in steps of $5.
                 int cash = Random.Range(5, 12) * 5;
-                var econ0 = GetComponent<PlayerEconomy>();
-                if (econ0 != null) econ0.ServerAddMoney(cash);
+                var econ = GetComponent<PlayerEconomy>();
+                if (econ != null) econ.ServerAddMoney(cash);
                 reward = $"+${cash}";
             }
             else
