@@ -121,15 +121,15 @@ namespace WeedGame.Economy
             if (bank != null) bank.ServerAddMoney(total, true);
 
             bool promoted = false; string rankLine = JobCatalog.RankNames[serverRank];
-            var stats2 = sender.identity.GetComponent<PlayerStats>();
-            if (stats2 != null)
+            var stats = sender.identity.GetComponent<PlayerStats>();
+            if (stats != null)
             {
-                int prev = stats2.Get(J.shifts);
-                stats2.ServerAdd(J.shifts, 1);
-                stats2.ServerAdd(StatKey.JobsDone, 1);
-                if (grade == JobGrade.Perfect) stats2.ServerAdd(StatKey.PerfectShifts, 1);
-                int kinds = 0; foreach (var k in JobCatalog.All) if (stats2.Get(k.shifts) > 0) kinds++;
-                stats2.ServerSet(StatKey.JobsTried, kinds);
+                int prev = stats.Get(J.shifts);
+                stats.ServerAdd(J.shifts, 1);
+                stats.ServerAdd(StatKey.JobsDone, 1);
+                if (grade == JobGrade.Perfect) stats.ServerAdd(StatKey.PerfectShifts, 1);
+                int kinds = 0; foreach (var k in JobCatalog.All) if (stats.Get(k.shifts) > 0) kinds++;
+                stats.ServerSet(StatKey.JobsTried, kinds);
 
                 int now = prev + 1;
                 int newRank = JobCatalog.RankFor(now);
