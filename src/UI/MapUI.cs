@@ -255,12 +255,12 @@ namespace WeedGame.UI
             // as the one just scored.
             placedLabels.Add(new Rect(placedAt.x - w / 2f, placedAt.y - h / 2f, w, h));
 
-            var text2 = UiFactory.MakeLabel(dot, text, fontSize, options[best].align, color);
-            text2.horizontalOverflow = HorizontalWrapMode.Overflow;
+            var label = UiFactory.MakeLabel(dot, text, fontSize, options[best].align, color);
+            label.horizontalOverflow = HorizontalWrapMode.Overflow;
             // The offset is measured from the dot's centre, matching how the candidate rectangles
             // were scored.
-            UiFactory.Place(text2.rectTransform, new Vector2(.5f, .5f), new Vector2(.5f, .5f), options[best].offset, new Vector2(w, h));
-            var sh = text2.gameObject.AddComponent<Shadow>();
+            UiFactory.Place(label.rectTransform, new Vector2(.5f, .5f), new Vector2(.5f, .5f), options[best].offset, new Vector2(w, h));
+            var sh = label.gameObject.AddComponent<Shadow>();
             sh.effectColor = new Color(0, 0, 0, .9f);
             sh.effectDistance = new Vector2(1.5f, -1.5f);
         }
