@@ -53,10 +53,10 @@ namespace WeedGame.UI
         /// </summary>
         public static void Post(string sender, string message, bool fromLocal)
         {
-            string prefix = string.IsNullOrEmpty(sender)
+            string line = string.IsNullOrEmpty(sender)
                 ? "<color=#a8ecd9>" + message + "</color>"
                 : "<color=#" + (fromLocal ? "ffc98a" : "a8e6f0") + "><b>" + sender + "</b></color>: " + message;
-            lines.Add(new Line { text = prefix, time = Time.time });
+            lines.Add(new Line { text = line, time = Time.time });
             if (lines.Count > MaxLines) lines.RemoveAt(0);
             // Everyone hears an incoming line (a soft ping); your own echo stays quiet.
             if (!fromLocal && !string.IsNullOrEmpty(sender)) WeedGame.Audio.GameAudio.Play("message", 0.5f, 1.0f);
