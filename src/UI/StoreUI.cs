@@ -417,9 +417,9 @@ namespace WeedGame.UI
                 rowLabel.fontSize = 27;
                 rowLabel.text = entry.name + "\n"
                     + "<size=19><color=#7a6660>" + entry.blurb + "</color></size>";
-                var rowText = rowLabel.rectTransform;
-                rowText.offsetMin = new Vector2(20f, 0f);
-                rowText.offsetMax = new Vector2(-170f, 0f);
+                var rowRect = rowLabel.rectTransform;
+                rowRect.offsetMin = new Vector2(20f, 0f);
+                rowRect.offsetMax = new Vector2(-170f, 0f);
                 // Priority is seed, then worn or equipped, then owned, then price. Example: a 40
                 // item ordered by phone shows "$45", and a seed with 3 in the backpack shows "$45
                 // (x3)".
