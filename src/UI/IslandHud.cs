@@ -135,9 +135,9 @@ namespace WeedGame.UI
             ring = MakeImage("Ring", UiTheme.Ring, new Color(1f, 1f, 1f, 0f), 30f);
 
             dot = MakeImage("Dot", UiTheme.Circle, new Color(1f, 0.97f, 0.92f, 0.85f), 7f);
-            Outline propsOutline = dot.gameObject.AddComponent<Outline>();
-            propsOutline.effectColor = new Color(0.2f, 0.12f, 0.1f, 0.45f);
-            propsOutline.effectDistance = new Vector2(1f, -1f);
+            Outline dotOutline = dot.gameObject.AddComponent<Outline>();
+            dotOutline.effectColor = new Color(0.2f, 0.12f, 0.1f, 0.45f);
+            dotOutline.effectDistance = new Vector2(1f, -1f);
 
             // the prompt: [key] + label, under the dot
             promptPill = Pill(root, "Prompt", UiTheme.CreamGlass, 22);
@@ -236,9 +236,9 @@ namespace WeedGame.UI
             UiFactory.Place(track, new Vector2(0f, 0f), new Vector2(0f, 0f),
                             new Vector2(66f, 14f), new Vector2(218f, 16f));
             stonedFill = UiFactory.NewRect("Fill", track);
-            Image sfill = stonedFill.gameObject.AddComponent<Image>();
-            sfill.sprite = UiTheme.SunsetBar;
-            sfill.type = Image.Type.Sliced;
+            Image stonedFillImage = stonedFill.gameObject.AddComponent<Image>();
+            stonedFillImage.sprite = UiTheme.SunsetBar;
+            stonedFillImage.type = Image.Type.Sliced;
             // With zero offsets the fill spans its track exactly, and anchorMax.x alone sets the
             // filled fraction.
             stonedFill.anchorMin = Vector2.zero;
@@ -260,9 +260,9 @@ namespace WeedGame.UI
             UiFactory.Place(sTrack, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
                             new Vector2(0f, 9f), new Vector2(360f, 10f));
             smokeFill = UiFactory.NewRect("Fill", sTrack);
-            Image sFill = smokeFill.gameObject.AddComponent<Image>();
-            sFill.sprite = UiTheme.SunsetBar;
-            sFill.type = Image.Type.Sliced;
+            Image smokeFillImage = smokeFill.gameObject.AddComponent<Image>();
+            smokeFillImage.sprite = UiTheme.SunsetBar;
+            smokeFillImage.type = Image.Type.Sliced;
             smokeFill.anchorMin = Vector2.zero;
             smokeFill.anchorMax = new Vector2(0f, 1f);
             smokeFill.offsetMin = Vector2.zero;
