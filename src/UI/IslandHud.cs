@@ -502,7 +502,7 @@ namespace WeedGame.UI
             // A dealer 90° to the right gives -90°, a clockwise quarter turn.
             dealerArrow.localRotation = Quaternion.Euler(0f, 0f, -ang);
 
-            string line = $"<b>{dealer.DealerName}</b>  {dist:0} m  <color={"#7a6660"}>{dealer.MeetPlace}</color>";
+            string line = $"<b>{dealer.DealerName}</b>  {dist:0} m  <color={UiTheme.HexSoft}>{dealer.MeetPlace}</color>";
             if (dealerText.text != line) dealerText.text = line;
         }
 
