@@ -54,7 +54,7 @@ namespace WeedGame.Economy
         public override void OnStartServer()
         {
             base.OnStartServer();
-            for (int i = 0; i < 38; i++) counts.Add(0);
+            for (int i = 0; i < (int)StatKey.Count; i++) counts.Add(0);
         }
 
         public override void OnStartLocalPlayer()
@@ -78,7 +78,7 @@ namespace WeedGame.Economy
             }
             catch (Exception e) { Debug.LogWarning("PlayerStats: failed to load: " + e.Message); }
 
-            for (int i = 0; i < 38; i++)
+            for (int i = 0; i < (int)StatKey.Count; i++)
             {
                 int value = data.counts != null && i < data.counts.Length ? data.counts[i] : 0;
                 if (i < counts.Count) counts[i] = value;

@@ -141,7 +141,7 @@ namespace WeedGame.UI
 
             // Lists StatKey values 0 to 37 by casting the index, so each of those integers must be
             // a StatKey for its row to be labelled.
-            for (var i = 0; i < 38; i++)
+            for (var i = 0; i < (int)StatKey.Count; i++)
             {
                 var key = (StatKey)i;
                 var value = tracked != null ? tracked.Get(key) : 0;
