@@ -127,7 +127,7 @@ namespace WeedGame.World
             // Trilight ambient for the cel look.
             RenderSettings.ambientMode = UnityEngine.Rendering.AmbientMode.Trilight;
             // Ground ambient runs at 55% of its colour until dusk is full at 28°.
-            float councilBoost = Mathf.Lerp(0.55f, 1f, dusk); // ground light stays dimmer until full day
+            float groundBoost = Mathf.Lerp(0.55f, 1f, dusk); // ground light stays dimmer until full day
             RenderSettings.ambientSkyColor = Color.Lerp(new Color(0.06f, 0.08f, 0.17f), Color.Lerp(new Color(0.5f, 0.42f, 0.5f), new Color(0.6f, 0.68f, 0.82f), dusk), day)
                 * (overcast > 0f ? Mathf.Lerp(1f, 0.85f, overcast) : 1f);
             RenderSettings.ambientEquatorColor = Color.Lerp(new Color(0.06f, 0.07f, 0.14f), Color.Lerp(new Color(0.55f, 0.42f, 0.4f), new Color(0.52f, 0.52f, 0.5f), dusk), day);
@@ -135,7 +135,7 @@ namespace WeedGame.World
             // none.
             RenderSettings.ambientSkyColor += Color.white * (flash * 0.45f);
             RenderSettings.ambientEquatorColor += Color.white * (flash * 0.3f);
-            RenderSettings.ambientGroundColor = Color.Lerp(new Color(0.03f, 0.035f, 0.07f), Color.Lerp(new Color(0.25f, 0.2f, 0.2f), new Color(0.3f, 0.28f, 0.24f), dusk), day) * councilBoost;
+            RenderSettings.ambientGroundColor = Color.Lerp(new Color(0.03f, 0.035f, 0.07f), Color.Lerp(new Color(0.25f, 0.2f, 0.2f), new Color(0.3f, 0.28f, 0.24f), dusk), day) * groundBoost;
         }
     }
 }
