@@ -93,8 +93,7 @@ namespace WeedGame.World
             zenith = Color.Lerp(zenith, grey * 0.85f, overcast * 0.75f);
             horizon = Color.Lerp(horizon, grey * 1.05f, overcast * 0.7f);
             var ground = horizon * 0.75f;
-            var litBase = Mix(new Color(0.1f, 0.12f, 0.22f), new Color(1f, 0.72f, 0.52f), new Color(1f, 1f, 1f), day, dusk);
-            var cloudLit = litBase;
+            var cloudLit = Mix(new Color(0.1f, 0.12f, 0.22f), new Color(1f, 0.72f, 0.52f), new Color(1f, 1f, 1f), day, dusk);
             var cloudShade = Mix(new Color(0.03f, 0.04f, 0.09f), new Color(0.5f, 0.38f, 0.5f), new Color(0.62f, 0.69f, 0.82f), day, dusk);
             var sunDir = sun != null ? -sun.transform.forward : Vector3.up;
             var sunColor = sun != null ? sun.color : Color.white;
