@@ -19,7 +19,7 @@ namespace WeedGame.World
         /// <summary>
         /// The PlayerGigs.State value read here as a gig offered but not yet begun.
         /// </summary>
-        private const int OfferedState = 1;
+        private const int OfferedState = PlayerGigs.Offered;
 
         [SerializeField] private string displayName = "Mrs. Hattie";
         [SerializeField] private string street = "Palm Lane";
