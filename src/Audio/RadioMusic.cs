@@ -161,11 +161,11 @@ namespace WeedGame.Audio
                     if (rng.NextDouble() > density) continue;
                     // Melody notes lie 12 to 27 semitones above the root: +12 plus an interval of
                     // 0–15.
-                    int dt = bass + 12 + pentatonic[rng.Next(pentatonic.Length)];
+                    int midi = bass + 12 + pentatonic[rng.Next(pentatonic.Length)];
                     // Only odd eighths are delayed, by half the swing fraction. With swing 0.18 an
                     // offbeat lands 0.09 beat late.
                     double swing = (s % 2 == 1) ? spec.swing * 0.5 : 0.0;
-                    AddKeys(buf, barStart + (s * 0.5 + swing) * beat, Freq(dt), beat * (0.7 + rng.NextDouble()), 0.06);
+                    AddKeys(buf, barStart + (s * 0.5 + swing) * beat, Freq(midi), beat * (0.7 + rng.NextDouble()), 0.06);
                 }
 
                 // Drums: kick on 1 and ~3, snare on 2 and 4, hats every eighth (swung).
