@@ -200,7 +200,7 @@ namespace WeedGame.Audio
                 // tanh also keeps every sample inside -1..1 before normalisation.
                 v = Math.Tanh(v * 1.4);                                 // soft saturation
                 buf[i] = (float)v;
-                peak = Math.Max(peak, (float)Math.Abs(buf[i]));
+                peak = Math.Max(peak, Math.Abs(buf[i]));
             }
             // Scales the loudest sample to exactly 0.7, however dense the track is.
             float norm = 0.7f / peak;
