@@ -241,8 +241,8 @@ namespace WeedGame.Audio
                 gustA += ((float)rng.NextDouble() - gustA) * 0.0009f;
                 gustB += ((float)rng.NextDouble() - gustB) * 0.00035f;
                 float breath = Mathf.Clamp01(0.45f + (gustA - 0.5f) * 2.2f + (gustB - 0.5f) * 1.2f);
-                // swim ranges from about 0.65 to 1.05, and 3 and 7 cycles fit whole into 16 s.
-                float swim = 0.85f + 0.15f * Mathf.Sin(2f * Mathf.PI * t * fundamental * 3f + 0.4f)
+                // swell ranges from about 0.65 to 1.05, and 3 and 7 cycles fit whole into 16 s.
+                float swell = 0.85f + 0.15f * Mathf.Sin(2f * Mathf.PI * t * fundamental * 3f + 0.4f)
                                    + 0.05f * Mathf.Sin(2f * Mathf.PI * t * fundamental * 7f);
                 // The rng draw order (gustA, gustB, noise) fixes the clip for seed 7. Adding or
                 // reordering a draw changes the whole sound.
@@ -250,7 +250,7 @@ namespace WeedGame.Audio
                 float body = breathBand.Process(noise) * (0.35f + 0.65f * breath)
                              + 0.35f * airyBand.Process(noise) * breath * breath
                              + 0.3f * droneLow.Process(noise);  // always on, so the bed tracks the wind fader
-                data[i] = plosive.Process(body) * swim;
+                data[i] = plosive.Process(body) * swell;
             }
             Normalize(data, 0.05f);
             data = Seamless(data, rate / 2);
