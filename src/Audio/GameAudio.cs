@@ -737,8 +737,8 @@ namespace WeedGame.Audio
 				case "clink":
 					return Make(name, 0.3f, delegate(float t, float p)
 					{
-						float two = (Sin(3150f, t) + 0.5f * Sin(4720f, t) + 0.25f * Sin(6300f, t)) * Decay(t, 26f) * 0.2f;
-						return two + Noise() * Decay(t, 200f) * 0.2f;
+						float tone = (Sin(3150f, t) + 0.5f * Sin(4720f, t) + 0.25f * Sin(6300f, t)) * Decay(t, 26f) * 0.2f;
+						return tone + Noise() * Decay(t, 200f) * 0.2f;
 					});
 				case "ratchet_loop":
 				{
