@@ -85,7 +85,7 @@ namespace WeedGame.Admin
         private static string TargetSignature()
         {
             var sb = new System.Text.StringBuilder();
-            sb.Append((uint)(Admin != null ? Admin.Target : 0)).Append('|');
+            sb.Append(Admin != null ? Admin.Target : 0).Append('|');
             foreach (var p in Avatar.PlayerAvatar.All)
             {
                 if (p == null) continue;
