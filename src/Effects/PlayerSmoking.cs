@@ -228,7 +228,7 @@ namespace WeedGame.Effects
                 else if (Time.time >= nextCrackle)
                 {
                     nextCrackle = Time.time + 0.55f;
-                    GameAudio.Play("crackle", 0.55f, Random.Range(0.9f, LightTime));
+                    GameAudio.Play("crackle", 0.55f, Random.Range(0.9f, 1.15f));
                 }
             }
 
@@ -289,7 +289,7 @@ namespace WeedGame.Effects
             if (BusyWithBong) return;
             localDrawing = true;
             localDrawStart = Time.time;
-            nextCrackle = Time.time + BongGrams;     // a short pause before the first crackle
+            nextCrackle = Time.time + 0.35f;     // a short pause before the first crackle
             avatar?.Rig?.BeginDraw();
             CmdBeginDraw();
         }
