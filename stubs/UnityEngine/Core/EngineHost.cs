@@ -272,7 +272,7 @@ namespace UnityEngine
             }
             finally { deferDepth--; }
             Flush();
-            return original is Component oc ? (Object)map[oc] : root;
+            return original is Component oc ? map[oc] : root;
         }
 
         static GameObject CloneTree(GameObject s, Transform parent, Dictionary<Object, Object> map, List<(Component, Component)> pairs)
