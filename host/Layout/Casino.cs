@@ -28,7 +28,7 @@ namespace WeedGame.Host
                 DecorCatalog.Prim(PrimitiveType.Cube, wheel, Vector3.zero, new Vector3(3.1f, 4.5f, 0.2f), Color.white)
                     .transform.localRotation = Quaternion.Euler(i * 90f, 0f, 0f);
             // Shown only while docked: the map mark aboard and the gangway down to the pier's end.
-            var mark = Obj("Landmark Lucky Tide", new Vector3(0f, 0f, 0f), 0f, boat);
+            var mark = Obj("Landmark Lucky Tide", Vector3.zero, 0f, boat);
             Add<MapLandmark>(mark, ("Label", "Lucky Tide Casino"), ("Color", new Color(1f, 0.8f, 0.3f)));
             DecorCatalog.Prim(PrimitiveType.Cube, mark.transform, new Vector3(-13.4f, 0.05f, 0f), new Vector3(11.2f, 0.1f, 2f), deck);
             Add<CasinoBoat>(boat.gameObject, ("mooredPos", moored), ("mooredYaw", 90f), ("arriveFrom", new Vector3(-400f, 0f, -300f)),
