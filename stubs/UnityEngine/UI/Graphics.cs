@@ -1,4 +1,4 @@
-// Stand-in for Unity's uGUI graphics (Graphic, Text, Image, RawImage, Shadow, Outline, Mask): state, no drawing.
+// Stand-in for Unity's uGUI graphics (Graphic, Text, Image, RawImage, Shadow, Outline, RectMask2D): state, no drawing.
 using System.Text.RegularExpressions;
 
 namespace UnityEngine
