@@ -31,7 +31,7 @@ namespace WeedGame.Casino
         /// SyncVars are written on the server and replicated to clients. -1 is the resting mode the
         /// Update loop returns to.
         /// </summary>
-        [SyncVar] private int mode = -1;
+        [SyncVar] private int mode = CasinoSchedule.ModeSchedule;
         [SyncVar] private double modeSince;
         [SyncVar] private int jackpotMain = MainJackpotSeed;
         [SyncVar] private int jackpotVip = VipJackpotSeed;
@@ -127,11 +127,11 @@ namespace WeedGame.Casino
         {
             // Checked against the schedule at call time. A refused mode 3 leaves mode and
             // modeSince unchanged.
-            if (newMode == 3
+            if (newMode == CasinoSchedule.ModeSendAway
                 && CasinoSchedule.State == BoatState.Away) return;
-            if (newMode == 2
+            if (newMode == CasinoSchedule.ModeSailIn
                 && CasinoSchedule.State == BoatState.Docked)
-                newMode = 1;
+                newMode = CasinoSchedule.ModeDocked;
 
             mode = newMode;
             // NetworkTime is shared, so clients can compute elapsed time from the synced
@@ -151,17 +151,17 @@ namespace WeedGame.Casino
 
             // Modes 1 and 2 hand over to mode 3 two minutes before the
             // day's length has passed.
-            if ((mode == 1 || mode == 2)
-                && elapsed > (DayNightCycleLength() - 120f))
+            if ((mode == CasinoSchedule.ModeDocked || mode == CasinoSchedule.ModeSailIn)
+                && elapsed > (DayNightCycleLength() - CasinoSchedule.WarnSeconds))
             {
                 // Restarting modeSince gives mode 3 its own clock for the 170 s minimum.
-                mode = 3;
+                mode = CasinoSchedule.ModeSendAway;
                 modeSince = NetworkTime.time;
             }
             // Mode 3 ends once the schedule has the boat arriving again.
-            else if (mode == 3 && elapsed > 170f
+            else if (mode == CasinoSchedule.ModeSendAway && elapsed > 170f
                 && CasinoSchedule.ScheduleState(out _) == BoatState.Arriving)
-                mode = -1;
+                mode = CasinoSchedule.ModeSchedule;
 
             // Debounced jackpot save (at most one write per 5 s burst).
             if (saveAt > 0f && Time.unscaledTime >= saveAt)
