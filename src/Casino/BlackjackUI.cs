@@ -229,10 +229,10 @@ namespace WeedGame.Casino
         {
             switch (me.result)
             {
-                case 4: return "<color=#ffd966>BLACKJACK! +" + CasinoUI.Money(me.payout) + "</color>";
-                case 1: return "<color=#9cf09a>You win " + CasinoUI.Money(me.payout) + "!</color>";
-                case 3: return "Push - bet returned.";
-                case 2: return CasinoBank.LocalStoned() > 0.4f ? "Lost it. The cards were so shiny though." : "Dealer wins this one.";
+                case BjSeat.Blackjack: return "<color=#ffd966>BLACKJACK! +" + CasinoUI.Money(me.payout) + "</color>";
+                case BjSeat.Win: return "<color=#9cf09a>You win " + CasinoUI.Money(me.payout) + "!</color>";
+                case BjSeat.Push: return "Push - bet returned.";
+                case BjSeat.Lose: return CasinoBank.LocalStoned() > 0.4f ? "Lost it. The cards were so shiny though." : "Dealer wins this one.";
                 default: return "Next hand soon...";
             }
         }
@@ -241,10 +241,10 @@ namespace WeedGame.Casino
         {
             switch (o.result)
             {
-                case 4: return "<color=#ffd966>BJ!</color>";
-                case 1: return "<color=#9cf09a>won</color>";
-                case 3: return "push";
-                case 2: return "<color=#ff9a8a>lost</color>";
+                case BjSeat.Blackjack: return "<color=#ffd966>BJ!</color>";
+                case BjSeat.Win: return "<color=#9cf09a>won</color>";
+                case BjSeat.Push: return "push";
+                case BjSeat.Lose: return "<color=#ff9a8a>lost</color>";
                 // With no result yet, a busted seat still shows bust.
                 default: return o.state == BlackjackTable.Busted ? "<color=#ff9a8a>bust</color>" : string.Empty;
             }
