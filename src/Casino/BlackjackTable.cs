@@ -45,7 +45,7 @@ namespace WeedGame.Casino
         public int[] ChipValues => vip ? new[] { 100, 250, 500, 1000 } : new[] { 5, 10, 25, 50, 100 };
 
         // hole card is the server's private business until the dealer acts
-        private byte hole = 255;
+        private byte hole = Cards.None;
 
         public const byte Waiting = 0, BettingPhase = 1, Dealing = 2, Turns = 3, DealerTurn = 4, Payout = 5;
         public const byte Betting = Waiting, Starting = BettingPhase, Play = Turns, Busted = BjState.Bust;
@@ -197,7 +197,7 @@ namespace WeedGame.Casino
             s.bet = 0;
             s.cards = new byte[0];
             s.state = BjSeat.Betting;
-            s.result = 0;
+            s.result = BjResult.None;
             seats[free] = s;
         }
 
@@ -324,7 +324,7 @@ namespace WeedGame.Casino
                 // out.
                 if (s.state != BjSeat.Bet) continue;
                 s.cards = new[] { shoe.Draw(), shoe.Draw() };
-                s.result = 0;
+                s.result = BjResult.None;
                 s.payout = 0;
                 s.state = Cards.IsNatural(s.cards) ? BjSeat.Natural : BjSeat.Playing;
                 if (s.state == BjSeat.Natural)
@@ -338,7 +338,7 @@ namespace WeedGame.Casino
             byte d0 = shoe.Draw();
             hole = shoe.Draw();
             dealer.Add(d0);           // up card, visible
-            dealer.Add(255);          // hole, hidden until the dealer's turn
+            dealer.Add(Cards.None);          // hole, hidden until the dealer's turn
             RpcSound("card");
 
             // The natural is checked with the real hole card before any player acts, so a dealer
@@ -405,7 +405,7 @@ namespace WeedGame.Casino
         private void ServerResetRound()
         {
             dealer.Clear();
-            hole = 255;
+            hole = Cards.None;
             for (int i = 0; i < seats.Count; i++)
             {
                 var s = seats[i];
@@ -418,7 +418,7 @@ namespace WeedGame.Casino
                 s.bet = 0;
                 s.cards = new byte[0];
                 s.state = BjSeat.Betting;
-                s.result = 0;
+                s.result = BjResult.None;
                 s.payout = 0;
                 seats[i] = s;
             }
@@ -612,7 +612,7 @@ namespace WeedGame.Casino
         private void ShowHand(SyncList<byte> hand, Vector3 where, float yaw)
         {
             for (int i = 0; i < hand.Count; i++)
-                CasinoProps.Card(cardsRoot, hand[i], where + Vector3.right * (i * 0.075f), yaw, hand[i] != 255);
+                CasinoProps.Card(cardsRoot, hand[i], where + Vector3.right * (i * 0.075f), yaw, hand[i] != Cards.None);
         }
 
         // players who walked off mid-hand; their seats are cleared when the
