@@ -39,7 +39,7 @@ namespace WeedGame.Casino
             var t = JobKit.Node(parent, "Card", pos, new Vector3(0, yaw, 0));
             // Card value 255 always draws a back, even with faceUp true, and never reaches the
             // rank and suit lookups.
-            bool back = !faceUp || card == 255;
+            bool back = !faceUp || card == Cards.None;
             JobKit.Box(t, "Paper", JobKit.Mat(back ? new Color(0.62f, 0.12f, 0.15f) : new Color(0.97f, 0.96f, 0.92f),
                 0.30f), new Vector3(0, 0.0012f, 0), new Vector3(0.063f, 0.0024f, 0.088f), default);
             if (back)
