@@ -137,11 +137,11 @@ namespace WeedGame.Casino
             shadow.color = new Color(0.2f, 0.2f, 0.22f);
             shadow.raycastTarget = false;
             // 255 is treated as a back, the same as hidden.
-            var face = UiFactory.MakePanel(root, "Face", hidden || card == 255
+            var face = UiFactory.MakePanel(root, "Face", hidden || card == Cards.None
                 ? new Color(0.6f, 0.1f, 0.14f) : new Color(0.98f, 0.97f, 0.93f));
             face.raycastTarget = false;
             UiFactory.Stretch(face.rectTransform, 2f);
-            if (hidden || card == 255)
+            if (hidden || card == Cards.None)
             {
                 // card back: an inner panel of lighter red with a monogram
                 var inner = UiFactory.MakePanel(face.transform, "Inner", new Color(0.75f, 0.2f, 0.22f));
