@@ -250,7 +250,7 @@ namespace WeedGame.Casino
                 {
                     // 255 marks a board slot not yet dealt. Those slots are drawn with the last
                     // flag set and faded to 15% alpha.
-                    byte c = i < table.board.Count ? table.board[i] : (byte)255;
+                    byte c = i < table.board.Count ? table.board[i] : Cards.None;
                     var rt = CasinoUI.Card(boardRow, c, new Vector2(0f, 0.5f), new Vector2(46f + i * 92f, 0f), 124f, i >= table.board.Count);
                     if (i >= table.board.Count) rt.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.15f);
                     CasinoUI.Wobble(rt, i + 20f);
