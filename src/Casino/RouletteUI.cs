@@ -53,7 +53,7 @@ namespace WeedGame.Casino
             WeedGame.UI.UiFactory.Place(board, new Vector2(0, 1), new Vector2(0, 1), new Vector2(24, -56), new Vector2(1060, 260));
 
             // zero
-            Spot(board, 0, 0, "0", new Vector2(0, 0), new Vector2(60, 174));
+            Spot(board, RouletteTable.Straight, 0, "0", new Vector2(0, 0), new Vector2(60, 174));
             // numbers 3 columns x 12
             for (int n = 1; n <= 36; n++)
             {
@@ -61,16 +61,16 @@ namespace WeedGame.Casino
                 // row 0 (top), and n=36 gives col 11 at x=64+11*70=834.
                 int col = (n - 1) / 3;       // 0..11 left to right
                 int row = 2 - ((n - 1) % 3); // 2,1,0
-                Spot(board, 0, (byte)n, n.ToString(), new Vector2(64 + col * 70, row * 58), new Vector2(66, 54));
+                Spot(board, RouletteTable.Straight, (byte)n, n.ToString(), new Vector2(64 + col * 70, row * 58), new Vector2(66, 54));
             }
             // column bets on the right (row 2 = top row = 3,6,...36)
             for (int row = 0; row < 3; row++)
-                Spot(board, 8, (byte)row, "2:1", new Vector2(904, (2 - row) * 58), new Vector2(66, 54));
+                Spot(board, RouletteTable.Column, (byte)row, "2:1", new Vector2(904, (2 - row) * 58), new Vector2(66, 54));
 
             // thirds, evens, red/black, low/high
-            for (int i = 0; i < 3; i++) Spot(board, 7, (byte)i, RouletteTable.BetName(7, (byte)i), new Vector2(64 + i * 4 * 70, 174), new Vector2(276, 36));
+            for (int i = 0; i < 3; i++) Spot(board, RouletteTable.Dozen, (byte)i, RouletteTable.BetName(RouletteTable.Dozen, (byte)i), new Vector2(64 + i * 4 * 70, 174), new Vector2(276, 36));
             // Outside bet kinds in left-to-right order, each two columns wide (2*70-4=136).
-            byte[] outsides = { 5, 4, 1, 2, 3, 6 };
+            byte[] outsides = { RouletteTable.Low, RouletteTable.Even, RouletteTable.Red, RouletteTable.Black, RouletteTable.Odd, RouletteTable.High };
             for (int i = 0; i < outsides.Length; i++)
                 Spot(board, outsides[i], 0, RouletteTable.BetName(outsides[i], 0), new Vector2(64 + i * 2 * 70, 214), new Vector2(136, 36));
 
@@ -99,11 +99,11 @@ namespace WeedGame.Casino
         {
             // Kinds 1 and 2 borrow the colours of numbers 1 and 2; every other outside bet uses
             // the felt green.
-            Color baseCol = kind == 0 ? RouletteTable.NumberColor(number) : (kind == 1 ? RouletteTable.NumberColor(1) : (kind == 2 ? RouletteTable.NumberColor(2) : new Color(0.1f, 0.34f, 0.2f)));
+            Color baseCol = kind == RouletteTable.Straight ? RouletteTable.NumberColor(number) : (kind == RouletteTable.Red ? RouletteTable.NumberColor(1) : (kind == RouletteTable.Black ? RouletteTable.NumberColor(2) : new Color(0.1f, 0.34f, 0.2f)));
             Button b = WeedGame.UI.UiFactory.MakeButton(board, label, () => Bet(kind, number), size);
             b.GetComponent<Image>().color = baseCol;
             Text t = b.GetComponentInChildren<Text>();
-            t.fontSize = kind == 0 ? 22 : 18;
+            t.fontSize = kind == RouletteTable.Straight ? 22 : 18;
             t.supportRichText = true;
             RectTransform rt = (RectTransform)b.transform;
             rt.anchorMin = rt.anchorMax = new Vector2(0, 1);
@@ -119,7 +119,7 @@ namespace WeedGame.Casino
             if (table == null) return;
             int value = table.ChipValues[chip];
             // Bets are only sent in phases 0 and 1, and only if local cash covers the chip.
-            if (table.Phase != 0 && table.Phase != 1)
+            if (table.Phase != RouletteTable.Waiting && table.Phase != RouletteTable.Betting)
             {
                 WeedGame.Audio.GameAudio.Play("error", 0.4f, 1.0f);
                 return;
@@ -144,14 +144,14 @@ namespace WeedGame.Casino
             money.text = "Cash: " + CasinoUI.Money(CasinoBank.LocalMoney()) + "   On the table: " + CasinoUI.Money(onTable);
             switch (table.Phase)
             {
-                case 0:
+                case RouletteTable.Waiting:
                     status.text = "Place your bets - the first chip starts the clock";
                     break;
-                case 1:
+                case RouletteTable.Betting:
                     // The last three seconds of the clock show "No more bets!".
                     status.text = left > 3 ? string.Format("Place your bets... {0:0}s", left) : "<color=#ffe680>No more bets!</color>";
                     break;
-                case 2:
+                case RouletteTable.Spinning:
                     status.text = CasinoBank.LocalStoned() > 0.5f ? "Round and round and round..." : "The wheel is spinning...";
                     break;
                 default:
@@ -159,7 +159,7 @@ namespace WeedGame.Casino
                     break;
             }
 
-            bool revealed = table.Phase == 3;
+            bool revealed = table.Phase == RouletteTable.Showing;
             resultText.text = revealed
                 ? string.Format("<color=#{0}>{1}</color>", ColorUtility.ToHtmlStringRGB(Lighten(RouletteTable.NumberColor(table.Result))), table.Result)
                 : "";
