@@ -12,7 +12,7 @@ using Xunit;
 
 namespace WeedGame.Tests
 {
-    /// <summary>Jobs 47-51 of ../shared/jobs.md: the casino boat in host's scene, docked through the director's
+    /// <summary>The casino boat in host's scene, docked through the director's
     /// test mode 1 unless the schedule itself is under test.</summary>
     public class CasinoTests
     {
@@ -182,6 +182,23 @@ namespace WeedGame.Tests
             table.Leave();
             Assert.Equal(money + stack, wallet.Money);
             Assert.Equal(-1, table.MySeat());
+        }
+
+        [Fact]
+        public void Poker_a_raise_below_the_minimum_from_a_short_stack_puts_in_only_what_it_has()
+        {
+            using var run = Docked(out _);
+            var table = Game<PokerTable>();
+            Join(run, table, PokerTable.SeatLocal(1, 1.15f), new Vector3(0f, 0.75f, 0f));
+            table.BuyIn(100);
+            int me = table.MySeat();
+            Assert.True(run.Until(() => table.TurnSeat == me && table.Phase == PokerTable.Preflop, 60f));
+            var seat = table.seats[me];
+            seat.stack = 1;   // what is left after earlier hands: less than any full raise
+            table.seats[me] = seat;
+            table.Act(PokerTable.ActRaise, 0);
+            Assert.Equal(0, table.seats[me].stack);
+            Assert.True(table.seats[me].allIn);
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace WeedGame.Admin
             // Runs once after the first scene loads. It skips creating a second instance if one is
             // already in the scene.
             if (Object.FindAnyObjectByType<AdminUI>() != null) return;
-            new GameObject("AdminUI").AddComponent<AdminUI>();
+            DontDestroyOnLoad(new GameObject("AdminUI").AddComponent<AdminUI>().gameObject);
         }
 
         /// <summary>Only the host sees it.</summary>
@@ -85,7 +85,7 @@ namespace WeedGame.Admin
         private static string TargetSignature()
         {
             var sb = new System.Text.StringBuilder();
-            sb.Append((uint)(Admin != null ? Admin.Target : 0)).Append('|');
+            sb.Append(Admin != null ? Admin.Target : 0).Append('|');
             foreach (var p in Avatar.PlayerAvatar.All)
             {
                 if (p == null) continue;

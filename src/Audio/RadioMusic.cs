@@ -161,11 +161,11 @@ namespace WeedGame.Audio
                     if (rng.NextDouble() > density) continue;
                     // Melody notes lie 12 to 27 semitones above the root: +12 plus an interval of
                     // 0–15.
-                    int dt = bass + 12 + pentatonic[rng.Next(pentatonic.Length)];
+                    int midi = bass + 12 + pentatonic[rng.Next(pentatonic.Length)];
                     // Only odd eighths are delayed, by half the swing fraction. With swing 0.18 an
                     // offbeat lands 0.09 beat late.
                     double swing = (s % 2 == 1) ? spec.swing * 0.5 : 0.0;
-                    AddKeys(buf, barStart + (s * 0.5 + swing) * beat, Freq(dt), beat * (0.7 + rng.NextDouble()), 0.06);
+                    AddKeys(buf, barStart + (s * 0.5 + swing) * beat, Freq(midi), beat * (0.7 + rng.NextDouble()), 0.06);
                 }
 
                 // Drums: kick on 1 and ~3, snare on 2 and 4, hats every eighth (swung).
@@ -200,7 +200,7 @@ namespace WeedGame.Audio
                 // tanh also keeps every sample inside -1..1 before normalisation.
                 v = Math.Tanh(v * 1.4);                                 // soft saturation
                 buf[i] = (float)v;
-                peak = Math.Max(peak, (float)Math.Abs(buf[i]));
+                peak = Math.Max(peak, Math.Abs(buf[i]));
             }
             // Scales the loudest sample to exactly 0.7, however dense the track is.
             float norm = 0.7f / peak;

@@ -56,12 +56,12 @@ namespace WeedGame.Casino
         /// These are the server-only hole cards, two per seat. Clients only get them through
         /// TargetHole or shown.
         /// </summary>
-        private readonly byte[,] hole = new byte[6, 2];
+        private readonly byte[,] hole = new byte[SeatCount, 2];
         /// <summary>
         /// acted is set per seat once the seat has acted since the last full raise or the start of
         /// the street.
         /// </summary>
-        private readonly bool[] acted = new bool[6];
+        private readonly bool[] acted = new bool[SeatCount];
         private readonly System.Random rng = new System.Random();
         private bool runningOut;
         private double runOutNext;
@@ -398,7 +398,7 @@ namespace WeedGame.Casino
                     // The raise is clamped between a minimum raise and everything the seat has. An
                     // all-in always targets the whole stack, even when that is less than a minimum
                     // raise.
-                    int target = action == ActAllIn ? cap : Mathf.Clamp(raiseTo, currentBet + minRaise, cap);
+                    int target = action == ActAllIn ? cap : Mathf.Min(Mathf.Max(raiseTo, currentBet + minRaise), cap);
                     // A "raise" that doesn't top the current bet becomes a check or call. Here
                     // action stays ActRaise, so the chip sound still plays.
                     if (target <= currentBet) goto case ActCheckCall;   // too small to be a raise

@@ -221,10 +221,10 @@ namespace WeedGame.Dev
             Check(tray != null, "rolling tray exists");
             if (tray != null)
             {
-                var traySize = tray.GetComponentInChildren<Collider>().bounds;
+                var trayBounds = tray.GetComponentInChildren<Collider>().bounds;
                 // Stands 1.5 units on the -z side of the tray collider's centre, just above the
                 // ground.
-                controller.Teleport(new Vector3(traySize.center.x, 0.1f, traySize.center.z - 1.5f), 0f);
+                controller.Teleport(new Vector3(trayBounds.center.x, 0.1f, trayBounds.center.z - 1.5f), 0f);
                 yield return new WaitForSeconds(0.5f);
                 // More weed is added here so the strain picker always has something to offer.
                 inv.ServerAddWeed("Blue Dream", 3.5f);
@@ -306,7 +306,7 @@ namespace WeedGame.Dev
 
             if (casinoDirector != null)
             {
-                casinoDirector.ServerSetMode(1);
+                casinoDirector.ServerSetMode(CasinoSchedule.ModeDocked);
                 yield return null;
                 SlotMachine slot = null;
                 // Takes the first non-VIP machine found.
@@ -327,7 +327,7 @@ namespace WeedGame.Dev
                     yield return new WaitForSeconds(0.4f);
                 }
                 // Set back after the spin, so the mode change only covers the slot test.
-                casinoDirector.ServerSetMode(-1);
+                casinoDirector.ServerSetMode(CasinoSchedule.ModeSchedule);
             }
 
             // The name billboard, the fishing line, and photo mode all lean on renderer paths

@@ -29,9 +29,11 @@ namespace WeedGame.UI
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Bootstrap()
         {
-            // Runs after every scene load, so this guard keeps it to one logbook.
+            // Runs once, after the first scene load; the guard keeps it to one logbook, and the
+            // logbook is kept across later scene loads.
             if (FindAnyObjectByType<JournalUI>() != null) return;
             instance = new GameObject("JournalUI").AddComponent<JournalUI>();
+            DontDestroyOnLoad(instance.gameObject);
         }
 
         void Awake() => instance = this;
@@ -139,7 +141,7 @@ namespace WeedGame.UI
 
             // Lists StatKey values 0 to 37 by casting the index, so each of those integers must be
             // a StatKey for its row to be labelled.
-            for (var i = 0; i < 38; i++)
+            for (var i = 0; i < (int)StatKey.Count; i++)
             {
                 var key = (StatKey)i;
                 var value = tracked != null ? tracked.Get(key) : 0;

@@ -26,7 +26,7 @@ namespace WeedGame.World
             // Only adds a sky when none exists after the scene loads, so a NightSky placed in the
             // scene is kept.
             if (FindAnyObjectByType<NightSky>() != null) return;
-            new GameObject("NightSky").AddComponent<NightSky>();
+            DontDestroyOnLoad(new GameObject("NightSky").AddComponent<NightSky>().gameObject);
         }
 
         private void Start()
@@ -50,7 +50,7 @@ namespace WeedGame.World
             // stars never expire or get replaced.
             main.startLifetime = 1e7f;
             main.startSpeed = 0f;
-            main.simulationSpace = ParticleSystemSimulationSpace.World;
+            main.simulationSpace = ParticleSystemSimulationSpace.Local;
             // The cap is above the 900 stars emitted, so none are dropped.
             main.maxParticles = 1200;
             var emission = stars.emission;

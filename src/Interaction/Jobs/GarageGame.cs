@@ -87,7 +87,7 @@ namespace WeedGame.Interaction.Jobs
             var bolt = JobKit.Metal(new Color(0.85f, 0.86f, 0.88f), 0.85f);
 
             // --- the car ---
-            JobKit.Box(transform, "WellBack", dark, new Vector3(0f, 0.5f, 0.24f), new Vector3(0.9f, 0.9f, WheelZ));
+            JobKit.Box(transform, "WellBack", dark, new Vector3(0f, 0.5f, 0.24f), new Vector3(0.9f, 0.9f, 0.02f));
             JobKit.Box(transform, "PanelL", car, new Vector3(-0.83f, 0.56f, 0.12f), new Vector3(0.8f, 0.72f, 0.22f));
             JobKit.Box(transform, "PanelR", car, new Vector3(0.665f, 0.56f, 0.12f), new Vector3(0.47f, 0.72f, 0.22f));
             JobKit.Box(transform, "Fender", car, new Vector3(0.03f, 0.83f, 0.12f), new Vector3(0.9f, 0.18f, 0.22f));
@@ -212,7 +212,7 @@ namespace WeedGame.Interaction.Jobs
                     threadT += dt;
                     // Threading lasts 0.9 s, and the nuts finish settling at 0.8 s. The loosening
                     // order is cleared here so the tightening pattern is scored on its own.
-                    if (threadT >= BandHi) { stage = Stage.Tighten; order.Clear(); Say("Hand-tight. Now torque them - star pattern."); }
+                    if (threadT >= 0.9f) { stage = Stage.Tighten; order.Clear(); Say("Hand-tight. Now torque them - star pattern."); }
                     break;
                 case Stage.Tighten: PlayNuts(input, false); break;
                 case Stage.CapOff: PlayCap(input, true); break;
@@ -308,7 +308,7 @@ namespace WeedGame.Interaction.Jobs
             if (Vector2.Distance(cursor, NutPos(active)) > HoldR)
             {
                 slips++;
-                Say(Stoned > 0.2f ? "The socket keeps sliding off the nut..." : "Slipped off - keep circling around the nut.", tone: true);
+                Say(Stoned > 0.2f ? "The socket keeps sliding off the nut..." : "Slipped off - keep circling around the nut.", bad: true);
                 GameAudio.Play("drop", 0.25f, 1.6f);
                 if (!loosen) ReleaseTighten(active);
                 active = -1;
@@ -343,7 +343,7 @@ namespace WeedGame.Interaction.Jobs
                     // shrinks as torque rises, so the needle slows on the way into the band. At 60
                     // fps and torque 0.8 that is 1.3/60 × (1 - 0.55 × 0.8) ≈ 0.012 turns per
                     // frame.
-                    if (n.turns >= SnugTurns) turn = Mathf.Min(turn, Time.deltaTime * TightenRate) * (1f - SnugTurns * Mathf.Clamp01(n.torque));
+                    if (n.turns >= SnugTurns) turn = Mathf.Min(turn, Time.deltaTime * TightenRate) * (1f - 0.55f * Mathf.Clamp01(n.torque));
                     n.turns += turn;
                     ratchetUntil = Time.time + 0.12f;
                 }
@@ -357,7 +357,7 @@ namespace WeedGame.Interaction.Jobs
                     // An overtightened nut still completes and enters the order, but it adds zero
                     // to the torque average.
                     order.Add(active); torqueSum += 0f; torqueCount++;
-                    Say("Crack - overtightened! You stripped that stud.", tone: true);
+                    Say("Crack - overtightened! You stripped that stud.", bad: true);
                     GameAudio.Play("crack", 0.6f, 1f);
                     active = -1;
                     CheckTightened();
@@ -382,7 +382,7 @@ namespace WeedGame.Interaction.Jobs
             torqueSum += q; torqueCount++;
             n.state = NutState.Done; nuts[i] = n; order.Add(i);
             GameAudio.Play("clink", 0.45f, 0.85f);
-            Say(q >= 1f ? "Spot on." : "A touch too tight.", tone: q < 1f);
+            Say(q >= 1f ? "Spot on." : "A touch too tight.", bad: q < 1f);
             CheckTightened();
         }
 
@@ -420,7 +420,7 @@ namespace WeedGame.Interaction.Jobs
             // score 1 - 1/4 = 0.75. A single nut scores 1.
             float p = order.Count > 1 ? 1f - wrong / (float)(order.Count - 1) : 1f;
             patternSum += p; patternCount++;
-            if (p < 0.99f) Say("Star pattern - skip one nut each time.", tone: true);
+            if (p < 0.99f) Say("Star pattern - skip one nut each time.", bad: true);
         }
 
         int NextStar()
@@ -542,7 +542,7 @@ namespace WeedGame.Interaction.Jobs
                 // The pour rate ramps up to 0.11 per second over about 0.71 s of holding. At full
                 // rate, 0.3 to 0.7 takes about 3.6 s.
                 oil += Mathf.Min(1f, pourHeld * 1.4f) * 0.11f * dt; // the longer it's held, the faster it pours
-                if (oil > 1f) { oil = 1f; Say("It's glugging out the top!", tone: true); }
+                if (oil > 1f) { oil = 1f; Say("It's glugging out the top!", bad: true); }
                 if (Time.time > pourSound) { pourSound = Time.time + 0.8f; GameAudio.Play("pour", 0.35f, 0.7f); }
             }
             else pourHeld = 0f;
@@ -555,7 +555,7 @@ namespace WeedGame.Interaction.Jobs
                 // scores 1 - 0.05/0.15 ≈ 0.67.
                 oilScore = oil <= OilHi ? 1f : Mathf.Clamp01(1f - (oil - OilHi) / 0.15f);
                 stage = Stage.CapOn;
-                Say(oilScore >= 1f ? "Right in the band. Cap back on." : "A bit over... cap back on.", tone: oilScore < 1f);
+                Say(oilScore >= 1f ? "Right in the band. Cap back on." : "A bit over... cap back on.", bad: oilScore < 1f);
             }
             else if (!pouring && input.released && oil > 0.05f) Say("A bit more.");
         }
@@ -709,7 +709,7 @@ namespace WeedGame.Interaction.Jobs
                         // Torque and its band are divided by 1.1 to fit the 0..1 meter, so the
                         // rank 0 band shows as about 0.62 to 0.82.
                         meter = nuts[active].torque / 1.1f;
-                        meterLo = bandLo / 1.1f; meterHi = 0.9f / 1.1f;
+                        meterLo = bandLo / 1.1f; meterHi = BandHi / 1.1f;
                         meterLabel = "torque";
                     }
                     break;

@@ -129,7 +129,7 @@ namespace WeedGame.Interaction.Jobs
             // spatula
             spatula = JobKit.Node(transform, "Spatula", new Vector3(0, 0.05f, -0.1f));
             JobKit.Box(spatula, "Blade", JobKit.Metal(new Color(0.8f, 0.8f, 0.82f), 0.7f), new Vector3(0, 0, 0), new Vector3(0.075f, 0.003f, 0.07f));
-            JobKit.Box(spatula, "Handle", JobKit.Mat(new Color(0.12f, 0.1f, 0.09f), 0.2f), new Vector3(0, GriddleY, -0.09f), new Vector3(0.022f, 0.018f, 0.11f), new Vector3(-18, 0, 0));
+            JobKit.Box(spatula, "Handle", JobKit.Mat(new Color(0.12f, 0.1f, 0.09f), 0.2f), new Vector3(0, 0.02f, -0.09f), new Vector3(0.022f, 0.018f, 0.11f), new Vector3(-18, 0, 0));
 
             if (Interactive)
                 sizzle = JobKit.Loop(transform, "sizzle_loop", 0f, true, 12f);
@@ -556,17 +556,17 @@ namespace WeedGame.Interaction.Jobs
             board.Clear();
             RebuildBoard();
 
-            int perfect = 0;
+            int tip = 0;
             // A tip needs stack > 0.9 and cook > 0.75: 2, plus 2 when speed > 0.7, plus Rank. For
             // example, a fast Rank 1 order earns 5. The Stoned bonus is added even on orders that
             // earn no tip.
-            if (stackScore > 0.9f && cookScore > 0.75f) perfect = 2 + (speed > 0.7f ? 2 : 0) + Rank;
-            if (Stoned > 0.2f) perfect += 2;
-            Tips += perfect;
+            if (stackScore > 0.9f && cookScore > 0.75f) tip = 2 + (speed > 0.7f ? 2 : 0) + Rank;
+            if (Stoned > 0.2f) tip += 2;
+            Tips += tip;
             GameAudio.Play("bell", 0.7f);
             if (stackScore < 0.7f) Say("That's not what they ordered...", true);
             else if (cookScore < 0.5f) Say(pattyCount == 0 ? "Where's the patty?!" : "The customer sends their compliments... to the vet.", true);
-            else Say(perfect > 0 ? $"Order up!  +${perfect} tip" : "Order up!", false);
+            else Say(tip > 0 ? $"Order up!  +${tip} tip" : "Order up!", false);
         }
 
         /// <summary>1 inside the band, tapering to 0 a quarter outside it.</summary>
@@ -594,7 +594,7 @@ namespace WeedGame.Interaction.Jobs
         void UpdateVisuals(float dt, Vector2 tool)
         {
             // spatula
-            spatula.localPosition = Vector3.Lerp(spatula.localPosition, new Vector3(tool.x + 0.01f, PattyR, tool.y - 0.03f), JobKit.Ease(25f, dt));
+            spatula.localPosition = Vector3.Lerp(spatula.localPosition, new Vector3(tool.x + 0.01f, 0.045f, tool.y - 0.03f), JobKit.Ease(25f, dt));
             foreach (var pt in patties)
             {
                 if (pt.t == null) continue;

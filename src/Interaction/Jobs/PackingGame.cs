@@ -129,7 +129,7 @@ namespace WeedGame.Interaction.Jobs
             ghostRoot = JobKit.Node(transform, "Ghost");
             tapeGun = JobKit.Node(transform, "TapeGun", new Vector3(0.3f, 0.05f, -0.3f));
             JobKit.MeshAt(tapeGun, "Roll", Loft.Torus(0.03f, 0.012f, 1.6f, 24, 10), JobKit.Mat(new Color(0.75f, 0.6f, 0.4f), 0.4f), new Vector3(0, 0.035f, 0), new Vector3(0, 0, 90));
-            JobKit.Box(tapeGun, "Frame", JobKit.Mat(new Color(0.85f, 0.2f, 0.15f), 0.4f), new Vector3(0, 0.02f, -0.02f), new Vector3(0.012f, 0.05f, LabelD));
+            JobKit.Box(tapeGun, "Frame", JobKit.Mat(new Color(0.85f, 0.2f, 0.15f), 0.4f), new Vector3(0, 0.02f, -0.02f), new Vector3(0.012f, 0.05f, 0.09f));
             JobKit.Box(tapeGun, "Handle", JobKit.Mat(new Color(0.1f, 0.1f, 0.1f), 0.3f), new Vector3(0, 0.06f, -0.05f), new Vector3(0.02f, 0.06f, 0.025f), new Vector3(30f, 0, 0));
 
             BuildOrder();
@@ -232,20 +232,20 @@ namespace WeedGame.Interaction.Jobs
 
             // Mark the fragile ones: only pieces whose known-good spot is off the walls, so the order
             // can still be packed without a fragile item touching a wall.
-            var edge = new List<int>();
+            var offWall = new List<int>();
             for (int i = 0; i < cells.Count; i++)
             {
                 bool onWall = false;
                 foreach (var c in cells[i]) { if (c.x == 0 || c.y == 0 || c.x == w - 1 || c.y == h - 1) { onWall = true; } }
-                if (!onWall) { edge.Add(i); }
+                if (!onWall) { offWall.Add(i); }
             }
             // There may be fewer off-wall pieces than asked for. Then the order simply holds fewer
             // fragile items.
-            for (int k = 0; k < fragileCount && edge.Count > 0; k++)
+            for (int k = 0; k < fragileCount && offWall.Count > 0; k++)
             {
-                int idx = Next(edge.Count);
-                o.pieces[edge[idx]].fragile = true;
-                edge.RemoveAt(idx);
+                int idx = Next(offWall.Count);
+                o.pieces[offWall[idx]].fragile = true;
+                offWall.RemoveAt(idx);
             }
 
             // The selection order IS the order sheet - shuffle it so the right answer is not a prefix
@@ -433,8 +433,7 @@ namespace WeedGame.Interaction.Jobs
                 // The weights sum to 1. Packing counts most, then speed, then tape, then label.
                 Score = Weighted(new[] { 0.4f, 0.2f, 0.15f, 0.25f });
                 if (Parts[0] > 0.9f && fragileHits == 0) { Tips += 3; }
-                string note = JobCatalog.IsNight(JobCatalog.Hour(DayNightCycle.CurrentT)) ? "Night shift: +20% on the base pay." : fragileHits > 0 ? "Something in one of those boxes is going to arrive in pieces." : null;
-                Note = note;
+                Note = JobCatalog.IsNight(JobCatalog.Hour(DayNightCycle.CurrentT)) ? "Night shift: +20% on the base pay." : fragileHits > 0 ? "Something in one of those boxes is going to arrive in pieces." : null;
                 Done = true;
             }
         }
@@ -537,7 +536,7 @@ namespace WeedGame.Interaction.Jobs
         private void FinishPacking()
         {
             var o = O;
-            var boxd = new bool[o.w, o.h];
+            var filled = new bool[o.w, o.h];
             int fragileTouch = 0;
             foreach (var p in o.pieces)
             {
@@ -545,7 +544,7 @@ namespace WeedGame.Interaction.Jobs
                 foreach (var c in Shapes[p.shape])
                 {
                     var cell = p.origin + Rot(c, p.rot);
-                    boxd[cell.x, cell.y] = true;
+                    filled[cell.x, cell.y] = true;
                     if (cell.x == 0 || cell.y == 0 || cell.x == o.w - 1 || cell.y == o.h - 1) { touch = true; }
                 }
                 if (p.fragile && touch) { fragileTouch++; }
@@ -560,7 +559,7 @@ namespace WeedGame.Interaction.Jobs
                 {
                     // Each free cell not yet reached starts a new gap. The fill is 4-connected, so
                     // diagonal contact does not join gaps.
-                    if (boxd[x, y] || seen[x, y]) { continue; }
+                    if (filled[x, y] || seen[x, y]) { continue; }
                     holes++;
                     var stack = new Stack<Vector2Int>();
                     stack.Push(new Vector2Int(x, y)); seen[x, y] = true;
@@ -570,7 +569,7 @@ namespace WeedGame.Interaction.Jobs
                         foreach (var d in new[] { Vector2Int.left, Vector2Int.right, Vector2Int.up, Vector2Int.down })
                         {
                             var q = c + d;
-                            if (q.x >= 0 && q.y >= 0 && q.x < o.w && q.y < o.h && !boxd[q.x, q.y] && !seen[q.x, q.y])
+                            if (q.x >= 0 && q.y >= 0 && q.x < o.w && q.y < o.h && !filled[q.x, q.y] && !seen[q.x, q.y])
                             { seen[q.x, q.y] = true; stack.Push(q); }
                         }
                     }
@@ -592,7 +591,7 @@ namespace WeedGame.Interaction.Jobs
             {
                 for (int y = 0; y < o.h; y++)
                 {
-                    if (boxd[x, y]) { continue; }
+                    if (filled[x, y]) { continue; }
                     // Box-local coordinates, centred on boxRoot, so the peanuts slide off with the
                     // box.
                     JobKit.Ball(boxRoot, "Peanuts", peanuts, new Vector3(-o.w * C * 0.5f + (x + 0.5f) * C, 0.03f, -o.h * C * 0.5f + (y + 0.5f) * C), new Vector3(C * 0.95f, 0.05f, C * 0.95f));
@@ -621,11 +620,11 @@ namespace WeedGame.Interaction.Jobs
             if (input.held)
             {
                 // Only forward motion counts. Moving back or standing still changes nothing.
-                if (cursor.x > tapeEnd)
+                if (Mathf.Min(cursor.x, SeamX1 + 0.04f) > tapeEnd)
                 {
                     // Sideways error times the distance advanced: an area. Divided by the length
                     // later, it gives the mean distance from the seam.
-                    tapeDev += Mathf.Abs(cursor.y - SeamZ) * (cursor.x - tapeEnd);
+                    tapeDev += Mathf.Abs(cursor.y - SeamZ) * (Mathf.Min(cursor.x, SeamX1 + 0.04f) - tapeEnd);
                     tapeEnd = Mathf.Min(cursor.x, SeamX1 + 0.04f);
                     tapeSamples++;
                 }
@@ -948,7 +947,7 @@ namespace WeedGame.Interaction.Jobs
         public Vector2 DevGrabPoint(int i) => O.pieces[i].placed ? CellCentre(O.pieces[i].origin) : StagedCell(O.pieces[i], 0);
         public int DevRot(int i) => O.pieces[i].rot;
         public Vector2 DevCellCentre(Vector2Int c) => CellCentre(c);
-        public Vector2 DevSeamStart => new Vector2(SeamX0 + LabelY, SeamZ);
+        public Vector2 DevSeamStart => new Vector2(SeamX0 + 0.01f, SeamZ);
         public Vector2 DevSeamEnd => new Vector2(SeamX1 + 0.02f, SeamZ);
         public Vector2 DevLabel(int i) => new Vector2(LabelHome(i).x, LabelHome(i).z);
         public int DevRightLabel => O.rightLabel;

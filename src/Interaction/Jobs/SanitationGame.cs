@@ -140,9 +140,9 @@ namespace WeedGame.Interaction.Jobs
                 // truck pulls past the stop until its rear lines up with the bins. The clamp keeps
                 // each stop at least 1 m beyond the previous one and 1 m short of the route end,
                 // so stops are reached in list order.
-                float dA = Mathf.Clamp(Project(w.position) + TruckRear, far + 1f, len - 1f);
-                far = dA;
-                stopDist.Add(dA);
+                float halt = Mathf.Clamp(Project(w.position) + TruckRear, far + 1f, len - 1f);
+                far = halt;
+                stopDist.Add(halt);
                 int n = 0;
                 // At Rank 0, stops alternate between one bin (even stops) and two (odd stops).
                 // Higher ranks use two. Extra child transforms are ignored.
@@ -595,7 +595,7 @@ namespace WeedGame.Interaction.Jobs
                 {
                     int bin = -1;
                     for (int k = 0; k < 4; k++)
-                        if (Mathf.Abs(held.pos.x - BinX(k)) < 0.13f && Mathf.Abs(held.pos.y - (-0.22f)) < 0.13f) bin = k;
+                        if (Mathf.Abs(held.pos.x - BinX(k)) < 0.13f && Mathf.Abs(held.pos.y - BinZ) < 0.13f) bin = k;
                     if (bin >= 0)
                     {
                         held.done = true;
@@ -893,7 +893,7 @@ namespace WeedGame.Interaction.Jobs
                 if (!it.done && !it.grabbed && t >= it.spawnAt)
                 {
                     pos = it.pos;
-                    binAt = new Vector2(BinX((byte)it.kind), -0.22f);
+                    binAt = new Vector2(BinX((byte)it.kind), BinZ);
                     return true;
                 }
             binAt = pos = default;

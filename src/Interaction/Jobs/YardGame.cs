@@ -162,7 +162,7 @@ namespace WeedGame.Interaction.Jobs
                 trimmer = JobKit.Node(Worker.PlayerCamera.transform, "Trimmer", new Vector3(0.22f, -0.28f, 0.55f), new Vector3(0, -6f, 0));
                 JobKit.Box(trimmer, "Body", JobKit.Mat(new Color(0.95f, 0.7f, 0.1f), 0.4f), Vector3.zero, new Vector3(0.10f, 0.10f, 0.25f), Vector3.zero);
                 JobKit.Box(trimmer, "Bar", JobKit.Metal(new Color(0.7f, 0.7f, 0.72f)), new Vector3(0, 0, 0.35f), new Vector3(0.06f, 0.012f, 0.5f), Vector3.zero);
-                for (int t = 0; t < HRows; t++)
+                for (int t = 0; t < 10; t++)
                     JobKit.Box(trimmer, "Tooth", JobKit.Metal(new Color(0.5f, 0.5f, 0.52f)), new Vector3(0, 0, 0.12f + t * 0.05f),
                         new Vector3(0.09f, 0.008f, 0.012f), Vector3.zero);
                 JobKit.NoShadows(trimmer);
@@ -350,20 +350,20 @@ namespace WeedGame.Interaction.Jobs
         void PlayMow(float dt)
         {
             if (Worker == null) return;
-            var fwd = Worker.transform;
-            var pos = fwd.position + fwd.forward * 0.95f;
+            var body = Worker.transform;
+            var pos = body.position + body.forward * 0.95f;
             // being stoned makes the mower wander a little
             float wander = Stoned > 0.1f ? (Mathf.PerlinNoise(Time.time * 0.6f, 4.2f) - 0.5f) * 0.5f * Stoned : 0f;
-            pos += fwd.right * wander;
+            pos += body.right * wander;
             lastMowerPos = mowerPos;
             mowerPos = ToLawn(pos);
-            mowerYaw = fwd.eulerAngles.y;
+            mowerYaw = body.eulerAngles.y;
             // This is a speed in lawn units per second. The dt floor keeps a zero frame time from
             // dividing by zero.
             var move = (mowerPos - lastMowerPos) / Mathf.Max(0.001f, dt);
             // Below 0.25 units per second nothing is cut, so standing still with the mower never
             // mows.
-            if (move.magnitude < 0.25f) return;
+            if (move.magnitude < 0.25f) { if (Site.EPressed && Prompt != null) StartHedge(); return; }
 
             // mostly-horizontal movement is an along-the-length pass
             bool along = Mathf.Abs(move.x) > move.magnitude * 0.94f;

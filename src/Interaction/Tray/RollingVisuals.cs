@@ -254,7 +254,7 @@ namespace WeedGame.Interaction.Tray
             grinder.localPosition = new Vector3(Layout.grinder.x, 0f, Layout.grinder.y);
 
             var gs = 1f;
-            Piece(grinder, "Body", Knurled(0.028f * gs, 0.028f * gs, 30, 0.05f, floral), bodyMat, Vector3.zero, Quaternion.identity);
+            Piece(grinder, "Body", Knurled(RollLayout.GrinderR * gs, RollLayout.BodyH * gs, 30, 0.05f, floral), bodyMat, Vector3.zero, Quaternion.identity);
             // 0.02912 is 1.04 × the body radius, so the band stands just proud of the body.
             if (modern) Piece(grinder, "Band", Knurled(0.02912f * gs, 0.006f * gs, 30, 0f, false), AvatarMaterials.Metal(item.color2, 0.85f, 1f), new Vector3(0f, 0.0098f * gs, 0f), Quaternion.identity);
             Piece(grinder, "Floor", Knurled(0.0224f * 1.1f * gs, 0.0012f * gs, 20, 0f, false), blackMat, new Vector3(0f, 0.0235f, 0f), Quaternion.identity);
@@ -266,8 +266,8 @@ namespace WeedGame.Interaction.Tray
                 heaps.Add(WeedModels.Place(grinder, "HeapB", WeedModels.GroundHeap(strainB, 0.0224f * gs, 0.009f * gs, 240, 1), strainB, new Vector3(0f, 0.024f * gs, 0f), Quaternion.Euler(0f, 90f, 0f), 1f));
 
             lid = new GameObject("Lid").transform; lid.SetParent(transform, false);
-            Piece(lid, "Cap", Knurled(0.02856f * gs, 0.011f * gs, 30, 0.06f, floral), capMat, Vector3.zero, Quaternion.identity);
-            Piece(lid, "Top", Knurled(0.0196f * gs, 0.0015f * gs, 20, 0f, false), item.glow ? AvatarMaterials.Emissive(item.color2, 1.8f) : AvatarMaterials.Metal(body * 0.9f, 0.8f, 0.9f), new Vector3(0f, 0.011f * gs, 0f), Quaternion.identity);
+            Piece(lid, "Cap", Knurled(0.02856f * gs, RollLayout.LidH * gs, 30, 0.06f, floral), capMat, Vector3.zero, Quaternion.identity);
+            Piece(lid, "Top", Knurled(0.0196f * gs, 0.0015f * gs, 20, 0f, false), item.glow ? AvatarMaterials.Emissive(item.color2, 1.8f) : AvatarMaterials.Metal(body * 0.9f, 0.8f, 0.9f), new Vector3(0f, RollLayout.LidH * gs, 0f), Quaternion.identity);
             Piece(lid, "Teeth", Teeth(0.0224f * 1.1f * gs, 0.004f * gs, true), toothMat, new Vector3(0f, 0.0004f * gs, 0f), Quaternion.identity);
             if (item.glow)
             {
@@ -277,7 +277,7 @@ namespace WeedGame.Interaction.Tray
                 var light = lightGo.AddComponent<Light>();
                 light.color = item.color2; light.range = 0.6f; light.intensity = 0.5f; light.shadows = LightShadows.None;
             }
-            lid.localPosition = new Vector3(Layout.lidRest.x, 0.011f * gs, Layout.lidRest.y);
+            lid.localPosition = new Vector3(Layout.lidRest.x, RollLayout.LidH * gs, Layout.lidRest.y);
             lid.localRotation = Quaternion.Euler(180f, 0f, 0f);
         }
 
@@ -385,7 +385,7 @@ namespace WeedGame.Interaction.Tray
                     // streaks.
                     float grain = WeedModels.Fbm(arc * 50f, warp * 5f, 41);
                     float chalk = WeedModels.Fbm(i * 0.8f, j * 0.8f, 43);
-                    var px = (Color)paper * (0.93f + 0.08f * grain + 0.04f * (chalk - 0.5f));
+                    var px = paper * (0.93f + 0.08f * grain + 0.04f * (chalk - 0.5f));
                     // The gum strip along one edge.
                     if (warp < 0.075f) px = Color.Lerp(px, px * new Color(0.97f, 0.94f, 0.84f), 0.7f);
                     // The crease and the band seams.
@@ -462,9 +462,9 @@ namespace WeedGame.Interaction.Tray
             guideRoot = new GameObject("Guides").transform; guideRoot.SetParent(transform, false);
             var mint = AvatarMaterials.Emissive(new Color(0.55f, 1f, 0.6f), 0.9f);
             var cream = AvatarMaterials.Emissive(new Color(1f, 0.9f, 0.55f), 0.6f);
-            grindRing = Piece(guideRoot, "GrindRing", Annulus(0.0406f, 0.0012f), mint, new Vector3(Layout.grinder.x, 0.0396f, Layout.grinder.y), Quaternion.identity);
+            grindRing = Piece(guideRoot, "GrindRing", Annulus(RollLayout.GrindRing, 0.0012f), mint, new Vector3(Layout.grinder.x, 0.0396f, Layout.grinder.y), Quaternion.identity);
             crutchMark = Piece(guideRoot, "CrutchMark", Annulus(Layout.crutchRadius * 2.2f, 0.0008f), mint, new Vector3(Layout.CrutchSpot.x, 0.0006f, Layout.CrutchSpot.y), Quaternion.identity);
-            twistRing = Piece(guideRoot, "TwistRing", Annulus(0.016f, 0.0009f), mint, Vector3.zero, Quaternion.identity);
+            twistRing = Piece(guideRoot, "TwistRing", Annulus(RollLayout.TwistRing, 0.0009f), mint, Vector3.zero, Quaternion.identity);
 
             // the crease: two thin lines the weed is sprinkled between
             float x0 = Layout.RopeX0, x1 = Layout.RopeX1;
@@ -586,13 +586,13 @@ namespace WeedGame.Interaction.Tray
             ground = Mathf.Lerp(ground, state.ground, k);
             cardT = Mathf.Lerp(cardT, state.card, k);
             pourLeft = Mathf.Lerp(pourLeft, state.pourLeft, k);
-            rolled = Mathf.Lerp(rolled, (float)state.rolled, 1f - Mathf.Exp(-18f * dt));
-            pack = Mathf.Lerp(pack, (float)state.pack, k);
-            lickT = Mathf.Lerp(lickT, (float)state.lickT, k);
-            twist = Mathf.Lerp(twist, (float)state.twist, k);
+            rolled = Mathf.Lerp(rolled, state.rolled, 1f - Mathf.Exp(-18f * dt));
+            pack = Mathf.Lerp(pack, state.pack, k);
+            lickT = Mathf.Lerp(lickT, state.lickT, k);
+            twist = Mathf.Lerp(twist, state.twist, k);
             twistAngle = Mathf.Lerp(twistAngle, state.twistAngle, k);
             if (state.bins != null)
-                for (int i = 0; i < 12 && i < state.bins.Length; i++)
+                for (int i = 0; i < bins && i < state.bins.Length; i++)
                     binShown[i] = Mathf.Lerp(binShown[i], state.bins[i] / 128f, 1f - Mathf.Exp(-10f * dt));
 
             UpdateGrinder(dt);
@@ -632,8 +632,8 @@ namespace WeedGame.Interaction.Tray
             float tilt = 0f;
             // Tipping starts 0.35 s into the sprinkle. It rests at 0.3 between pours, and at 3 per
             // second a full swing takes about 0.33 s.
-            bool spriked = step == RollStep.Sprinkle && stepTimer > 0.35f;
-            if (spriked) tilt = state.pouring ? 1f : 0.3f;
+            bool tipping = step == RollStep.Sprinkle && stepTimer > 0.35f;
+            if (tipping) tilt = state.pouring ? 1f : 0.3f;
             grinderTilt = Mathf.MoveTowards(grinderTilt, tilt, dt * 3f);
 
             // Tipped about its mouth, so the mouth stays over the cursor.
@@ -641,14 +641,14 @@ namespace WeedGame.Interaction.Tray
             float shake = state.pouring ? Mathf.Sin(age * 30f) * 3.5f : 0f;
             // Full tilt is -112°. Pouring adds a ±3.5° shake at 30 rad/s, about 4.8 Hz.
             var rotation = Quaternion.Euler(-112f * tilted + shake, 0f, shake * 0.4f);
-            if (spriked)
+            if (tipping)
             {
-                var mouth = new Vector3(0f, 0.028f, 0f);
+                var mouth = new Vector3(0f, RollLayout.BodyH, 0f);
                 // Subtracting the rotated mouth offset puts the mouth over the cursor. The mouth
                 // hangs at 0.018 when fully tipped and 0.030 when level.
                 target = Cursor3(0.018f + 0.012f * (1f - tilted)) - rotation * mouth;
             }
-            grinderPos = Vector3.SmoothDamp(grinderPos, target, ref grinderVel, spriked ? 0.06f : 0.2f, float.PositiveInfinity, dt);
+            grinderPos = Vector3.SmoothDamp(grinderPos, target, ref grinderVel, tipping ? 0.06f : 0.2f, float.PositiveInfinity, dt);
             grinder.localPosition = grinderPos;
             grinder.localRotation = rotation;
 
@@ -657,18 +657,18 @@ namespace WeedGame.Interaction.Tray
             float closed = step == RollStep.Grind && stepTimer > 0.75f || step == RollStep.Crutch || step >= RollStep.Roll ? 1f : 0f;
             // The grinder's mouth is at 0.028, the body's height, so the lid lands on top however
             // the grinder is tipped.
-            var cupHere = base.transform.InverseTransformPoint(grinder.TransformPoint(new Vector3(0f, 0.028f, 0f)));
+            var cupHere = base.transform.InverseTransformPoint(grinder.TransformPoint(new Vector3(0f, RollLayout.BodyH, 0f)));
             // The grinder's rotation is taken into construction space, then turned by lidAngle
             // about its axis.
-            var toggled = Quaternion.Inverse(transform.rotation) * grinder.rotation * Quaternion.Euler(0f, -lidAngle, 0f);
-            var rest = new Vector3(Layout.lidRest.x, 0.011f, Layout.lidRest.y);
+            var onCup = Quaternion.Inverse(transform.rotation) * grinder.rotation * Quaternion.Euler(0f, -lidAngle, 0f);
+            var rest = new Vector3(Layout.lidRest.x, RollLayout.LidH, Layout.lidRest.y);
             var beside = Quaternion.Euler(180f, 0f, 0f);
             lidBlend = Mathf.MoveTowards(lidBlend, closed, dt / 0.4f);
             var blend = lidBlend * lidBlend * (3f - 2f * lidBlend);
             // Arcs 0.05 up at the midpoint of the move, lying level at both ends.
             float half = Mathf.Sin(blend * Mathf.PI);
             lid.localPosition = Vector3.Lerp(rest, cupHere, blend) + Vector3.up * (half * 0.05f);
-            lid.localRotation = Quaternion.Slerp(beside, toggled, blend);
+            lid.localRotation = Quaternion.Slerp(beside, onCup, blend);
 
             // heaps in the teeth
             float dome = step == RollStep.Sprinkle ? Mathf.Max(0.04f, pourLeft) : step == RollStep.Crutch ? 1f : step == RollStep.Grind ? ground : 0.04f;
@@ -740,9 +740,9 @@ namespace WeedGame.Interaction.Tray
         {
             var step = Step;
             float a = step == RollStep.Crutch ? cardT : step > RollStep.Crutch ? 1f : 0f;
-            bool cardAway = a < 0.999f;
-            if (card.gameObject.activeSelf != cardAway) card.gameObject.SetActive(cardAway);
-            if (cardAway)
+            bool cardShown = a < 0.999f;
+            if (card.gameObject.activeSelf != cardShown) card.gameObject.SetActive(cardShown);
+            if (cardShown)
             {
                 // The card narrows from its near edge as it is rolled up.
                 float folded = 0.05f * (1f - a);
@@ -783,8 +783,8 @@ namespace WeedGame.Interaction.Tray
             crutch.localPosition = crutchPos;
             crutch.localRotation = Quaternion.Slerp(crutch.localRotation, rot, k);
             crutch.localScale = new Vector3(scale, scale, 1f);
-            bool onRope = step > RollStep.Grind || a > 0.02f;
-            if (crutch.gameObject.activeSelf != onRope) crutch.gameObject.SetActive(onRope);
+            bool crutchShown = step > RollStep.Grind || a > 0.02f;
+            if (crutch.gameObject.activeSelf != crutchShown) crutch.gameObject.SetActive(crutchShown);
         }
 
         // ------------------------------------------------------------ roll
@@ -865,15 +865,15 @@ namespace WeedGame.Interaction.Tray
             lift = Mathf.SmoothDamp(lift, tLift, ref liftVel, 0.28f, float.PositiveInfinity, force ? 1f : dt);
             var curl = roll.RadiusAt(0f);
             var posedRot = Quaternion.Euler(-105f * lift, 0f, 0f);
-            var floor_ = new Vector3(Layout.paperCenter.x, 0.05f, Layout.paperCenter.y - 0.045f + cz);
+            var raised = new Vector3(Layout.paperCenter.x, RollLayout.LiftHeight, Layout.paperCenter.y + RollLayout.LiftToward + cz);
             // shift the group so the roll stays on its anchor while it rises
             var anchor = new Vector3(Layout.paperCenter.x, 0f, Layout.paperCenter.y);
             // The rotation pivots about the roll's axis point (0, curl, cz). Subtracting the
-            // rotated pivot keeps that point on board2, which moves from the resting anchor to
-            // floor_ as lift goes from 0 to 1.
-            var board2 = Vector3.Lerp(anchor + new Vector3(0f, curl, cz), floor_, lift);
+            // rotated pivot keeps that point on axisAt, which moves from the resting anchor to
+            // raised as lift goes from 0 to 1.
+            var axisAt = Vector3.Lerp(anchor + new Vector3(0f, curl, cz), raised, lift);
             rollGroup.localRotation = posedRot;
-            rollGroup.localPosition = board2 - posedRot * new Vector3(0f, curl, cz);
+            rollGroup.localPosition = axisAt - posedRot * new Vector3(0f, curl, cz);
 
             // gum: a strip along the paper's free edge, from late in the roll
             bool gumVisible = step >= RollStep.Lick && step <= RollStep.Twist || step == RollStep.Roll && rolled > 0.8f;
@@ -883,8 +883,8 @@ namespace WeedGame.Interaction.Tray
                 var g = gum[i];
                 if (g.gameObject.activeSelf != gumVisible) g.gameObject.SetActive(gumVisible);
                 if (!gumVisible) continue;
-                float fracWidth = (i + 0.5f) / GumSegments;
-                float x = Layout.PaperX0 - Layout.paperCenter.x + Layout.paperLength * fracWidth;
+                float fracLength = (i + 0.5f) / GumSegments;
+                float x = Layout.PaperX0 - Layout.paperCenter.x + Layout.paperLength * fracLength;
                 // The strip starts 0.0004 past the roll centre line and spans flatFar (at least
                 // 0.0015). GumLine uses the same offset and must stay in step with it.
                 g.transform.localPosition = new Vector3(x, 0.00035f, cz + depth * 0.5f + 0.0004f);
@@ -1030,14 +1030,14 @@ namespace WeedGame.Interaction.Tray
                 case RollStep.Lick:
                 case RollStep.Twist:
                 {
-                    bool tipv = step == RollStep.Twist;
+                    bool twisting = step == RollStep.Twist;
                     handL.SetPose(HandPose.Pinch, false); handR.SetPose(HandPose.Pinch, false);
                     var relL = Quaternion.LookRotation(new Vector3(0.8f, -0.35f, 0.55f), new Vector3(0f, 1f, 0.2f));
                     // During the twist the wrist saw-tooths from -30° to +30° with every 60° of
                     // twistAngle.
-                    var relR = Quaternion.Euler(0f, 0f, tipv ? Mathf.Repeat(twistAngle, 60f) - 30f : 0f) * Quaternion.LookRotation(new Vector3(-0.85f, -0.3f, 0.5f), new Vector3(0f, 1f, 0.3f));
+                    var relR = Quaternion.Euler(0f, 0f, twisting ? Mathf.Repeat(twistAngle, 60f) - 30f : 0f) * Quaternion.LookRotation(new Vector3(-0.85f, -0.3f, 0.5f), new Vector3(0f, 1f, 0.3f));
                     PlaceHand(handL, true, 0, OnRoll(Layout.PaperX0 + 0.004f, 0.5f, 1.05f), relL, dt);
-                    PlaceHand(handR, true, 0, OnRoll(tipv ? Layout.PaperX1 + 0.003f : Layout.RopeX1 - 0.003f, 0.5f, 1.05f), relR, dt);
+                    PlaceHand(handR, true, 0, OnRoll(twisting ? Layout.PaperX1 + 0.003f : Layout.RopeX1 - 0.003f, 0.5f, 1.05f), relR, dt);
                     break;
                 }
                 default:
@@ -1115,15 +1115,15 @@ namespace WeedGame.Interaction.Tray
 
         readonly List<Transform> heaps = new List<Transform>();
         /// <summary>
-        /// Sized with a literal 12 that must match bins; the loops index up to bins.
+        /// One list per bin, holding that bin's rope slice for each strain.
         /// </summary>
-        readonly List<Transform>[] ropeParts = new List<Transform>[12];
+        readonly List<Transform>[] ropeParts = new List<Transform>[bins];
         int shownStep = -1;
         float pourLeft = 1f, rolled = 0.02f;
         /// <summary>
-        /// Same literal 12 as bins. Values are amounts where 1.0 is 128 units of a state bin.
+        /// Values are amounts where 1.0 is 128 units of a state bin.
         /// </summary>
-        readonly float[] binShown = new float[12];
+        readonly float[] binShown = new float[bins];
         /// <summary>
         /// -1 means no finish yet; Update checks for &gt;= 0.
         /// </summary>
