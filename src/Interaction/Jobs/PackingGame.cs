@@ -619,13 +619,15 @@ namespace WeedGame.Interaction.Jobs
             if (!taping) { return; }
             if (input.held)
             {
-                // Only forward motion counts. Moving back or standing still changes nothing.
-                if (Mathf.Min(cursor.x, SeamX1 + 0.04f) > tapeEnd)
+                // Only forward motion counts. Moving back, standing still or pulling past the seam's
+                // end changes nothing.
+                float reach = Mathf.Min(cursor.x, SeamX1 + 0.04f);
+                if (reach > tapeEnd)
                 {
                     // Sideways error times the distance advanced: an area. Divided by the length
                     // later, it gives the mean distance from the seam.
-                    tapeDev += Mathf.Abs(cursor.y - SeamZ) * (Mathf.Min(cursor.x, SeamX1 + 0.04f) - tapeEnd);
-                    tapeEnd = Mathf.Min(cursor.x, SeamX1 + 0.04f);
+                    tapeDev += Mathf.Abs(cursor.y - SeamZ) * (reach - tapeEnd);
+                    tapeEnd = reach;
                     tapeSamples++;
                 }
                 return;
